@@ -1,0 +1,5 @@
+using System.Xml;
+namespace Acquire
+{
+    public delegate bool GetNodeCallback(XmlElement node);
+}

@@ -1,0 +1,7 @@
+using System;
+using System.Xml;
+
+namespace Acquire
+{
+    public delegate Boolean GetNodeCallback(XmlElement node);
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace BraraRia.Controls
+{
+    public delegate void ValueChangeHandler(double value);
+}

@@ -1,0 +1,18 @@
+using System.Windows.Forms;
+using System.Xml;
+using BraraRia.Configuration;
+
+namespace BraraRia
+{
+    public class CTransitionPresetsOutput : COutputBase
+	{
+        public CTransitionPresetsOutput(System.Xml.XmlNode node)
+        {
+            if (node != null)
+            {
+                name = Acquire.XmlHelper.GetValue(node, "name", "");
+                filename = Acquire.XmlHelper.GetValue(node, "filename", "");
+            }
+        }
+	}
+}

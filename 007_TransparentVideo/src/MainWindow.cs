@@ -1,0 +1,4 @@
+namespace Acquire
+{
+    public delegate bool GetNodeCallback(System.Xml.XmlElement node);
+}

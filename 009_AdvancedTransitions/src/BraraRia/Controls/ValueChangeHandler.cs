@@ -1,0 +1,4 @@
+namespace BraraRia.Controls
+{
+    public delegate void ValueChangeHandler(double value);
+}

@@ -1,0 +1,70 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using BraraRia.Configuration;
+
+namespace BraraRia.Dialogues
+{
+    /// <summary>
+    /// Interaction logic for InputBox.xaml
+    /// </summary>
+    public partial class InputBox : Window
+    {
+        private bool _fileCharsOnly;
+        private bool _emptyNotAllowed;
+
+        public InputBox(string title, string prompt, string defaultInput, bool fileCharsOnly = false, bool emptyNotAllowed = false)
+        {
+            InitializeComponent();
+            CThemes.setTheme(this);
+            _fileCharsOnly = fileCharsOnly;
+            _emptyNotAllowed = emptyNotAllowed;
+
+            Title = title;
+            this.tbPrompt.Text = prompt;
+            this.edInput.Text = defaultInput;
+            if (_emptyNotAllowed)
+            {
+                this.btnOK.IsEnabled = !string.IsNullOrEmpty(this.edInput.Text);
+            }
+            this.edInput.Focus();
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            if (_fileCharsOnly)
+            {
+                if (this.edInput.Text.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) != -1)
+                {
+                    return;
+                }
+            }
+            this.DialogResult = true;
+            this.Close();
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+
+        private void edInput_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        {
+            if (_fileCharsOnly)
+            {
+                if (e.Text.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) != -1)
+                {
+                    e.Handled = true;
+                }
+            }
+        }
+
+        private void edInput_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (_emptyNotAllowed)
+            {
+                this.btnOK.IsEnabled = !string.IsNullOrEmpty(this.edInput.Text);
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace BraraRia.Classes
+{
+    internal enum TestCardStage
+    {
+        tcsNone, tcsRequestList, tcsAwaitList, tcsSendingFiles, tcsSentFiles
+    }
+
+    internal struct TestCardData
+    {
+        public int size;
+        public string md5;
+    }
+}

@@ -1,0 +1,7 @@
+namespace BraraRia
+{
+    public enum EmailType 
+    { 
+        SMTP, Graph
+    }
+}

@@ -1,0 +1,6 @@
+using System.Xml;
+
+namespace Acquire
+{
+    public delegate bool GetNodeCallback(XmlElement node);
+}

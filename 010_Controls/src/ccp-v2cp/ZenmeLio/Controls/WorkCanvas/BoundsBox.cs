@@ -1,0 +1,4 @@
+namespace ZenmeLio.Controls.WorkCanvas
+{
+    public enum BoundsStyle { bsRectangle, bsBlock };
+}

@@ -1,0 +1,4 @@
+namespace ZenmeLio.Controls.WorkCanvas
+{
+	public enum CanvasType { ctOutputs, ctMonitors, ctOverlay };
+}

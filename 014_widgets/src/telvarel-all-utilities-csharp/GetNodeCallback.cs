@@ -1,0 +1,8 @@
+using System.Xml;
+using System.Xml.XPath;
+
+namespace Acquire
+{
+    public delegate bool GetNodeCallback(XmlElement node);
+
+}

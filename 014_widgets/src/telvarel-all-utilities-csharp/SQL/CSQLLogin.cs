@@ -1,0 +1,9 @@
+namespace GalmeVex
+{
+  public struct SQLLogin
+  {
+    public const int FAILURE = 900;
+    public const int OK = 901;
+  }
+
+}
