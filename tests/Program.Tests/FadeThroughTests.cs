@@ -1,0 +1,53 @@
+extern alias FadeThrough;
+
+using System.IO;
+using System.Xml;
+using BraraRia.Dialogues;
+using Xunit;
+using FadeConfigs = FadeThrough::TorriTro.CConfigs;
+
+namespace Program.Tests
+{
+    public class FadeThroughTests
+    {
+        [Fact]
+        public void ConfigGivenAsCfLoadsDefaultsSavesAndReloads()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string configFile = Path.Combine(dir, "fade.xml");
+            string mediaDir = Path.Combine(dir, "media");
+            Directory.CreateDirectory(dir);
+
+            var configs = new FadeConfigs(mediaDir, configFile);
+            Assert.True(Directory.Exists(mediaDir));
+            Assert.Equal(500, configs.duration);
+            Assert.False(configs.overlap);
+            Assert.Equal("#000000", configs.colour);
+
+            configs.duration = 3000;
+            configs.overlap = true;
+            configs.colour = "#12AB34";
+            configs.Save();
+
+            var doc = new XmlDocument();
+            doc.Load(configFile);
+            Assert.Equal("FadeThrough", doc.DocumentElement.GetAttribute("widget"));
+            XmlElement node = doc["settings"]["config"];
+            Assert.Equal("3000", node.GetAttribute("duration"));
+            Assert.Equal("true", node.GetAttribute("overlap"));
+            Assert.Equal("#12AB34", node.GetAttribute("colour"));
+
+            var reloaded = new FadeConfigs(mediaDir, configFile);
+            Assert.Equal(3000, reloaded.duration);
+            Assert.True(reloaded.overlap);
+            Assert.Equal("#12AB34", reloaded.colour);
+        }
+
+        [Fact]
+        public void ColourMustBeHashRRGGBB()
+        {
+            Assert.True(CColourPicker.IsValidColour("#a0B1c2"));
+            Assert.False(CColourPicker.IsValidColour("#FFF"));
+        }
+    }
+}
