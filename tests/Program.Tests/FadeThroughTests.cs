@@ -13,10 +13,9 @@ namespace Program.Tests
         [Fact]
         public void ConfigGivenAsCfLoadsDefaultsSavesAndReloads()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            string configFile = Path.Combine(dir, "fade.xml");
-            string mediaDir = Path.Combine(dir, "media");
-            Directory.CreateDirectory(dir);
+            using var dir = new TempDir();
+            string configFile = dir.File("fade.xml");
+            string mediaDir = dir.File("media");
 
             var configs = new FadeConfigs(mediaDir, configFile);
             Assert.True(Directory.Exists(mediaDir));

@@ -11,7 +11,7 @@ namespace Acquire
 	///  
 	///  CLASS USED FOR FRAMEWORK SPECIFIC CALLS  
 	///  
-	class ExternalEvents
+	public class ExternalEvents
 	{
 		[DllImport("kernel32")]
 		private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);

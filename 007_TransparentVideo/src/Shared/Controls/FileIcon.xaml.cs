@@ -1,5 +1,4 @@
 using BraraRia.Configuration;
-using PriteVan;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -54,12 +53,12 @@ namespace BraraRia.Controls.General
             border.BorderBrush = null;
         }
 
-        public FileIcon(Object owner, String source, String _fileName, bool _isDirectory, bool dragEnabled = true)
+        public FileIcon(Object owner, String source, String _fileName, bool isDirectory, bool canDrag = true)
         {
             InitializeComponent();
-            _dragEnabled = dragEnabled;
+            _dragEnabled = canDrag;
             _owner = owner;
-            SetIcon(source, _fileName, _isDirectory);
+            SetIcon(source, _fileName, isDirectory);
         }
 
         private void UserControl_DragLeave(object sender, DragEventArgs e)

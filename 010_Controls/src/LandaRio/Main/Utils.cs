@@ -619,7 +619,7 @@ namespace BraraRia
         public static string widgetExt = ".dll";
         public static string widgetConfigExt = ".xml";
 
-        public static string widgetFromConfig(string widgetConfigFilename, bool hint)
+        public static string widgetFromConfig(string widgetConfigFilename, bool hint = false)
         {
             if (m_widgetConfigDataCache == null)
                 m_widgetConfigDataCache = new Dictionary<string, WidgetConfigData>();

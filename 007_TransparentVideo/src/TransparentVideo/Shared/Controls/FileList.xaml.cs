@@ -544,7 +544,7 @@ public partial class FileList
                                 File.Delete(importFile.dest + Utils.thumbExt);
                             }
 
-                            Utils.thumbFromMedia(importFile.dest, forceLoad: true);
+                            Utils.thumbFromMedia(importFile.dest, true);
                         }
                         catch (Exception)
                         {

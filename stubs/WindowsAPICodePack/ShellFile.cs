@@ -1,0 +1,111 @@
+// =====================================================================================================
+// Name: ShellFile.cs
+// Desc: Stand-in for Microsoft.WindowsAPICodePack.Shell (not served by any registry). Only the members
+//       the suite calls: a file's thumbnail and its properties, each read from the file itself.
+// =====================================================================================================
+
+using System.IO;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
+
+namespace Microsoft.WindowsAPICodePack.Shell
+{
+    public enum ShellThumbnailFormatOption { Default, ThumbnailOnly, IconOnly }
+
+    public class ShellFile
+    {
+        public string Path { get; }
+        public ShellThumbnail Thumbnail { get; }
+        public ShellProperties Properties { get; }
+
+        private ShellFile(string path)
+        {
+            Path = path;
+            Thumbnail = new ShellThumbnail(path);
+            Properties = new ShellProperties(path);
+        }
+
+        public static ShellFile FromFilePath(string path)
+        {
+            if (!File.Exists(path))
+            {
+                throw new FileNotFoundException("File not found", path);
+            }
+            return new ShellFile(path);
+        }
+
+        // Reads the pixel size of a picture file; null when the file is not a picture.
+        internal static BitmapFrame ReadFrame(string path)
+        {
+            try
+            {
+                using (var stream = File.OpenRead(path))
+                {
+                    return BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.OnLoad).Frames[0];
+                }
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+
+    public class ShellThumbnail
+    {
+        private const int MediumSize = 96;
+        private readonly string m_path;
+
+        public ShellThumbnailFormatOption FormatOption { get; set; }
+
+        internal ShellThumbnail(string path)
+        {
+            m_path = path;
+        }
+
+        // A picture scaled to fit the medium size; otherwise the file's associated icon, unless only a thumbnail is wanted.
+        public BitmapSource MediumBitmapSource
+        {
+            get
+            {
+                if (FormatOption != ShellThumbnailFormatOption.IconOnly)
+                {
+                    BitmapFrame frame = ShellFile.ReadFrame(m_path);
+                    if (frame != null)
+                    {
+                        double scale = Math.Min(1.0, (double)MediumSize / Math.Max(frame.PixelWidth, frame.PixelHeight));
+                        var thumb = new TransformedBitmap(frame, new System.Windows.Media.ScaleTransform(scale, scale));
+                        thumb.Freeze();
+                        return thumb;
+                    }
+                }
+                if (FormatOption == ShellThumbnailFormatOption.ThumbnailOnly)
+                {
+                    return null;
+                }
+                using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(m_path))
+                {
+                    return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                }
+            }
+        }
+    }
+
+    public class ShellProperties
+    {
+        public PropertySystem.ShellPropertiesSystem System { get; }
+
+        internal ShellProperties(string path)
+        {
+            System = new PropertySystem.ShellPropertiesSystem(path);
+        }
+
+        // No property beyond those in System can be read from the file itself.
+        public IShellProperty GetProperty(PropertyKey key)
+        {
+            return new ShellProperty<object>(null);
+        }
+    }
+}
