@@ -124,9 +124,9 @@ namespace LiveVideo
                 if (!string.IsNullOrEmpty(filename))
                 {
                     if (sender == btnBufferingMedia)
-                        edBufferingMedia.Text = Utils.baseFilename(filename);
+                        edBufferingMedia.Text = BraraRia.Utils.baseFilename(filename);
                     if (sender == btnBackgroundMedia)
-                        edBackgroundMedia.Text = Utils.baseFilename(filename);
+                        edBackgroundMedia.Text = BraraRia.Utils.baseFilename(filename);
                 }
             }
         }
@@ -140,7 +140,7 @@ namespace LiveVideo
                 string filename = dlg.mediaSelector.GetSelectedFileName();
                 if (!string.IsNullOrEmpty(filename))
                 {
-                    edBackgroundMedia.Text = Utils.baseFilename(filename);
+                    edBackgroundMedia.Text = BraraRia.Utils.baseFilename(filename);
                 }
             }
         }
