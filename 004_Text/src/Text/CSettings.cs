@@ -1,5 +1,10 @@
 namespace BraraRia.Configuration
 {
+    // In the order of the text dialogue's ComboBoxes.
+    public enum HAlign { haLeft, haCentre, haRight }
+    public enum VAlign { vaTop, vaCentre, vaBottom }
+    public enum ShadowBlur { sbNone, sbLow, sbMedium, sbHigh }
+
     public class CSettingsFont
     {
         public string id = "";

@@ -16,8 +16,8 @@ namespace BraraRia.Dialogues
         private string strNo = "No";
         private string strCancel = "Cancel";
 
-        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button,
-            MessageBoxImage icon, string _strOK = "", string _strYes = "", string _strNo = "", string _strCancel = "", bool wrap = false)
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button = MessageBoxButton.OK,
+            MessageBoxImage icon = MessageBoxImage.None, string _strOK = "", string _strYes = "", string _strNo = "", string _strCancel = "", bool wrap = false)
         {
             return ShowWithDeselectControl(messageBoxText, caption, button, icon, null, _strOK, _strYes, _strNo, _strCancel, wrap);
         }

@@ -117,6 +117,12 @@ namespace BraraRia
                 path = path.Remove(path.Length - 1);
             return path;
         }
+        public static string EllipseString(string text, int maxLength)
+        {
+            if (text.Length <= maxLength)
+                return text;
+            return text.Substring(0, Math.Max(0, maxLength - 3)) + "...";
+        }
         public static List<string> SplitExact(string text, char seperator, int count, string defValue)
         {
             string[] items = text.Split(seperator);

@@ -1,5 +1,4 @@
 using Acquire;
-using Acquire.Widgets;
 using Microsoft.WindowsAPICodePack.Shell;
 using System;
 using System.Collections.Generic;
@@ -66,7 +65,7 @@ namespace BraraRia.Configuration {
                     startEarly = XmlHelper.GetValue(xmlSettings, "startearly", 0);
                     colour = XmlHelper.GetValue(xmlSettings, "colour", "#FFFFFFFF");
                     background = XmlHelper.GetValue(xmlSettings, "background", "");
-                    pixelsPerSecond = XmlHelper.GetValue(xmlSettings, "pixelspersecond", 1);
+                    pixelsPerSecond = XmlHelper.GetValue(xmlSettings, "pixelspersecond", 1.0);
                     vPosition = (ScrollerVPosition)XmlHelper.GetValue(xmlSettings, "vposition", (int)ScrollerVPosition.bottom);
                     vPixels = XmlHelper.GetValue(xmlSettings, "vpixels", (int)0);
                     externalSource = XmlHelper.GetValue(xmlSettings, "externalsource", "");

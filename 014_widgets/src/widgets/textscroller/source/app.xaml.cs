@@ -1,4 +1,3 @@
-using Acquire.Widgets;
 using System.Windows;
 
 namespace TextScroller
