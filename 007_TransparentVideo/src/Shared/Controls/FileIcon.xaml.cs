@@ -73,7 +73,7 @@ namespace BraraRia.Controls.General
             UserControl_MouseEnter(sender, null);
         }
 
-        public void SetIcon(String source, String _fileName, bool _isDirectory)
+        public void SetIcon(String source, String _fileName, bool _isDirectory = false)
         {            
             fileName = _fileName;
             isDirectory = _isDirectory;

@@ -102,7 +102,7 @@ namespace MediaScroller.Controls
 
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
-            if (Dialogues.HintBox.Show("Are you sure you want to remove this media from the list?", "Remove Media", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            if (BraraRia.Dialogues.HintBox.Show("Are you sure you want to remove this media from the list?", "Remove Media", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 m_owner.DeleteMediaRow(m_mediaFile);
             }
