@@ -144,12 +144,7 @@ namespace BraraRia
 
         public static string XmlHash(XmlDocument myDoc)
         {
-            XmlDsigC14NTransform tr = new XmlDsigC14NTransform();
-            tr.LoadInput(myDoc);
-            Stream s = (Stream)tr.GetOutput(typeof(System.IO.Stream));
-            string result = Convert.ToBase64String(SHA1.Create().ComputeHash(s));
-            s.Close();
-            return result;
+            return Acquire.Crypto.XmlHash(myDoc);
         }
         public static string StringListToCommaString(List<string> items)
         {
@@ -192,12 +187,7 @@ namespace BraraRia
 
         public static string md5(string value)
         {
-            byte[] data = Encoding.UTF8.GetBytes(value);
-            byte[] md5data = new MD5CryptoServiceProvider().ComputeHash(data);
-            StringBuilder hex = new StringBuilder(md5data.Length * 2);
-            for (int i = 0; i < md5data.Length; i++)
-                hex.Append(md5data[i].ToString("X2"));
-            return hex.ToString();
+            return Acquire.Crypto.MD5(value);
         }
         public static string getFileVersion(string fileName)
         {
