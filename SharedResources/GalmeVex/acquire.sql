@@ -1,0 +1,73 @@
+-- The GalmeVex Engine's `acquire` database: the tables and columns that GalmeVex.CDatabaseConnection
+-- reads and writes (projects and their pages). The GalmeVex Engine stand-in applies it when the
+-- database is missing.
+CREATE DATABASE IF NOT EXISTS acquire;
+USE acquire;
+
+CREATE TABLE IF NOT EXISTS projects (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    parentproject INT NOT NULL DEFAULT 0,
+    scansound TEXT,
+    guid VARCHAR(64) NOT NULL,
+    name TEXT,
+    media TEXT,
+    scripts TEXT,
+    helpers TEXT,
+    startstr TEXT,
+    ooostr TEXT,
+    nopagestr TEXT,
+    stilltherestr TEXT,
+    startmode INT NOT NULL DEFAULT 0,
+    nopagemode INT NOT NULL DEFAULT 0,
+    stilltheremode INT NOT NULL DEFAULT 0,
+    pagenotfoundtime INT NOT NULL DEFAULT 0,
+    stilltheretime INT NOT NULL DEFAULT 0,
+    transtime INT NOT NULL DEFAULT 0,
+    projectsize INT NOT NULL DEFAULT 0,
+    checkprojectsize INT NOT NULL DEFAULT 0,
+    productwidth INT NOT NULL DEFAULT 0,
+    productheight INT NOT NULL DEFAULT 0,
+    scansoundalways INT NOT NULL DEFAULT 0,
+    notes TEXT,
+    iconfile TEXT,
+    miscsettings INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS products (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    approxlength INT NOT NULL DEFAULT 0,
+    iconid INT NOT NULL DEFAULT 0,
+    aireditorenable INT NOT NULL DEFAULT 0,
+    title TEXT,
+    info TEXT,
+    background TEXT,
+    time INT NOT NULL DEFAULT 0,
+    width INT NOT NULL DEFAULT 0,
+    height INT NOT NULL DEFAULT 0,
+    transin INT NOT NULL DEFAULT 0,
+    category INT NOT NULL DEFAULT 0,
+    bar TEXT,
+    signedoff INT NOT NULL DEFAULT 0,
+    signoffby TEXT,
+    signoffdate BIGINT NOT NULL DEFAULT 0,
+    project INT NOT NULL,
+    editdate BIGINT NOT NULL DEFAULT 0,
+    ontimeout TEXT,
+    creationdate BIGINT NOT NULL DEFAULT 0,
+    demo1 INT NOT NULL DEFAULT 0, demo2 INT NOT NULL DEFAULT 0, demo3 INT NOT NULL DEFAULT 0, demo4 INT NOT NULL DEFAULT 0,
+    demo5 INT NOT NULL DEFAULT 0, demo6 INT NOT NULL DEFAULT 0, demo7 INT NOT NULL DEFAULT 0, demo8 INT NOT NULL DEFAULT 0,
+    demo9 INT NOT NULL DEFAULT 0, demo10 INT NOT NULL DEFAULT 0, demo11 INT NOT NULL DEFAULT 0, demo12 INT NOT NULL DEFAULT 0,
+    demo13 INT NOT NULL DEFAULT 0, demo14 INT NOT NULL DEFAULT 0, demo15 INT NOT NULL DEFAULT 0, demo16 INT NOT NULL DEFAULT 0,
+    demo17 INT NOT NULL DEFAULT 0, demo18 INT NOT NULL DEFAULT 0, demo19 INT NOT NULL DEFAULT 0, demo20 INT NOT NULL DEFAULT 0,
+    demo21 INT NOT NULL DEFAULT 0, demo22 INT NOT NULL DEFAULT 0, demo23 INT NOT NULL DEFAULT 0, demo24 INT NOT NULL DEFAULT 0,
+    demo25 INT NOT NULL DEFAULT 0, demo26 INT NOT NULL DEFAULT 0, demo27 INT NOT NULL DEFAULT 0, demo28 INT NOT NULL DEFAULT 0,
+    demo29 INT NOT NULL DEFAULT 0, demo30 INT NOT NULL DEFAULT 0, demo31 INT NOT NULL DEFAULT 0, demo32 INT NOT NULL DEFAULT 0,
+    adv_onkeypress TEXT,
+    adv_onentry TEXT,
+    adv_onexit TEXT,
+    adv_ontimeout TEXT,
+    pageguides TEXT,
+    rules TEXT,
+    miscsettings TEXT,
+    transtime INT NOT NULL DEFAULT 0
+);
