@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;

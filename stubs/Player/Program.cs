@@ -1,0 +1,29 @@
+// Stand-in for a player's network side, a device that can't be had here. It serves the remote screen
+// requests of RemoteScreen.RSClient with screenshots it draws at the asked size and quality, and takes
+// the commands sent to the player's control port, logging each.
+//
+//   Player <player id> <remote screen port> <control port>
+//
+// Both ports listen on 127.0.0.1.
+
+using System.Net;
+
+namespace Player
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            if (args.Length < 3 || !int.TryParse(args[1], out int screenPort) || !int.TryParse(args[2], out int controlPort))
+            {
+                Console.Error.WriteLine("usage: Player <player id> <remote screen port> <control port>");
+                Environment.Exit(2);
+                return;
+            }
+            var player = new PlayerServer(args[0], IPAddress.Loopback, screenPort, controlPort, Console.Out);
+            player.Start();
+            Console.WriteLine("Player " + args[0] + ": remote screen on 127.0.0.1:" + player.ScreenPort + ", control on 127.0.0.1:" + player.ControlPort);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
