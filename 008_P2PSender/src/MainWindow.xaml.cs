@@ -24,7 +24,7 @@ using System.Windows.Markup;
 
 namespace P2P
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : Window, IDeployStatus
     {
         private bool DevMode = false;
         private MessageWindow? messageWindow = null;

@@ -1,10 +1,11 @@
 // Stand-in for a player's network side, a device that can't be had here. It serves the remote screen
 // requests of RemoteScreen.RSClient with screenshots it draws at the asked size and quality, and takes
-// the commands sent to the player's control port, logging each.
+// the commands sent to the player's control port, logging each; given a P2P port and a folder, it also
+// receives deploys from P2PSender into that folder.
 //
-//   Player <player id> <remote screen port> <control port>
+//   Player <player id> <remote screen port> <control port> [<P2P port> <folder>]
 //
-// Both ports listen on 127.0.0.1.
+// The ports listen on 127.0.0.1.
 
 using System.Net;
 
@@ -16,13 +17,19 @@ namespace Player
         {
             if (args.Length < 3 || !int.TryParse(args[1], out int screenPort) || !int.TryParse(args[2], out int controlPort))
             {
-                Console.Error.WriteLine("usage: Player <player id> <remote screen port> <control port>");
+                Console.Error.WriteLine("usage: Player <player id> <remote screen port> <control port> [<P2P port> <folder>]");
                 Environment.Exit(2);
                 return;
             }
             var player = new PlayerServer(args[0], IPAddress.Loopback, screenPort, controlPort, Console.Out);
             player.Start();
             Console.WriteLine("Player " + args[0] + ": remote screen on 127.0.0.1:" + player.ScreenPort + ", control on 127.0.0.1:" + player.ControlPort);
+            if (args.Length >= 5)
+            {
+                var receiver = new P2PReceiver(args[0], IPAddress.Loopback, int.Parse(args[3]), args[4], Console.Out);
+                receiver.Start();
+                Console.WriteLine("Player " + args[0] + ": P2P on 127.0.0.1:" + receiver.Port + ", deploys into " + args[4]);
+            }
             Thread.Sleep(Timeout.Infinite);
         }
     }

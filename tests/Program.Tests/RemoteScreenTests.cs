@@ -14,6 +14,7 @@ using ViewerSettings = RemoteScreenViewer::RemoteScreen.CSettings;
 
 namespace Program.Tests
 {
+    [Collection("Settings beside the program")]
     public class RemoteScreenTests
     {
         private readonly StringWriter m_playerLog = new StringWriter();

@@ -13,7 +13,9 @@ namespace P2P
         {
             None = 0,
             Tick = 1,
-            Exclamation = 2
+            Exclamation = 2,
+            Error = 3,
+            Information = 4
         }
 
         private MessageBoxButton _button;
@@ -79,10 +81,11 @@ namespace P2P
             tbText.Text = messageBoxText;
 
             lblIcon.Visibility = icon == MessageBoxIcon.None ? Visibility.Collapsed : Visibility.Visible;
-            lblIcon.Content = icon == MessageBoxIcon.Exclamation ?
+            bool warning = icon == MessageBoxIcon.Exclamation || icon == MessageBoxIcon.Error;
+            lblIcon.Content = warning ?
                 "\uF13C" :
                 "\uE73E";
-            lblIcon.Foreground = icon == MessageBoxIcon.Exclamation ? BraraRia.CThemes.getWarningColour() : BraraRia.CThemes.getOKColour();
+            lblIcon.Foreground = warning ? BraraRia.CThemes.getWarningColour() : BraraRia.CThemes.getOKColour();
 
             if (mode == MessageBoxImage.Exclamation)
             {
