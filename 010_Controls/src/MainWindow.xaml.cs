@@ -21,6 +21,7 @@ using System.Net.Sockets;
 using ProjectManagement;
 using ZenmeLio.Dialogues;
 using TorriTro;
+using TorriTro.Dialogues;
 using System.Diagnostics;
 using ZenmeLio.Properties;
 

@@ -1,7 +1,7 @@
 // =====================================================================================================
 // Name: Crypto.cs
-// Desc: Hashes and the light cipher the programs use: a document's hash to tell whether it changed, an
-//       MD5 hex string, and a substitution cipher that round-trips a string.
+// Desc: Hashes and the light cipher the programs use: a document's hash to tell whether it changed, MD5
+//       and SHA-256 hashes, and a substitution cipher that round-trips a string.
 // =====================================================================================================
 
 using System.IO;
@@ -37,6 +37,19 @@ namespace Acquire
         public static string MD5(string value)
         {
             return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(value)));
+        }
+
+        // =================================================================================================
+        //! The SHA-256 hash of the UTF-8 text.
+        // =================================================================================================
+        public static byte[] SHA256Bytes(string value)
+        {
+            return SHA256.HashData(Encoding.UTF8.GetBytes(value));
+        }
+
+        public static string Base64(byte[] data)
+        {
+            return Convert.ToBase64String(data);
         }
 
         // =================================================================================================
