@@ -6,6 +6,7 @@
 // =====================================================================================================
 
 using System.IO;
+using System.Xml;
 
 namespace BraraRia.Configuration
 {
@@ -34,6 +35,19 @@ namespace BraraRia.Configuration
             Directory.CreateDirectory(projectMediaDir);
 
             configFile = _configFile;
+        }
+
+        // =================================================================================================
+        //! Starts a config document: its declaration and the <settings> root naming the widget.
+        // =================================================================================================
+        private static XmlElement NewSettings(XmlDocument doc, string widget, string hint)
+        {
+            doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
+            XmlElement root = doc.CreateElement("settings");
+            doc.AppendChild(root);
+            root.SetAttribute("widget", widget);
+            root.SetAttribute("hint", hint);
+            return root;
         }
 
         public static string IncludeTrailingPathDelimiter(string path)

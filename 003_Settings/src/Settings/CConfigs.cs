@@ -36,12 +36,7 @@ namespace BraraRia.Configuration
         public void Save()
         {
             var doc = new XmlDocument();
-            doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
-            var root = doc.CreateElement("settings");
-            doc.AppendChild(root);
-
-            root.SetAttribute("widget", "DeckLink");
-            root.SetAttribute("hint", "DeckLink Live Input");
+            XmlElement root = NewSettings(doc, "DeckLink", "DeckLink Live Input");
             root.SetAttribute("source", source);
             root.SetAttribute("mode", mode);
             root.SetAttribute("format", format);

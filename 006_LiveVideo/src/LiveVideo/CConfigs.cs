@@ -36,12 +36,7 @@ namespace BraraRia.Configuration
         public void Save()
         {
             var doc = new XmlDocument();
-            doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
-            var root = doc.CreateElement("settings");
-            doc.AppendChild(root);
-
-            root.SetAttribute("widget", "LiveVideo");
-            root.SetAttribute("hint", "Live Video");
+            XmlElement root = NewSettings(doc, "LiveVideo", "Live Video");
             root.SetAttribute("url", url);
             root.SetAttribute("bufferingmedia", bufferingMedia);
             root.SetAttribute("backgroundmedia", backgroundMedia);

@@ -55,12 +55,7 @@ namespace BraraRia.Configuration
         public void Save()
         {
             var doc = new XmlDocument();
-            doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
-            var root = doc.CreateElement("settings");
-            doc.AppendChild(root);
-
-            root.SetAttribute("widget", "MediaScroller");
-            root.SetAttribute("hint", "Media Scroller");
+            XmlElement root = NewSettings(doc, "MediaScroller", "Media Scroller");
             root.SetAttribute("direction", XmlConvert.ToString(direction));
             root.SetAttribute("speed", XmlConvert.ToString(speed));
             root.SetAttribute("startoffscreen", XmlConvert.ToString(startOffscreen));

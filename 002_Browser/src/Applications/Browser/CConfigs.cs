@@ -36,12 +36,7 @@ namespace BraraRia.Configuration
         public void Save()
         {
             var doc = new XmlDocument();
-            doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
-            var root = doc.CreateElement("settings");
-            doc.AppendChild(root);
-
-            root.SetAttribute("widget", "Browser");
-            root.SetAttribute("hint", "Web Page");
+            XmlElement root = NewSettings(doc, "Browser", "Web Page");
             root.SetAttribute("url", url);
             root.SetAttribute("duration", XmlConvert.ToString(duration));
             root.SetAttribute("startearly", XmlConvert.ToString(startEarly));
