@@ -51,48 +51,30 @@ namespace Player
         public void Start()
         {
             m_listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    TcpClient client = m_listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
+            PlayerServer.Accept(m_listener, Serve);
         }
 
-        private void Serve(TcpClient client)
+        private void Serve(NetworkStream stream)
         {
-            using (client)
+            byte[] frame;
+            while ((frame = ReadFrame(stream)) != null)
             {
-                NetworkStream stream = client.GetStream();
-                try
+                string command = Encoding.UTF8.GetString(frame);
+                string word = command.Split(' ')[0];
+                string argument = command.Length > word.Length ? command.Substring(word.Length + 1) : "";
+                string reply;
+                lock (m_lock)
                 {
-                    byte[] frame;
-                    while ((frame = ReadFrame(stream)) != null)
+                    reply = word switch
                     {
-                        string command = Encoding.UTF8.GetString(frame);
-                        string word = command.Split(' ')[0];
-                        string argument = command.Length > word.Length ? command.Substring(word.Length + 1) : "";
-                        string reply;
-                        lock (m_lock)
-                        {
-                            reply = word switch
-                            {
-                                "MANIFEST" => OnManifest(argument),
-                                "FILE" => OnFile(JsonSerializer.Deserialize<FileInfoEntry>(argument), ReadFrame(stream)),
-                                "STAGE" => OnStage(),
-                                "COMMIT" => OnCommit(),
-                                _ => "ERROR unknown command " + word,
-                            };
-                        }
-                        WriteFrame(stream, Encoding.UTF8.GetBytes(reply));
-                    }
+                        "MANIFEST" => OnManifest(argument),
+                        "FILE" => OnFile(JsonSerializer.Deserialize<FileInfoEntry>(argument), ReadFrame(stream)),
+                        "STAGE" => OnStage(),
+                        "COMMIT" => OnCommit(),
+                        _ => "ERROR unknown command " + word,
+                    };
                 }
-                catch (IOException)
-                {
-                    // The sender went away.
-                }
+                WriteFrame(stream, Encoding.UTF8.GetBytes(reply));
             }
         }
 

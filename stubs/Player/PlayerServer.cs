@@ -37,7 +37,8 @@ namespace Player
             Accept(m_controlListener, ServeControl);
         }
 
-        private static void Accept(TcpListener listener, Action<NetworkStream> serve)
+        // Serves each client that connects on a thread of its own, until it goes away.
+        internal static void Accept(TcpListener listener, Action<NetworkStream> serve)
         {
             new Thread(() =>
             {

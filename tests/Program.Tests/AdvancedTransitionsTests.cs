@@ -47,7 +47,7 @@ namespace Program.Tests
                 + "<config duration=\"4000\" colour=\"#102030\" msaa=\"8\" fxaa=\"3\" overlap=\"false\" fullscreen=\"true\">"
                 + "<effect name=\"spinsplitbox\" direction=\"left\" zoomout=\"1.5\" halfside=\"half.png\" segmentside=\"seg.png\""
                 + " segmentsidecolor=\"#FFFFFF\" numsegments=\"4\" /></config></settings>",
-                File.ReadAllText(configFile).Replace("\r", "").Replace("\n", "").Replace("  ", ""));
+                TempDir.OneLine(configFile));
 
             var reloaded = new AdvancedConfigs(dir.Path, configFile);
             Assert.Equal((4000, "#102030", 8, 3, false, true), (reloaded.duration, reloaded.colour, reloaded.msaa, reloaded.fxaa, reloaded.overlap, reloaded.fullScreen));

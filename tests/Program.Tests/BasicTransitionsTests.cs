@@ -29,7 +29,7 @@ namespace Program.Tests
             Assert.Equal("<?xml version=\"1.0\"?><settings widget=\"BasicTransitions\" hint=\"Perform Basic Transitions\">"
                 + "<config duration=\"2000\" colour=\"#FF0000\" effect=\"2\" direction=\"3\" easingMode=\"5\" easingDirection=\"1\""
                 + " overlap=\"true\" fadein=\"false\" fadeout=\"true\" fullscreen=\"true\" /></settings>",
-                File.ReadAllText(configFile).Replace("\r", "").Replace("\n", "").Replace("  ", ""));
+                TempDir.OneLine(configFile));
 
             var reloaded = new BasicConfigs(dir.File("media"), configFile);
             Assert.Equal((2, 3, 5, 1, 2000, "#FF0000"), (reloaded.effect, reloaded.direction, reloaded.easingMode, reloaded.easingDirection, reloaded.duration, reloaded.colour));

@@ -29,7 +29,7 @@ namespace Program.Tests
             Assert.Equal("<?xml version=\"1.0\"?><settings widget=\"MediaScroller\" hint=\"Media Scroller\" direction=\"2\" speed=\"75\""
                 + " startoffscreen=\"true\" loop=\"false\" edge=\"10\" gap=\"20\" background=\"sky.png\">"
                 + "<media filename=\"b.mp4\" loop=\"true\" /><media filename=\"a.png\" loop=\"false\" /></settings>",
-                File.ReadAllText(configFile).Replace("\r", "").Replace("\n", "").Replace("  ", ""));
+                TempDir.OneLine(configFile));
 
             var reloaded = new ScrollerConfigs(dir.Path, configFile);
             Assert.Equal((2, 75, true, false, 10, 20, "sky.png"),

@@ -17,6 +17,12 @@ namespace Program.Tests
             return System.IO.Path.Combine(Path, name);
         }
 
+        // A saved XML file's text on one line, without its indentation, to compare with the exact form.
+        public static string OneLine(string file)
+        {
+            return System.IO.File.ReadAllText(file).Replace("\r", "").Replace("\n", "").Replace("  ", "");
+        }
+
         public void Dispose()
         {
             Directory.Delete(Path, true);

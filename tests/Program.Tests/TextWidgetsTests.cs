@@ -40,7 +40,7 @@ namespace Program.Tests
                 + "<texts><text font=\"Title\" colour=\"#FF0000\" halign=\"2\" valign=\"2\" wrap=\"true\" ellipses=\"false\"><content>Hello &lt;world&gt;</content>"
                 + "<position left=\"10\" top=\"20\" width=\"300\" height=\"40\" /><padding left=\"2\" top=\"0\" right=\"0\" bottom=\"3\" />"
                 + "<shadow enabled=\"true\" colour=\"#00FF00\" x=\"5\" y=\"6\" blur=\"3\" /></text></texts></settings>",
-                File.ReadAllText(configFile).Replace("\r", "").Replace("\n", "").Replace("  ", ""));
+                TempDir.OneLine(configFile));
 
             var reloaded = new TextConfigs(dir.Path, configFile);
             Assert.Equal((5000, 250, "#101010", "back.png"), (reloaded.duration, reloaded.startEarly, reloaded.colour, reloaded.background));

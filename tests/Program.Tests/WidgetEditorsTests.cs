@@ -29,7 +29,7 @@ namespace Program.Tests
 
             Assert.Equal("<?xml version=\"1.0\"?><settings widget=\"Browser\" hint=\"Web Page\" url=\"http://127.0.0.1/page\""
                 + " duration=\"30000\" startearly=\"500\" colour=\"#000000\" backgroundmedia=\"error.png\" abortonerror=\"false\" nocaching=\"true\" />",
-                File.ReadAllText(configFile).Replace("\r", "").Replace("\n", ""));
+                TempDir.OneLine(configFile));
 
             var reloaded = new BrowserConfigs(dir.Path, configFile);
             Assert.Equal(("http://127.0.0.1/page", 30000, 500, "#000000", "error.png", false, true),
