@@ -1,6 +1,8 @@
 #pragma warning disable CS1591 // Missing XML documentation
 
+#if !TORRITRO
 using ZenmeLio.Data;
+#endif
 using Microsoft.Win32;
 using System.Globalization;
 using System.IO;
@@ -12,12 +14,13 @@ using System.Windows.Media;
 
 namespace BraraRia.Configuration
 {
-    public class CConfigs
+    public partial class CConfigs
     {
         public CConfigs()
         {
         }
 
+#if !TORRITRO
         private static MemoryStream GetResourceMemStream(string name)
         {
             Assembly a = Assembly.GetEntryAssembly();
@@ -33,6 +36,7 @@ namespace BraraRia.Configuration
                 return null;
             }
         }
+#endif
 
         //
         //  Main App state
@@ -158,11 +162,13 @@ namespace BraraRia.Configuration
 
         #endregion
 
+#if !TORRITRO
         //---------------------------------------------------------
         // Fonts
         //
         public static FontFamily defaultFont = new FontFamily("Segoe UI variable");
         public static Cursor DragGroupCursor = System.Windows.Input.Cursors.ScrollS;
+#endif
 
         //---------------------------------------------------------
         // Files
@@ -179,6 +185,7 @@ namespace BraraRia.Configuration
 
 
 
+#if !TORRITRO
         //---------------------------------------------------------
         // Colours
         //
@@ -293,6 +300,7 @@ namespace BraraRia.Configuration
             "Displays",
             "Overlays"
         };
+#endif
 
         public static string acquireFolder = Acquire.ExternalEvents.findAcquireFolder();
 
@@ -302,12 +310,14 @@ namespace BraraRia.Configuration
         public static string[] ViewModeNames =
         {
             "View List",
-            "View Icons"
+            "View Icons",
+            "View Large Icons"
         };
         public static string[] ViewModeIcons =
         {
             "\xE14C",
-            "\xE138"
+            "\xE138",
+            "\xE739"
         };
 
         public static string[] SortModeNames =
@@ -324,7 +334,8 @@ namespace BraraRia.Configuration
         public enum ViewMode
         {
             vmIcons,
-            vmList
+            vmList,
+            vmLargeIcons
         }
 
         public static ViewMode fileViewMode = ViewMode.vmIcons;
@@ -338,6 +349,7 @@ namespace BraraRia.Configuration
         public static SortMode fileSortMode = SortMode.smAlpha;
 
 
+#if !TORRITRO
         public struct ToCopy
         {
             public CGroupData groupData;
@@ -409,6 +421,7 @@ namespace BraraRia.Configuration
                 group = null;
             }
         }
+#endif
 
 
         //---------------------------------------------------------
@@ -418,7 +431,8 @@ namespace BraraRia.Configuration
         {
             muAll,
             muNormal,
-            muTransition
+            muTransition,
+            muMain
         }
 
 

@@ -24,7 +24,7 @@ using BraraRia.Configuration;
 
 namespace BraraRia
 {
-    class Utils
+    public class Utils
     {
         public const ushort FILE_TYPE_ANY = 0;
         public const ushort FILE_TYPE_VIDEO = 1;
@@ -45,6 +45,7 @@ namespace BraraRia
 
         private const uint WM_COPYDATA = 74;
         public const int COPYDATA_PREVIEW_MEDIA = 61811;
+        public const int COPYDATA_PREVIEW_PAUSE = 61812;
         public const int COPYDATA_TRANSITION_PRESET = 186036605;
 
         [DllImport("shlwapi.dll")]
@@ -162,7 +163,8 @@ namespace BraraRia
 
             return result;
         }
-        public static bool execute(string fileName, string args, bool wait, EventHandler _exitCallback = null)
+        // monitor: the screen the program is to show on; 0, the primary, is where Windows opens a program started without one
+        public static bool execute(string fileName, string args, bool wait, EventHandler _exitCallback = null, int monitor = 0)
         {
             try
             {
@@ -912,6 +914,187 @@ namespace BraraRia
             }
             return gripType;
         }
+        // ====================================================================================================
+        // Player control: playback, how a value was set, keyboard modifiers (the Advanced Editor)
+        // ====================================================================================================
+        public enum Playback { Unknown, Play, Pause, Stop, Restart }
+        public static string[] PlaybackCommands = { "", "PLAYER_PLAYBACK_PLAY", "PLAYER_PLAYBACK_PAUSE", "PLAYER_PLAYBACK_STOP", "PLAYER_PLAYBACK_RESTART" };
+        public static string[] PlaybackIcons = { "", "\xE768", "\xE769", "\xE71A", "\xE72C" };
+        public static string[] PlaybackName = { "Unknown", "Play", "Pause", "Stop", "Restart" };
+        public static string[] PlaybackAltName = { "Unknown", "Start", "Pause", "Stop", "Restart" };
+        public static string[] PlaybackStates = { "Unknown", "Playing", "Paused", "Stopped", "Restarting" };
+        public static string[] PlaybackStatesPending = { "Unknown", "Play pending", "Pause pending", "Stop pending", "Restart pending" };
+
+        // A player's playback word (its state, name or command) as Playback
+        public static Playback StrToPlayback(string value)
+        {
+            for (int i = 1; i < PlaybackName.Length; i++)
+            {
+                if (string.Equals(value, PlaybackStates[i], StringComparison.OrdinalIgnoreCase) || string.Equals(value, PlaybackName[i], StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(value, PlaybackCommands[i], StringComparison.OrdinalIgnoreCase))
+                    return (Playback)i;
+            }
+            return Playback.Unknown;
+        }
+
+        public enum PlayerStatusMode { Unknown, Auto, Manual, Pending }
+
+        // Who set a player's value: "auto", else the host that asked for it (manual)
+        public static PlayerStatusMode StrToPlayerStatusMode(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return PlayerStatusMode.Unknown;
+            return string.Equals(value, "auto", StringComparison.OrdinalIgnoreCase) ? PlayerStatusMode.Auto : PlayerStatusMode.Manual;
+        }
+
+        public enum KeyModifier { NONE, CTRL, SHIFT, ALT }
+        public static string[] KeyModifierName = { "", "Ctrl", "Shift", "Alt" };
+
+        public static bool KeyModifierDown(KeyModifier modifier)
+        {
+            switch (modifier)
+            {
+                case KeyModifier.CTRL:
+                    return Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+                case KeyModifier.SHIFT:
+                    return Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+                case KeyModifier.ALT:
+                    return Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt);
+            }
+            return false;
+        }
+
+        // ====================================================================================================
+        // Media checks and files (the Advanced Editor)
+        // ====================================================================================================
+
+        // Whether the file is of an allowed type (0: any) and, for a picture or video whose size is known, of the
+        // allowed size (0: any); failedType names what is wrong
+        public static bool CheckFileDimsAndType(string fileName, double width, double height, ushort allowedTypes, ref string failedType)
+        {
+            if (allowedTypes != 0 && (allowedTypes & GetFileType(fileName)) == 0)
+            {
+                failedType = "type";
+                return false;
+            }
+            if (width > 0 && height > 0 && File.Exists(fileName) && (IsPicture(fileName) || IsVideo(fileName)))
+            {
+                try
+                {
+                    ShellFile shellFile = ShellFile.FromFilePath(fileName);
+                    uint? w = IsVideo(fileName) ? shellFile.Properties.System.Video.FrameWidth.Value : shellFile.Properties.System.Image.HorizontalSize.Value;
+                    uint? h = IsVideo(fileName) ? shellFile.Properties.System.Video.FrameHeight.Value : shellFile.Properties.System.Image.VerticalSize.Value;
+                    if (w.HasValue && h.HasValue && (w.Value != width || h.Value != height))
+                    {
+                        failedType = "size (" + width.ToString() + " x " + height.ToString() + ")";
+                        return false;
+                    }
+                }
+                catch
+                {
+                }
+            }
+            return true;
+        }
+
+        // A media file's play time in seconds: a video's own, a widget config's "duration" (ms); 0 when not known
+        public static long getMediaDuration(string fileName)
+        {
+            try
+            {
+                if (IsWidgetConfig(fileName) && File.Exists(fileName))
+                {
+                    XmlDocument xdoc = new XmlDocument();
+                    xdoc.Load(fileName);
+                    return XmlHelper.GetValue(xdoc.DocumentElement, "duration", 0) / 1000;
+                }
+                if (IsVideo(fileName) && File.Exists(fileName))
+                {
+                    object duration = ShellFile.FromFilePath(fileName).Properties.GetProperty(Microsoft.WindowsAPICodePack.Shell.PropertySystem.SystemProperties.System.Media.Duration).ValueAsObject;
+                    return duration == null ? 0 : (long)(Convert.ToUInt64(duration) / 10000000);
+                }
+            }
+            catch
+            {
+            }
+            return 0;
+        }
+
+        // Which transitions need media of their own on each output, and of which types
+        public static bool TransitionRequiresOutputFiles(string transitionWidget, ref ushort fileTypes)
+        {
+            fileTypes = transitionWidget == "TransparentVideo" ? FILE_TYPE_VIDEO : (ushort)0;
+            return fileTypes != 0;
+        }
+
+        public static bool IsValidColour(string colour)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(colour ?? "", "^#[0-9A-Fa-f]{6}$");
+        }
+
+        // "None" then the folder's files, the one named by selected (a path or a name) chosen
+        public static void PopulateFileSelectionCombo(ComboBox comboBox, string dir, string selected)
+        {
+            comboBox.Items.Clear();
+            comboBox.Items.Add("None");
+            if (Directory.Exists(dir))
+            {
+                foreach (string file in Directory.GetFiles(dir).OrderBy(f => f))
+                {
+                    if (System.IO.Path.GetExtension(file).ToLower() != thumbExt)
+                        comboBox.Items.Add(System.IO.Path.GetFileName(file));
+                }
+            }
+            int index = string.IsNullOrEmpty(selected) ? 0 : comboBox.Items.IndexOf(System.IO.Path.GetFileName(selected));
+            comboBox.SelectedIndex = Math.Max(index, 0);
+        }
+
+        // Deletes the folder's files whose names are not among those kept (paths or names)
+        public static void TidyDir(string dir, List<string> keep)
+        {
+            if (!Directory.Exists(dir))
+                return;
+            foreach (string file in Directory.GetFiles(dir))
+            {
+                if (!keep.Exists(k => string.Equals(System.IO.Path.GetFileName(k), System.IO.Path.GetFileName(file), StringComparison.OrdinalIgnoreCase)))
+                {
+                    try
+                    {
+                        File.Delete(file);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+        }
+
+        public static string percentDecode(string value)
+        {
+            return Uri.UnescapeDataString(value ?? "");
+        }
+
+        // Pauses the media preview, if the media player shows one
+        public static void PreviewMediaPause()
+        {
+            IntPtr apiWindow = FindWindow("Acquire Media Player", null);
+            if (apiWindow != IntPtr.Zero)
+            {
+                COPYDATASTRUCT cds;
+                cds.dwData = new IntPtr(Utils.COPYDATA_PREVIEW_PAUSE);
+                cds.cbData = 0;
+                cds.lpData = "";
+                SendMessage(apiWindow, Utils.WM_COPYDATA, IntPtr.Zero, ref cds);
+            }
+        }
+
+        // Shows the player's screen in the remote screen viewer, by its name and server
+        public static bool P2PPlayerSnapshot(string name, string server)
+        {
+            string viewer = Acquire.ExternalEvents.findAcquireFolder() + "RemoteScreenViewer.exe";
+            return File.Exists(viewer) && execute(viewer, "-n \"" + name + "\" -s \"" + server + "\"", false);
+        }
+
         public static GripType GripRotateBenchmark(GripType gripType, int rotate)
         {
             switch (rotate)

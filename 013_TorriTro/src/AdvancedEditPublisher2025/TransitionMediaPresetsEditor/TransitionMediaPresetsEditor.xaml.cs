@@ -15,6 +15,7 @@ using static BraraRia.Utils;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.ComponentModel;
 
 using BraraRia;

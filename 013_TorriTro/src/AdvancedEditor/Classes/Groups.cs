@@ -4,7 +4,6 @@ using BraraRia.Configuration;
 using BraraRia.Playlist;
 using BraraRia.Shared;
 using TorriTro.Controls.Grouplist;
-using TorriTro.Controls.Group;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -30,7 +30,9 @@ namespace Acquire
             Deploying,
             Success,
             Error,
-            Cancelled
+            Cancelled,
+            NoInformation,
+            Sent = Deploying
         }
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]

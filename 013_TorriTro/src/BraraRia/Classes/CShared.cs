@@ -11,6 +11,7 @@ namespace BraraRia.Shared
             ptUnknown,
             ptNormal,
             ptTestCards,
+            ptUnspecified = ptUnknown,
         }
 
         public enum TestCardType

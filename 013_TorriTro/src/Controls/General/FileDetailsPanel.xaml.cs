@@ -6,6 +6,8 @@ using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 namespace BraraRia.Controls.General
 {
+	public delegate void ThreadCallback(string fileName, string type, string size, string dateModified, string dimensions, string duration, string version);
+
 	public class ThreadClass
 	{
 		private string fileName;

@@ -7,11 +7,9 @@ using System.Windows;
 namespace BraraRia
 {
     using Acquire;
-    using BraraRia.Common;
     using BraraRia.Classes;
     using BraraRia.Configuration;
     using BraraRia.Dialogues;
-    using BraraRia.Common;
     using BraraRia.Shared;
 
     public class CEventKeyboardShortcut

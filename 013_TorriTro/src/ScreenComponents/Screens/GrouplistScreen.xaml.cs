@@ -13,7 +13,7 @@ using TorriTro.Controls.Grouplist;
 
 using System.Windows.Media.Animation;
 using SharedResources;
-using Acquire.P2P;
+using static Acquire.P2P;
 using TorriTro.Controls.Schedule;
 using BraraRia.Dialogues;
 using System.Security.Cryptography.X509Certificates;
@@ -25,7 +25,8 @@ namespace TorriTro.Editors
         public enum GroupListType
         {
             gltStatus,
-            gltSwitchPlaylist
+            gltSwitchPlaylist,
+            gltOverview = gltStatus
 
         }
 

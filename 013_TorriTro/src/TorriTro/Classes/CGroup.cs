@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using BraraRia.Configuration;
-using static BraraRia.Configuration.CConfigMedia;
 
 namespace BraraRia.Classes
 {

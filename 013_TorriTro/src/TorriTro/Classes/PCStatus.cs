@@ -1,8 +1,8 @@
 using System;
 using BraraRia.Configuration;
 using TorriTro.Controls.Grouplist;
-using Acquire.P2P;
-using static BraraRia.Classes.Utils;
+using static Acquire.P2P;
+using static BraraRia.Utils;
 
 namespace BraraRia.Classes
 {

@@ -8,6 +8,8 @@ using System.Threading;
 
 namespace BraraRia.Classes
 {
+    public delegate void MessageDataCallback(string messageData);
+
     class TCP_CLIENT
     {
         private readonly int port;

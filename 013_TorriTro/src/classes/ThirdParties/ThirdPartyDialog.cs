@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json;
 using System.Xml;
 using System.Diagnostics;
-using Acquire.Auth;
 using BraraRia.Configuration;
 
 namespace TorriTro.ThirdParties

@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using BraraRia;
 using BraraRia.Controls;
-using BraraRia.DataObjects.Lists;
 using TorriTro.Editors;
-using TorriTro.DataObjects.Lists;
 
 namespace TorriTro.Controls.Grouplist
 {

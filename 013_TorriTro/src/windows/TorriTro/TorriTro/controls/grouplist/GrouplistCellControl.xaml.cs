@@ -9,13 +9,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 using System.Windows.Media.Imaging;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using BraraRia;
 using BraraRia.Classes;
 using BraraRia.Configuration;
 using System.Runtime.CompilerServices;
-using TorriTro.Windows;
-using TorriTro.Editors.GroupListScreen;
+using static TorriTro.Editors.GroupListScreen;
 using BraraRia.Dialogues;
 using System.ComponentModel.DataAnnotations;
 using static BraraRia.Utils;
