@@ -92,6 +92,17 @@ namespace Acquire
             return true;
         }
 
+        public static void OpenUrlInBrowser(string url)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            }
+            catch
+            {
+            }
+        }
+
         public static void SaveResourceFile(string srcUri, string dstFileName, bool onlyIfDifferent)
         {
             try

@@ -16,7 +16,10 @@ namespace BraraRia.Dialogues
         private string strNo = "No";
         private string strCancel = "Cancel";
 
-        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button = MessageBoxButton.OK,
+        // The Advanced Editor also deselects the playlist cell the control stands in (its HintBox.Editor.cs)
+        static partial void DeselectOwner(System.Windows.Controls.UserControl deselectControl);
+
+        public static MessageBoxResult Show(string messageBoxText, string caption = "", MessageBoxButton button = MessageBoxButton.OK,
             MessageBoxImage icon = MessageBoxImage.None, string _strOK = "", string _strYes = "", string _strNo = "", string _strCancel = "", bool wrap = false)
         {
             return ShowWithDeselectControl(messageBoxText, caption, button, icon, null, _strOK, _strYes, _strNo, _strCancel, wrap);
@@ -40,6 +43,7 @@ namespace BraraRia.Dialogues
                 hintBox.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
             }
             hintBox.ShowDialog();
+            DeselectOwner(deselectControl);
             if (deselectControl is FileIcon)
             {
                 (deselectControl as FileIcon).deselect();

@@ -14,7 +14,7 @@ namespace BraraRia.Dialogues
         private bool _emptyNotAllowed;
 
         #region InputBox constructor
-        public InputBox(string title, string prompt, string defaultInput, bool fileCharsOnly = false, bool emptyNotAllowed = false)
+        public InputBox(string title, string prompt, string defaultInput = "", bool fileCharsOnly = false, bool emptyNotAllowed = false)
         {
             InitializeComponent(); 
             CThemes.setTheme(this);

@@ -61,8 +61,21 @@ namespace BraraRia.Controls.General
             SetIcon(source, _fileName, isDirectory);
         }
 
+        // The Advanced Editor handles the mouse on the icons of its playlist cells (its FileIcon.Editor.cs)
+        partial void OnCellMouse(string handler, MouseEventArgs e, ref bool handled);
+        partial void SetIconEditor(string source);
+
+        private bool CellMouse(string handler, MouseEventArgs e)
+        {
+            bool handled = false;
+            OnCellMouse(handler, e, ref handled);
+            return handled;
+        }
+
         private void UserControl_DragLeave(object sender, DragEventArgs e)
         {
+            if (CellMouse("MouseLeave", null))
+                return;
             if (! (_owner is FileList))
                 return;
             UserControl_MouseLeave(sender,null);
@@ -136,6 +149,7 @@ namespace BraraRia.Controls.General
             ToolTipService.SetIsEnabled(this, !String.IsNullOrEmpty(lblName.Text));
             ToolTipService.SetShowDuration(this, 2000);
             border.BorderBrush = null;
+            SetIconEditor(source);
         }
 
         public void setShowFilename(bool show)
@@ -154,6 +168,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseEnter(object sender, MouseEventArgs e)
         {
+            if (CellMouse("MouseEnter", e))
+                return;
             if (! (_owner is FileList))
                 return;
             this.Background = CThemes.getFileIconSelectedColour();
@@ -167,6 +183,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseLeave(object sender, MouseEventArgs e)
         {
+            if (CellMouse("MouseLeave", e))
+                return;
             if (_selected)
             {
                 this.Background = CThemes.getFileIconSelectedColour();
@@ -179,6 +197,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseMove(object sender, MouseEventArgs e)
         {
+            if (CellMouse("MouseMove", e))
+                return;
             if (!(_owner is FileList))
                 return;
             if (_startDragOnMove && !isDirectory )
@@ -195,6 +215,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         { 
+            if (CellMouse("MouseDoubleClick", e))
+                return;
             if (isDirectory)
             {
                 LastDoubleClickTime = DateTime.Now;
@@ -211,6 +233,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseDown(object sender, MouseButtonEventArgs e)
         { 
+            if (CellMouse("MouseDown", e))
+                return;
             if ((DateTime.Now - LastDoubleClickTime).TotalMilliseconds < DoubleClickWindowMs)
                 return;
 
@@ -234,6 +258,8 @@ namespace BraraRia.Controls.General
 
         private void UserControl_MouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (CellMouse("MouseUp", e))
+                return;
             if ((DateTime.Now - LastDoubleClickTime).TotalMilliseconds < DoubleClickWindowMs)
                 return;
             if (!(_owner is FileList))

@@ -578,7 +578,11 @@ namespace BraraRia
             return bitmapImage;
         }
 
-        public static bool editWidgetConfig(string mediaRoot, string mediaDir, string widgetConfigFilename, IntPtr windowHandle, string groupName, bool isTransition)
+        [DllImport("user32.dll")]
+        static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
+
+        // ownerHandle: a window kept disabled while the widget's editor runs; exitCallback: called when it exits
+        public static bool editWidgetConfig(string mediaRoot, string mediaDir, string widgetConfigFilename, IntPtr windowHandle, string groupName, bool isTransition, IntPtr ownerHandle = default, EventHandler exitCallback = null)
         {
             if (File.Exists(widgetConfigFilename))
             {
@@ -596,11 +600,18 @@ namespace BraraRia
                 {
                     try
                     {
-                        execute(widgetExePath, "-mr \"" + mediaRoot.TrimEnd(new char[] { '\\' }) + "\" -cf \"" + widgetConfigFilename + "\" -md \"" + mediaDir.TrimEnd(new char[] { '\\' }) + "\" -mw " + windowHandle.ToString() + " -gn \"" + groupName + "\"", true); ;
+                        if (ownerHandle != IntPtr.Zero)
+                            EnableWindow(ownerHandle, false);
+                        execute(widgetExePath, "-mr \"" + mediaRoot.TrimEnd(new char[] { '\\' }) + "\" -cf \"" + widgetConfigFilename + "\" -md \"" + mediaDir.TrimEnd(new char[] { '\\' }) + "\" -mw " + windowHandle.ToString() + " -gn \"" + groupName + "\"", true, exitCallback); ;
                         return true;
                     }
                     catch 
                     { 
+                    }
+                    finally
+                    {
+                        if (ownerHandle != IntPtr.Zero)
+                            EnableWindow(ownerHandle, true);
                     }
                 }
             }

@@ -207,6 +207,14 @@ public class CGroups : List<CGroup>
         return save(true, true, true, true);
     }
 
+    public bool save(bool latlon, bool visualisation, bool playerMaterials, bool justChecking, string[] onlyGroups)
+    {
+        bool result = !justChecking;
+        foreach (string onlyGroup in onlyGroups)
+            result = justChecking ? result || save(latlon, visualisation, playerMaterials, true, onlyGroup) : save(latlon, visualisation, playerMaterials, false, onlyGroup) && result;
+        return result;
+    }
+
     public bool save(bool latlon, bool visualisation, bool playerMaterials, bool justChecking = false, string onlyGroup = "")
     {
         XmlDocument doc = new();

@@ -433,12 +433,12 @@ public partial class FileList
         return false;
     }
 
-    public async void ImportMedia(List<string> files = null)
+    public async void ImportMedia(List<string> files = null, string filters = null)
     {
         if (files == null)
         {
             var openFileDialog = new OpenFileDialog();
-            openFileDialog.Filter = Utils.GetFileTypeFilter(allowedTypes);
+            openFileDialog.Filter = filters ?? Utils.GetFileTypeFilter(allowedTypes);
             openFileDialog.Multiselect = true;
             openFileDialog.CheckFileExists = true;
             if (openFileDialog.ShowDialog() == true)
@@ -575,6 +575,7 @@ public partial class FileList
         };
         timer.Start();
         Refresh();
+        OnImported();
 
         if (error)
         {
@@ -583,8 +584,20 @@ public partial class FileList
         }
     }
 
+    // The Advanced Editor deletes, drops and imports with its playlists in mind (its FileList.Editor.cs)
+    partial void OnDelete(ref bool handled);
+    partial void OnDrop(DragEventArgs e, ref bool handled);
+    partial void OnImported();
+
     public void Delete()
     {
+        bool handled = false;
+        OnDelete(ref handled);
+        if (handled)
+        {
+            return;
+        }
+
         var deleteThese = new List<UserControl>();
         foreach (var child in iconsPanel.Children)
         {
@@ -657,6 +670,13 @@ public partial class FileList
         if (sender == iconsPanel || sender == listPanel || sender == scrollViewer)
         {
             e.Handled = true;
+            bool handled = false;
+            OnDrop(e, ref handled);
+            if (handled)
+            {
+                return;
+            }
+
             if (e.Data.GetDataPresent("Shell IDList Array"))
             {
                 var files = (string[]) e.Data.GetData(DataFormats.FileDrop);

@@ -616,7 +616,7 @@ namespace TorriTro.Editors
             return currentPlaylist == null || currentPlaylist.IsSync();
         }
 
-        public void PopulatePlaylist(int showIndex)
+        public void PopulatePlaylist(int showIndex = -1)
         {
             selectedControl = null;
 

@@ -19,7 +19,7 @@ namespace BraraRia.Playlist
 				filename = XmlHelper.GetValue(node, "filename", "");
 				rowTransitionFilename = XmlHelper.GetValue(node, "rowTransitionFilename", "");
 				playerTransitionFilename = XmlHelper.GetValue(node, "playerTransitionFilename", "");
-                duration = Utils.getMediaDuration((Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
+                duration = BraraRia.Utils.getMediaDuration((BraraRia.Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
 			}
 		}
         public COutput(CPlayer _parent, CGroupOutput output, string _filename, 
@@ -36,7 +36,7 @@ namespace BraraRia.Playlist
 				}
                 rowTransitionFilename = output.verifyFile(_rowTransitionFilename, _transitionFileTypes);
                 playerTransitionFilename = output.verifyFile(_playerTransitionFilename, _transitionFileTypes);
-                duration = Utils.getMediaDuration((Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
+                duration = BraraRia.Utils.getMediaDuration((BraraRia.Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
             }
         }
 		
@@ -57,7 +57,7 @@ namespace BraraRia.Playlist
 						if (output != null)
 						{
 							filename = output.verifyFile(_fileName, 0);
-							duration = Utils.getMediaDuration((Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
+							duration = BraraRia.Utils.getMediaDuration((BraraRia.Utils.IsWidgetConfig(filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + filename);
 						}
 					}
 				}

@@ -93,7 +93,7 @@ namespace BraraRia.Playlist
 			{
 				if (!string.IsNullOrEmpty(output.filename))
 				{
-					long testDuration = (Utils.IsPicture(output.filename) || Utils.IsWidget(output.filename)) ? parent.parent.defaultRowDuration : output.duration;
+					long testDuration = (BraraRia.Utils.IsPicture(output.filename) || BraraRia.Utils.IsWidget(output.filename)) ? parent.parent.defaultRowDuration : output.duration;
 					if (testDuration > 0 && testDuration != duration)
 					{
 						return false;

@@ -192,9 +192,9 @@ namespace BraraRia.Playlist
 				CRowSettings rowSettings = getSettings(playerId);
 				if (string.IsNullOrEmpty(rowSettings.name))
 				{
-					if (Utils.IsWidgetConfig(fileName))
+					if (BraraRia.Utils.IsWidgetConfig(fileName))
 					{
-						rowSettings.name = Utils.widgetFromConfig(fileName, false);
+						rowSettings.name = BraraRia.Utils.widgetFromConfig(fileName, false);
 					}
 					else
 					{
@@ -231,7 +231,7 @@ namespace BraraRia.Playlist
 						// Media file.
 						if (!string.IsNullOrEmpty(output.filename) && output.filename != CConfigs.DropMediaHere)
 						{
-							if (File.Exists((Utils.IsWidgetConfig(output.filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.filename))
+							if (File.Exists((BraraRia.Utils.IsWidgetConfig(output.filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.filename))
 							{
 								return true;
 							}
@@ -242,7 +242,7 @@ namespace BraraRia.Playlist
 						{
 							if (!string.IsNullOrEmpty(output.rowTransitionFilename) && output.rowTransitionFilename != CConfigs.DropTransitionMediaHere)
 							{
-								if (File.Exists((Utils.IsWidgetConfig(output.rowTransitionFilename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.rowTransitionFilename))
+								if (File.Exists((BraraRia.Utils.IsWidgetConfig(output.rowTransitionFilename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.rowTransitionFilename))
 								{
 									return true;
 								}
@@ -254,7 +254,7 @@ namespace BraraRia.Playlist
 						{
 							if (!string.IsNullOrEmpty(output.playerTransitionFilename) && output.playerTransitionFilename != CConfigs.DropTransitionMediaHere)
 							{
-								if (File.Exists((Utils.IsWidgetConfig(output.playerTransitionFilename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.playerTransitionFilename))
+								if (File.Exists((BraraRia.Utils.IsWidgetConfig(output.playerTransitionFilename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.playerTransitionFilename))
 								{
 									return true;
 								}
@@ -325,7 +325,7 @@ namespace BraraRia.Playlist
 					// Media file.
 					if (!string.IsNullOrEmpty(output.filename) && output.filename != CConfigs.DropMediaHere)
 					{
-						if (!File.Exists((Utils.IsWidgetConfig(output.filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.filename))
+						if (!File.Exists((BraraRia.Utils.IsWidgetConfig(output.filename) ? CConfigs.projectWidgetsDir : CConfigs.projectMediaDir) + output.filename))
 						{
 							return true;
 						}
@@ -399,8 +399,8 @@ namespace BraraRia.Playlist
                     // See if we can use the media.
                     foreach (COutput output in refPlayer)
                     {
-                        bool isWidget = Utils.IsWidgetConfig(output.filename);
-                        bool isVideo = Utils.IsVideo(output.filename);
+                        bool isWidget = BraraRia.Utils.IsWidgetConfig(output.filename);
+                        bool isVideo = BraraRia.Utils.IsVideo(output.filename);
                         long outputDuration = output.duration;
                         if (outputDuration == 0 && (isWidget || isVideo))
                         {
@@ -429,7 +429,7 @@ namespace BraraRia.Playlist
             }
 
             // Make a nice string out of it.
-            calculatedDurationString = Utils.durationString(calculatedDuration);
+            calculatedDurationString = BraraRia.Utils.durationString(calculatedDuration);
             if (refSettings.duration == 0 && !isSubPlaylist(playerID))
             {
                 calculatedDurationString = "Auto: " + calculatedDurationString;
