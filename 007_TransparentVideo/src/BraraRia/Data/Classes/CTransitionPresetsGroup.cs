@@ -6,7 +6,7 @@ using BraraRia.Configuration;
 
 namespace BraraRia
 {
-    public class CTransitionPresetsGroup : List<CTransitionPresetsPreset>
+    public partial class CTransitionPresetsGroup : List<CTransitionPresetsPreset>
 	{
         public string name = "";
 

@@ -4,7 +4,7 @@ using BraraRia.Configuration;
 
 namespace BraraRia
 {
-    public class CTransitionPresetsOutput : COutputBase
+    public partial class CTransitionPresetsOutput : COutputBase
 	{
         public CTransitionPresetsOutput(System.Xml.XmlNode node)
         {

@@ -18,7 +18,7 @@ namespace BraraRia.Playlist
 		{
 			startTime = schedule.startTime;
 			endTime = schedule.endTime;
-			days = schedule.days;
+			days = (bool[])schedule.days.Clone();
 		}
 
 		// Functions.
