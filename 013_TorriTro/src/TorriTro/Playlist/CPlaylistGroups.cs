@@ -56,7 +56,7 @@ namespace BraraRia.Playlist
                 XmlElement eGroups = doc.DocumentElement;
                 if (eGroups != null)
                 {
-                    playersHash = XmlHelper.GetValue(eGroups, "groupPlayers");
+                    playersHash = XmlHelper.GetValue(eGroups, "groupPlayers", "");
                     foreach (XmlNode nGroupPlaylist in eGroups.SelectNodes("group"))
                     {
                         CPlaylistGroup playlistGroup = new CPlaylistGroup(this, nGroupPlaylist);
