@@ -69,7 +69,7 @@ namespace Player
             string command;
             while ((command = ReadFrame(stream)) != null)
             {
-                m_log.WriteLine("Player " + m_id + " control: " + command.TrimEnd('\n'));
+                m_log.WriteLine("Player " + m_id + " control: " + command);
             }
         }
 

@@ -55,6 +55,17 @@ namespace Program.Tests
                 (reloaded.effect, reloaded.direction, reloaded.zoomOut, reloaded.halfSideImage, reloaded.segmentSideImage, reloaded.segmentSideColour, reloaded.numberOfSegments));
         }
 
+        [Fact]
+        public void ConfigWithoutItsConfigNodeLoadsTheDefaults()
+        {
+            using var dir = new TempDir();
+            string configFile = dir.File("advanced.xml");
+            File.WriteAllText(configFile, "<settings widget=\"AdvancedTransitions\"/>");
+
+            var configs = new AdvancedConfigs(dir.Path, configFile);
+            Assert.Equal((2.5, 10, 10, 0.2), (configs.zoomOut, configs.cols, configs.rows, configs.maxDelay));
+        }
+
         [Theory]
         [InlineData("flip3d", "name direction zoomout")]
         [InlineData("spinbox", "name direction zoomout halfside")]

@@ -2,6 +2,7 @@ extern alias BasicTransitions;
 
 using System.IO;
 using System.Xml;
+using BraraRia.Dialogues;
 using Xunit;
 using BasicConfigs = BasicTransitions::TorriTro.CConfigs;
 
@@ -48,6 +49,13 @@ namespace Program.Tests
             Assert.Equal(1, configs.effect);
             Assert.False(configs.overlap);
             Assert.Equal("#000000", configs.colour);
+        }
+
+        [Fact]
+        public void ColourMustBeHashRRGGBB()
+        {
+            Assert.True(CColourPicker.IsValidColour("#a0B1c2"));
+            Assert.False(CColourPicker.IsValidColour("#FFF"));
         }
     }
 }

@@ -2,7 +2,6 @@ extern alias FadeThrough;
 
 using System.IO;
 using System.Xml;
-using BraraRia.Dialogues;
 using Xunit;
 using FadeConfigs = FadeThrough::TorriTro.CConfigs;
 
@@ -40,13 +39,6 @@ namespace Program.Tests
             Assert.Equal(3000, reloaded.duration);
             Assert.True(reloaded.overlap);
             Assert.Equal("#12AB34", reloaded.colour);
-        }
-
-        [Fact]
-        public void ColourMustBeHashRRGGBB()
-        {
-            Assert.True(CColourPicker.IsValidColour("#a0B1c2"));
-            Assert.False(CColourPicker.IsValidColour("#FFF"));
         }
     }
 }

@@ -41,6 +41,13 @@ namespace Program.Tests
             connection.Open();
             return Convert.ToInt32(new MySqlCommand("SELECT COUNT(*) FROM products WHERE project = " + projectId, connection).ExecuteScalar());
         }
+
+        public void DeleteAllProjects()
+        {
+            using var connection = new MySqlConnection("Server=127.0.0.1;Database=acquire;User ID=" + User + ";Password=" + Password);
+            connection.Open();
+            new MySqlCommand("DELETE FROM projects", connection).ExecuteNonQuery();
+        }
     }
 
     public class GalmeVexTests : IClassFixture<GalmeVexEngineFixture>
@@ -120,6 +127,17 @@ namespace Program.Tests
             Assert.True(db.GetProjects(projects));
             ProjectData picked = projects.Single(p => p.ID == created.ID);
             Assert.Equal((pid, "New Project"), (picked.GUID, picked.name));
+        }
+
+        [Fact]
+        public void AnEmptyProjectTableListsNoProject()
+        {
+            CDatabaseConnection db = m_engine.Connect();
+            m_engine.DeleteAllProjects();
+
+            var projects = new List<ProjectData>();
+            Assert.True(db.GetProjects(projects));
+            Assert.Empty(projects);
         }
 
         [Fact]

@@ -163,6 +163,25 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void APlayerThatDropsTheConnectionMidDeployEndsWithAnError()
+        {
+            var dropping = new TcpListener(IPAddress.Loopback, 0);
+            dropping.Start();
+            m_players[0].portP2P = ((IPEndPoint)dropping.LocalEndpoint).Port;
+            m_players[1].selected = false;
+            Task drop = Task.Run(() =>
+            {
+                using TcpClient client = dropping.AcceptTcpClient();
+                client.GetStream().ReadExactly(new byte[4]);
+            });
+
+            DeployStatusLog log = Deploy(true);
+            Assert.True(drop.Wait(10000));
+            Assert.StartsWith("StagingError ", log.For("101").Last());
+            dropping.Stop();
+        }
+
+        [Fact]
         public void OnlyTheGroupsThatTheSettingsAllowAreListed()
         {
             string settingsFile = Path.ChangeExtension(Environment.ProcessPath, ".xml");

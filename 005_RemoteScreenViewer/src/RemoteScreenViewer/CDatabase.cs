@@ -468,7 +468,7 @@ namespace GalmeVex
             CDatabaseResult dbRes = runQuery(ref query);
             if (!dbRes.error())
             { 
-                do
+                if (dbRes.GetRowCount() > 0) do
                 {
                     ProjectData pd = new ProjectData();
 

@@ -125,7 +125,7 @@ public class RSClient
             using (var client = new TcpClient())
             {
                 client.Connect(m_server, playerPort);
-                Send(client.GetStream(), (force ? "PLAYER_FORCE_RESTART:" : "PLAYER_RESTART:") + m_playerId + "\n");
+                Send(client.GetStream(), (force ? "PLAYER_FORCE_RESTART:" : "PLAYER_RESTART:") + m_playerId);
             }
             m_log?.Invoke(BraraRia.Classes.Logger.LOG_GENERIC_INFO, (force ? "Force restart" : "Restart") + " sent to " + m_server + ":" + playerPort);
         }

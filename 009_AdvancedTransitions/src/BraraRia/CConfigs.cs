@@ -63,8 +63,8 @@ namespace BraraRia.Configuration
                 fxaa = XmlHelper.GetValue(config, "fxaa", 1);
                 overlap = XmlHelper.GetValue(config, "overlap", false);
                 fullScreen = XmlHelper.GetValue(config, "fullscreen", false);
-                config.SetAttribute("fullscreen", XmlConvert.ToString(fullScreen));
-                XmlElement effectNode = config["effect"];
+                config?.SetAttribute("fullscreen", XmlConvert.ToString(fullScreen));
+                XmlElement effectNode = config?["effect"];
                 effect = XmlHelper.GetValue(effectNode, "name", "");
                 direction = XmlHelper.GetValue(effectNode, "direction", "");
                 zoomOut = XmlHelper.GetValue(effectNode, "zoomout", 2.5);

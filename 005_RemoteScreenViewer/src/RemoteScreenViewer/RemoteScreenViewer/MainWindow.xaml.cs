@@ -174,6 +174,8 @@ public partial class MainWindow : Window
         client = new RSClient(server, portRS, playerId, (code,msg) => {
             this.m_logger.Log(code, msg);
         });
+        maxWidth = settings.fullMode ? 0 : (int)scrollOutput.ViewportWidth;
+        maxHeight = settings.fullMode ? 0 : (int)scrollOutput.ViewportHeight;
         client.GetScreenshot(settings.allScreens, maxWidth, maxHeight, (int)settings.quality, (int)settings.speed, true, OnScreenshotReceived, (error) => {
             startConnection(true);
         });
@@ -267,7 +269,7 @@ public partial class MainWindow : Window
         if (resized && client!=null)
         {
             resized = false;
-            client.ChangeMaxSize(settings.fullMode ? 0 : (int)grdOutput.ActualWidth, settings.fullMode ? 0 : (int)grdOutput.ActualHeight);
+            client.ChangeMaxSize(settings.fullMode ? 0 : (int)scrollOutput.ViewportWidth, settings.fullMode ? 0 : (int)scrollOutput.ViewportHeight);
         }
     }
 

@@ -219,7 +219,7 @@ namespace P2P
             {
                 if (!m_cancel.IsCancellationRequested)
                 {
-                    m_owner.ErrorCallback(player, "", e.Message);
+                    m_owner.StagingErrorCallback(player, e.Message);
                 }
             }
             finally
