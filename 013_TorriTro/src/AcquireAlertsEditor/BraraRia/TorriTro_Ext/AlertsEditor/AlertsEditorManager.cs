@@ -95,7 +95,7 @@ namespace BraraRia
                         {
                             if (!string.IsNullOrEmpty(user.email))
                             {
-                                if (servers.emailType == EmailType.Smtp)
+                                if (servers.emailType == EmailType.SMTP)
                                 {
                                     if (!servers.smtpServer.SettingsReady())
                                     {
