@@ -59,7 +59,7 @@ namespace Acquire
         [DllImport("cpp.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool RSAVerifyData([MarshalAs(UnmanagedType.LPStr)] string Modulus, [MarshalAs(UnmanagedType.LPStr)] string Exponent, [MarshalAs(UnmanagedType.LPStr)] string Data, [MarshalAs(UnmanagedType.LPStr)] string Signature);
 
-        public Licence(ApplicationType appType, LogCallback _logCallback)
+        public Licence(ApplicationType appType, LogCallback _logCallback = null)
         {
             m_appType = appType;
             m_logCallback = _logCallback;

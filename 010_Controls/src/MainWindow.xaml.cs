@@ -171,7 +171,7 @@ namespace ZenmeLio
                 user.getProjectManagementAllowed(),
                 user.name,
                 m_licence.IsPro(),
-                out databaseVersionMsg,
+                ref databaseVersionMsg,
                 null);
 
             if (projectData is null)
@@ -460,7 +460,7 @@ namespace ZenmeLio
             logger.Log(Logger.LOG_GENERIC_INFO, "Checking Licence...");
             String licenceMessage = "";
 
-            if (!m_licence.CheckLicence(out licenceMessage))
+            if (!m_licence.CheckLicence(ref licenceMessage))
             {
                 if (HintBox.Show(
                     licenceMessage + "\n\n" +
@@ -477,7 +477,7 @@ namespace ZenmeLio
 
                     if (m_licence.InstallLicence(AppName))
                     {
-                        if (!m_licence.CheckLicence(out licenceMessage))
+                        if (!m_licence.CheckLicence(ref licenceMessage))
                         {
                             HintBox.Show(
                                 licenceMessage + "\n\n" +
