@@ -11,6 +11,7 @@ using BraraRia.Classes;
 using BraraRia.Dialogues;
 using BraraRia.Shared;
 using Acquire;
+using Utils = Acquire.Utils;
 using BraraRia.Configuration;
 using ZenmeLio.Data;
 using ZenmeLio.Editors;

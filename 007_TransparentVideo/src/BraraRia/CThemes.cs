@@ -72,6 +72,15 @@ namespace BraraRia
         public static System.Windows.Media.SolidColorBrush colourToggleUnselectedLight = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF676767");
         public static System.Windows.Media.SolidColorBrush colourToggleUnselectedDark = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF444444");
 
+        private static System.Windows.Media.SolidColorBrush colourOutput = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#802E86DE");
+        private static System.Windows.Media.SolidColorBrush colourOutputBorder = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF2E86DE");
+        private static System.Windows.Media.SolidColorBrush colourMonitor = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#8027AE60");
+        private static System.Windows.Media.SolidColorBrush colourMonitorBorder = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF27AE60");
+        private static System.Windows.Media.SolidColorBrush colourOverlayMedia = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#80E67E22");
+        private static System.Windows.Media.SolidColorBrush colourOverlayMediaBorder = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FFE67E22");
+        private static System.Windows.Media.SolidColorBrush colourOutsideBoundsLight = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FFB4B4B4");
+        private static System.Windows.Media.SolidColorBrush colourOutsideBoundsDark = (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF222222");
+
         public static System.Windows.Media.SolidColorBrush[] colourRowLight = new System.Windows.Media.SolidColorBrush[] { Brushes.White, (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FFEEEEEE") };
         public static System.Windows.Media.SolidColorBrush[] colourRowDark = new System.Windows.Media.SolidColorBrush[] { (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF4e4e4e"), (System.Windows.Media.SolidColorBrush)new BrushConverter().ConvertFrom("#FF3e3e3e") };
 
@@ -332,6 +341,43 @@ namespace BraraRia
             {
                 return colourRowHoverLight[lineNumber % 2];
             }
+        }
+
+        public static SolidColorBrush getRowColourHover()
+        {
+            return getRowColourHover(0);
+        }
+
+        public static SolidColorBrush getColourOutput(bool border)
+        {
+            return border ? colourOutputBorder : colourOutput;
+        }
+
+        public static SolidColorBrush getColourMonitor(bool border)
+        {
+            return border ? colourMonitorBorder : colourMonitor;
+        }
+
+        public static SolidColorBrush getColourOverlayMedia(bool border)
+        {
+            return border ? colourOverlayMediaBorder : colourOverlayMedia;
+        }
+
+        public static SolidColorBrush getColourToggle(bool selected)
+        {
+            if (isDarkMode)
+            {
+                return selected ? colourToggleSelectedDark : colourToggleUnselectedDark;
+            }
+            else
+            {
+                return selected ? colourToggleSelectedLight : colourToggleUnselectedLight;
+            }
+        }
+
+        public static SolidColorBrush getColourOutsideBounds()
+        {
+            return isDarkMode ? colourOutsideBoundsDark : colourOutsideBoundsLight;
         }
 
         public static SolidColorBrush getRowColourPending(int lineNumber)

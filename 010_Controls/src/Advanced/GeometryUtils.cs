@@ -159,7 +159,7 @@ namespace BraraRia
             return d;
         }
 
-        public static bool ShortestSnapRect(ref double distance, ref Side side, Rect rectA, Rect rectB, bool outside, double snapDist, Side onlySide)
+        public static bool ShortestSnapRect(ref double distance, ref Side side, Rect rectA, Rect rectB, bool outside, double snapDist, Side onlySide = Side.unknown)
         {
             Point pointA = new Point(rectA.X + rectA.Width / 2, rectA.Y + rectA.Height / 2);
             Point pointB = new Point(rectB.X + rectB.Width / 2, rectB.Y + rectB.Height / 2);

@@ -59,7 +59,7 @@ namespace BraraRia
                     if (playlistDoc != null)
                     {
                         playlistDoc.Save(playlistFileName);
-                        Utils.BackupFile(playlistFileName, backupDir, 50, ".xml");
+                        Acquire.Utils.BackupFile(playlistFileName, backupDir, 50, ".xml");
                     }
                 }
                 catch
@@ -76,7 +76,7 @@ namespace BraraRia
                     if (overlaysDoc != null)
                     {
                         overlaysDoc.Save(overlaysFileName);
-                        Utils.BackupFile(overlaysFileName, backupDir, 50, ".xml");
+                        Acquire.Utils.BackupFile(overlaysFileName, backupDir, 50, ".xml");
                     }
                 }
                 catch

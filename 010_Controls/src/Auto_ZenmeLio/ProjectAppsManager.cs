@@ -1,4 +1,5 @@
 using Acquire;
+using System.IO;
 
 namespace BraraRia
 {

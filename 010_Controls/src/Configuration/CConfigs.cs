@@ -377,7 +377,11 @@ namespace BraraRia.Configuration
         public enum CoordsMode
         {
             cmRectangle,
-            cmFreeform
+            cmFreeform,
+            // The rectangle mode's other names
+            cmRect = cmRectangle,
+            cmGeometric = cmRectangle,
+            cmClassic = cmRectangle
         }
 
         public enum CellStyle

@@ -5,6 +5,7 @@ using System.Xml;
 using BraraRia;
 using BraraRia.Configuration;
 using Acquire;
+using Utils = Acquire.Utils;
 
 namespace ZenmeLio.Data
 {

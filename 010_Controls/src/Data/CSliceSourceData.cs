@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Xml;
-using CMS;
 using Acquire;
 using BraraRia;
 

@@ -12,20 +12,29 @@ namespace BraraRia.Dialogues
     {
         private bool _fileCharsOnly;
         private bool _emptyNotAllowed;
+        private bool _password;
+        private bool _email;
 
         #region InputBox constructor
-        public InputBox(string title, string prompt, string defaultInput, bool fileCharsOnly = false, bool emptyNotAllowed = false)
+        public InputBox(string title, string prompt, string defaultInput, bool fileCharsOnly = false, bool emptyNotAllowed = false, bool password = false, bool email = false)
         {
             InitializeComponent(); 
             CThemes.setTheme(this);
             _fileCharsOnly = fileCharsOnly;
             _emptyNotAllowed = emptyNotAllowed;
+            _password = password;
+            _email = email;
+            if (_password)
+            {
+                edInput.Visibility = Visibility.Collapsed;
+                pbInput.Visibility = Visibility.Visible;
+            }
             this.Title = title;
             this.tbPrompt.Text = prompt;
             this.edInput.Text = defaultInput;
-            if (_emptyNotAllowed)
+            if (_emptyNotAllowed || _email)
             {
-                this.btnOK.IsEnabled = !string.IsNullOrEmpty(edInput.Text);
+                edInput_TextChanged(null, null);
             }
             this.edInput.Focus();
         }
@@ -36,6 +45,10 @@ namespace BraraRia.Dialogues
             if (_fileCharsOnly && edInput.Text.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
             {
                 return;
+            }
+            if (_password)
+            {
+                edInput.Text = pbInput.Password;
             }
             this.DialogResult = true; 
             Close();
@@ -59,6 +72,10 @@ namespace BraraRia.Dialogues
             if (_emptyNotAllowed)
             {
                 this.btnOK.IsEnabled = !string.IsNullOrEmpty(edInput.Text);
+            }
+            if (_email)
+            {
+                this.btnOK.IsEnabled = System.Net.Mail.MailAddress.TryCreate(edInput.Text, out _);
             }
         }
     }

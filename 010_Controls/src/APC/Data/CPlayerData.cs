@@ -664,7 +664,7 @@ namespace ZenmeLio.Data
     #endregion Monitor
 
     #region SliceSource
-    public void addSliceSourceAndDest(System.Windows.Point sourcePoint, System.Windows.Point destPoint, int monitorIndex)
+    public void addSliceSourceAndDest(System.Windows.Point sourcePoint, System.Windows.Point destPoint, int monitorIndex = 0)
     {
       CSliceSourceData sliceSource = new CSliceSourceData(UniqueSliceSourceName(), UniqueSliceSourceColourIndex(), (int)sourcePoint.X, (int)sourcePoint.Y, (int)CConfigs.DefSliceSourceSize.Width, (int)CConfigs.DefSliceSourceSize.Height);
       sliceSources.Add(sliceSource);

@@ -9,13 +9,10 @@ using Window = System.Windows.Window;
 using System.Collections.Generic;
 using ZenmeLio.Controls.Polygons;
 using BraraRia.Configuration;
-using ZenmeLio.Controls.UndoRedo;
 using ZenmeLio.Controls.General;
 using BraraRia;
 using ZenmeLio.Editors;
-using ZenmeLio.Controls.PolyList;
 using ZenmeLio.Data;
-using BraraRia.Widgets;
 
 namespace ZenmeLio.Controls.WorkCanvas
 {
@@ -745,7 +742,7 @@ namespace ZenmeLio.Controls.WorkCanvas
             return newScale;
         }
 
-        public Bounds getBounds(bool useOutputs, bool useMonitors, bool useSliceGroups, bool useSliceSources, bool useOverlayMedia)
+        public Bounds getBounds(bool useOutputs = true, bool useMonitors = true, bool useSliceGroups = false, bool useSliceSources = false, bool useOverlayMedia = false)
         {
             Bounds bounds = new Bounds(0, 0, 0, 0);
             bool bFirstBounds = true;

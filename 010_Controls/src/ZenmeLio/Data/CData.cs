@@ -3,7 +3,6 @@ using BraraRia.Controls;
 using BraraRia.Dialogues;
 using BraraRia.Shared;
 using BraraRia.Classes;
-using NetworkControls;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -989,7 +988,7 @@ namespace ZenmeLio.Data
             return null;
         }
 
-        public bool playerIdInUse(CPlayerData player, bool backup)
+        public bool playerIdInUse(CPlayerData player, bool backup = false)
         {
             foreach (CGroupData g in this)
             {
@@ -1015,7 +1014,7 @@ namespace ZenmeLio.Data
             return false;
         }
 
-        public string UniquePlayerId(string notThisID, CGroupData extraGroup)
+        public string UniquePlayerId(string notThisID = "", CGroupData extraGroup = null)
         {
             // the string id of a unique number
             // will also use the number in the string

@@ -5,6 +5,7 @@ using System.Xml;
 using Acquire;
 
 using BraraRia;
+using Utils = BraraRia.Utils;
 using BraraRia.Configuration;
 using BraraRia.Dialogues;
 

@@ -2,7 +2,6 @@ using BraraRia;
 using BraraRia.Configuration;
 using BraraRia.Controls.General;
 using BraraRia.Dialogues;
-using ZenmeLio.Controls.Dialogues;
 using ZenmeLio.Controls.WorkCanvas;
 using ZenmeLio.Data;
 

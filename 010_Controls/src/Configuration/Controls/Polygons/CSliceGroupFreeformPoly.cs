@@ -1,6 +1,5 @@
 using BraraRia;
 using BraraRia.Configuration;
-using ZenmeLio.Controls.Dialogues;
 using ZenmeLio.Controls.WorkCanvas;
 using ZenmeLio.Data;
 

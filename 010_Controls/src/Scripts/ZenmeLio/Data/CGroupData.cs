@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Collections.Generic;
 using BraraRia.Dialogues;
-using BraraRia.Converters;
 using System.Xml;
 
 

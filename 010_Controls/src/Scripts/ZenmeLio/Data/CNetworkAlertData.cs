@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using Acquire;
 using System.Net.Sockets;
-using Acquire.WPF;
-using BraraRia.Converters;
 
 
 using BraraRia;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.ComponentModel.Design;
 using BraraRia.Shared;
 using BraraRia.Dialogues;
-using BraraRia.Controls.Base;
 using System.Xml;
 
 namespace ZenmeLio.Data

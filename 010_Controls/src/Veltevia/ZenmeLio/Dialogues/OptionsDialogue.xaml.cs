@@ -22,7 +22,7 @@ namespace ZenmeLio.Dialogues
             InitializeComponent();
             CThemes.setTheme(this);
 
-            FontFamily = Configuration.CConfigs.defaultFont;
+            FontFamily = BraraRia.Configuration.CConfigs.defaultFont;
 
             owner = _owner;
             

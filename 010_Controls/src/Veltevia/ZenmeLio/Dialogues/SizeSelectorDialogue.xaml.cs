@@ -23,10 +23,10 @@ namespace ZenmeLio.Dialogues
             Title = title;
             lblPrompt.Content = prompt;
 
-            neW.SetRange(Configuration.CConfigs.MinContentSize, Configuration.CConfigs.MaxContentSize);
-            neW.SetValue(Configuration.CConfigs.DefMonitorSize.Width);
-            neH.SetRange(Configuration.CConfigs.MinContentSize, Configuration.CConfigs.MaxContentSize);
-            neH.SetValue(Configuration.CConfigs.DefMonitorSize.Width);
+            neW.SetRange(BraraRia.Configuration.CConfigs.MinContentSize, BraraRia.Configuration.CConfigs.MaxContentSize);
+            neW.SetValue(BraraRia.Configuration.CConfigs.DefMonitorSize.Width);
+            neH.SetRange(BraraRia.Configuration.CConfigs.MinContentSize, BraraRia.Configuration.CConfigs.MaxContentSize);
+            neH.SetValue(BraraRia.Configuration.CConfigs.DefMonitorSize.Width);
             ignoreChanges = false;
 
             if (dafaultSize != null)
@@ -68,7 +68,7 @@ namespace ZenmeLio.Dialogues
                 case 3: //8K ULTRA HD
                     return new Size(isLandscape ? 7680 : 4320, isLandscape ? 4320 : 7680);
                 default:
-                    return new Size(Configuration.CConfigs.DefMonitorSize.Width, Configuration.CConfigs.DefMonitorSize.Height);
+                    return new Size(BraraRia.Configuration.CConfigs.DefMonitorSize.Width, BraraRia.Configuration.CConfigs.DefMonitorSize.Height);
             }
         }
 

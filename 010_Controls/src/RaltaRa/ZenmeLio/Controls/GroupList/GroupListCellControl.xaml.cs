@@ -6,11 +6,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using BraraRia;
 using BraraRia.Configuration;
-using BraraRia.Configuration.CConfigs;
+using static BraraRia.Configuration.CConfigs;
 using ZenmeLio.Controls.Polygons;
 using ZenmeLio.Data;
 using ZenmeLio.Editors;
-using ZenmeLio.Editors.Output;
 using Microsoft.Win32;
 
 namespace ZenmeLio.Controls
@@ -66,7 +65,7 @@ namespace ZenmeLio.Controls
             this.SetStyle(this.style);
         }
 
-        public bool isStyle(CellStyle[] styles)
+        public bool isStyle(params CellStyle[] styles)
         {
             foreach(CellStyle s in styles)
             {

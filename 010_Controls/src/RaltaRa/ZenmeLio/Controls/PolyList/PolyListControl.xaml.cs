@@ -1,9 +1,7 @@
 using BraraRia;
 using BraraRia.Configuration;
-using BraraRia.Configuration.Contents;
 using ZenmeLio.Controls.Polygons;
 using ZenmeLio.Controls.WorkCanvas;
-using ZenmeLio.Licence;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
 namespace ZenmeLio.Controls.WorkCanvas
 {
-    public enum BoundsStyle { bsRectangle, bsBlock };
+    public enum BoundsStyle { bsRectangle, bsBlock, bsBorder };
 }
