@@ -40,6 +40,14 @@ namespace Acquire
         }
 
         // =================================================================================================
+        //! The MD5 hash of the bytes (a file's), as upper-case hex.
+        // =================================================================================================
+        public static string MD5(byte[] data)
+        {
+            return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data));
+        }
+
+        // =================================================================================================
         //! The SHA-256 hash of the UTF-8 text.
         // =================================================================================================
         public static byte[] SHA256Bytes(string value)

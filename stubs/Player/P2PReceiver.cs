@@ -174,7 +174,7 @@ namespace Player
             return File.Exists(path) && new FileInfo(path).Length == file.size && Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) == file.hash;
         }
 
-        private static byte[] ReadFrame(Stream stream)
+        internal static byte[] ReadFrame(Stream stream)
         {
             byte[] length = new byte[4];
             if (stream.ReadAtLeast(length, 4, false) < 4)
@@ -186,7 +186,7 @@ namespace Player
             return data;
         }
 
-        private static void WriteFrame(Stream stream, byte[] data)
+        internal static void WriteFrame(Stream stream, byte[] data)
         {
             stream.Write(BitConverter.GetBytes(data.Length));
             stream.Write(data);
