@@ -11,6 +11,7 @@ using BraraRia.Classes;
 using BraraRia.Dialogues;
 using BraraRia.Shared;
 using Acquire;
+using Utils = Acquire.Utils;
 using BraraRia.Configuration;
 using ZenmeLio.Data;
 using ZenmeLio.Editors;
@@ -171,7 +172,7 @@ namespace ZenmeLio
                 user.getProjectManagementAllowed(),
                 user.name,
                 m_licence.IsPro(),
-                out databaseVersionMsg,
+                ref databaseVersionMsg,
                 null);
 
             if (projectData is null)
@@ -460,7 +461,7 @@ namespace ZenmeLio
             logger.Log(Logger.LOG_GENERIC_INFO, "Checking Licence...");
             String licenceMessage = "";
 
-            if (!m_licence.CheckLicence(out licenceMessage))
+            if (!m_licence.CheckLicence(ref licenceMessage))
             {
                 if (HintBox.Show(
                     licenceMessage + "\n\n" +
@@ -477,7 +478,7 @@ namespace ZenmeLio
 
                     if (m_licence.InstallLicence(AppName))
                     {
-                        if (!m_licence.CheckLicence(out licenceMessage))
+                        if (!m_licence.CheckLicence(ref licenceMessage))
                         {
                             HintBox.Show(
                                 licenceMessage + "\n\n" +
