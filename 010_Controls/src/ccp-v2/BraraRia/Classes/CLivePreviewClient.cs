@@ -188,8 +188,8 @@ namespace BraraRia.Classes
                     onTestCardProgress?.Invoke();
                 }
             }
-            testCardStage = TestCardStage.tcsSentFiles;
             logger?.Log(Logger.LOG_GENERIC_INFO, "Live preview: sent " + sent + " of " + testCards.Count + " test cards to " + playerName + " (" + playerId + ")");
+            testCardStage = TestCardStage.tcsSentFiles;
             onTestCardProgress?.Invoke();
         }
 
