@@ -1,6 +1,6 @@
 // Stand-in for a player's network side (see Program.cs).
 // Frames from clients: a 2-byte little-endian length, then ASCII text. A screenshot goes back as a
-// 4-byte little-endian length and the JPEG's bytes.
+// 4-byte little-endian length and the JPEG's bytes. The control port is PlayerControl's.
 
 using System.Net;
 using System.Net.Sockets;
@@ -17,24 +17,31 @@ namespace Player
         private readonly TcpListener m_screenListener;
         private readonly TcpListener m_controlListener;
         private readonly TextWriter m_log;
+        private readonly int m_udpPort;
 
         public int ScreenPort => ((IPEndPoint)m_screenListener.LocalEndpoint).Port;
         public int ControlPort => ((IPEndPoint)m_controlListener.LocalEndpoint).Port;
+        public PlayerControl Control { get; }
 
-        public PlayerServer(string id, IPAddress address, int screenPort, int controlPort, TextWriter log)
+        // group: the player's group, whose line in PLAYLIST_STATUS it plays; udpPort: where it hears and
+        // sends broadcasts, 0 for the control port's number.
+        public PlayerServer(string id, IPAddress address, int screenPort, int controlPort, TextWriter log, string group = "", int udpPort = 0)
         {
             m_id = id;
             m_screenListener = new TcpListener(address, screenPort);
             m_controlListener = new TcpListener(address, controlPort);
             m_log = TextWriter.Synchronized(log);
+            m_udpPort = udpPort;
+            Control = new PlayerControl(id, group, m_log);
         }
 
         public void Start()
         {
             m_screenListener.Start();
             m_controlListener.Start();
+            Control.Start(m_udpPort > 0 ? m_udpPort : ControlPort);
             Accept(m_screenListener, ServeScreen);
-            Accept(m_controlListener, ServeControl);
+            Accept(m_controlListener, stream => Control.Serve(stream, ReadFrame));
         }
 
         // Serves each client that connects on a thread of its own, until it goes away.
@@ -61,16 +68,6 @@ namespace Player
                     }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        // Each control command is logged, e.g. "PLAYER_RESTART:<id>".
-        private void ServeControl(NetworkStream stream)
-        {
-            string command;
-            while ((command = ReadFrame(stream)) != null)
-            {
-                m_log.WriteLine("Player " + m_id + " control: " + command);
-            }
         }
 
         private class ScreenRequest
