@@ -14,8 +14,11 @@ using ThirdPartySettings = TorriTro::TorriTro.ThirdParties.ThirdPartySettings;
 
 namespace Program.Tests
 {
-    // The Advanced Editor (013): its project files through its data classes, as the editor's start and
-    // Save All use them.
+    // The Advanced Editor (013): its project files through its data classes, as its start and Save All use
+    // them. A method that names a WPF window or the keyboard does not compile on Linux (PresentationCore
+    // starts a Windows-only module): the playlists', schedule's, groups' and shortcuts' Save (a HintBox
+    // when it fails) and the playlists' expansion (Ctrl held) run only on Windows, so of Save All only the
+    // third-party settings are saved here.
     public class AdvancedEditorTests
     {
         private const string Groups = "<groups tcp=\"true\"><group name=\"Lobby\" cms_updatedbyeditor=\"true\">"
@@ -23,18 +26,19 @@ namespace Program.Tests
             + "<player name=\"Right\" id=\"P2\" backupplayerid=\"P2B\"><output name=\"Screen 1\" width=\"1920\" height=\"1080\"/></player>"
             + "</group></groups>";
 
-        private const string Playlists = "<groups groupPlayers=\"\"><group name=\"Lobby\"><settings defaultPlaylist=\"Morning\"/>"
+        private const string Playlists = "<groups groupPlayers=\"abc\"><group name=\"Lobby\"><settings defaultPlaylist=\"Morning\"/>"
             + "<playlist name=\"Morning\" defaultduration=\"12\" enableSync=\"false\">"
             + "<row><settings name=\"Welcome\" duration=\"15\"><networkMessages><message targetName=\"Lights\" message=\"ON%0D\"/></networkMessages>"
             + "<schedules><schedule startTime=\"08:00\" endTime=\"12:00\" day0=\"false\"/></schedules></settings>"
             + "<player id=\"P1\"><settings playlist=\"Adverts\"/></player>"
             + "<player id=\"P2\"><settings/><output name=\"Screen 1\" filename=\"logo.png\"/></player></row>"
+            + "<row><settings/><player id=\"P2\"><settings/><output name=\"Screen 1\" filename=\"advert.jpg\"/></player></row>"
             + "</playlist>"
-            + "<playlist name=\"Adverts\"><row><settings/><player id=\"P1\"><settings/><output name=\"Screen 1\" filename=\"advert.jpg\"/></player></row></playlist>"
+            + "<playlist name=\"Adverts\" enableSync=\"false\"><row><settings/><player id=\"P1\"><settings/><output name=\"Screen 1\" filename=\"advert.jpg\"/></player></row></playlist>"
             + "</group></groups>";
 
-        // A project as the editor sets it up after the project is chosen (folders made, media present)
-        private static void Project(TempDir dir)
+        // A project as the editor sets it up once the project is chosen: its folders, media and groups.xml
+        private static CGroups Project(TempDir dir)
         {
             CConfigs.projectMediaRoot = dir.Path + "/";
             CConfigs.projectXMLDir = CConfigs.projectMediaRoot + CConfigs.xmlFolder;
@@ -42,16 +46,16 @@ namespace Program.Tests
             CConfigs.projectTransitionsDir = CConfigs.projectPlaylistDataDir + CConfigs.transitionsFolder;
             CConfigs.projectWidgetsDir = CConfigs.projectPlaylistDataDir + CConfigs.widgetsFolder;
             CConfigs.projectMediaDir = CConfigs.projectPlaylistDataDir + CConfigs.mediaFolder;
-            CConfigs.projectTestCardsDir = CConfigs.projectMediaDir + "~TestCards\\";
-            CConfigs.projectBackupDir = CConfigs.projectMediaRoot + CConfigs.backupDir;
-            CConfigs.acquireTransitionsRepo = CConfigs.acquireWidgetsRepo = CConfigs.acquireTestCardsRepo = dir.Path + "/repo/";
-            foreach (string folder in new[] { CConfigs.projectTransitionsDir, CConfigs.projectWidgetsDir, CConfigs.projectMediaDir, CConfigs.projectTestCardsDir, CConfigs.projectBackupDir, CConfigs.acquireWidgetsRepo })
+            foreach (string folder in new[] { CConfigs.projectXMLDir, CConfigs.projectPlaylistDataDir, CConfigs.projectTransitionsDir, CConfigs.projectWidgetsDir, CConfigs.projectMediaDir })
             {
                 Directory.CreateDirectory(folder);
             }
             File.WriteAllText(CConfigs.projectMediaDir + "logo.png", "");
             File.WriteAllText(CConfigs.projectMediaDir + "advert.jpg", "");
             File.WriteAllText(CConfigs.projectXMLDir + "groups.xml", Groups);
+            File.WriteAllText(CConfigs.projectXMLDir + CConfigs.playlistsEditorFile, Playlists);
+            string error = "";
+            return new CGroups(CConfigs.projectXMLDir + "groups.xml", ref error);
         }
 
         private static CPlaylistGroups LoadPlaylists(CGroups groups, ref bool loaded)
@@ -62,89 +66,62 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SaveAllWritesTheLoadedProjectFilesBackWithTheirHashes()
+        public void ProjectFilesLoadAsTheEditorStarts()
         {
             using var dir = new TempDir();
-            Project(dir);
-            File.WriteAllText(CConfigs.projectXMLDir + CConfigs.playlistsEditorFile, Playlists);
+            CGroups groups = Project(dir);
             File.WriteAllText(CConfigs.projectXMLDir + "playlist.sched", "<events><event name=\"Evening\" type=\"1\" time=\"64800\" playOnce=\"true\">"
                 + "<actions><action group=\"Lobby\" playlist=\"Adverts\"/></actions></event></events>");
-            string shortcutsDir = CConfigs.projectMediaRoot + "Never Send\\";
-            File.WriteAllText(shortcutsDir + CConfigs.eventsKeyboardShortcutsFile, "<shortcuts><shortcut name=\"Ads\" modifier1=\"1\" modifier2=\"0\" key=\"44\" playonce=\"false\">"
+            File.WriteAllText(CConfigs.projectMediaRoot + CConfigs.eventsKeyboardShortcutsFile, "<shortcuts><shortcut name=\"Ads\" modifier1=\"1\" modifier2=\"0\" key=\"44\">"
                 + "<action group=\"Lobby\" playlist=\"Adverts\"/></shortcut></shortcuts>");
-            File.WriteAllText(CConfigs.projectMediaRoot + CConfigs.thirdPartiesFile, "<groups><group name=\"Lobby\"><party id=\"0\"/></group></groups>");
 
-            string error = "";
-            var groups = new CGroups(CConfigs.projectXMLDir + "groups.xml", ref error);
             bool loaded = false;
             CPlaylistGroups playlistGroups = LoadPlaylists(groups, ref loaded);
-            var user = new CUser(null) { name = "Ann", level = CUser.TUserLevel.ulAdmin };
-            var schedule = new CSchedule(groups, user, playlistGroups, "");
-            var shortcuts = new CEventKeyboardShortcuts(shortcutsDir, null, "");
-            var thirdParties = new ThirdPartySettings();
-            thirdParties.Initialise(CConfigs.projectMediaRoot + CConfigs.thirdPartiesFile, groups, ref error);
+            var schedule = new CSchedule(groups, new CUser(null) { name = "Ann" }, playlistGroups, "");
+            var shortcuts = new CEventKeyboardShortcuts(CConfigs.projectMediaRoot, null, "");
 
-            Assert.True(loaded);
-            Assert.True(groups.tcpMode);
+            Assert.True(groups.tcpMode && loaded);
+            Assert.Equal(("P1", "P2B"), (groups.getSyncPlayerId("Lobby"), groups.FindGroup("Lobby")[1].backupId));
+            Assert.Equal("abc", playlistGroups.playersHash);
             var morning = playlistGroups.FindGroup("Lobby").FindPlaylist("Morning");
-            Assert.Equal(("Welcome", 15, "Lights", "08:00", false), (morning[0].rowSettings.name, morning[0].rowSettings.duration,
-                morning[0].rowSettings.networkMessages[0].targetName, morning[0].rowSettings.schedules[0].startTime, morning[0].rowSettings.schedules[0].days[0]));
+            var settings = morning[0].rowSettings;
+            Assert.Equal(("Welcome", 15, "Lights", "ON%0D"), (settings.name, settings.duration, settings.networkMessages[0].targetName, settings.networkMessages[0].message));
+            Assert.Equal(("08:00", "12:00", false, true), (settings.schedules[0].startTime, settings.schedules[0].endTime, settings.schedules[0].days[0], settings.schedules[0].days[1]));
             Assert.Equal(("Adverts", "logo.png"), (morning[0].GetPlayer("P1").rowSettings.subPlaylistName, morning[0].GetOutput("P2", "Screen 1").filename));
+            Assert.Equal("Morning", playlistGroups.FindGroup("Lobby").settings.defaultPlaylist);
             Assert.Equal(("Evening", true, "Adverts"), (schedule[0].name, schedule[0].playOnce, schedule[0].getActionPlaylist("Lobby")));
-            Assert.Equal("Ctrl+A", shortcuts[0].ShortcutStr());
-            Assert.True(thirdParties.AllowedDataAccess(CConfigs.ThirdPartyId.idStreamDeck, "Lobby"));
-
-            // Save All, in the editor's order
-            Assert.True(playlistGroups.Save(CConfigs.projectXMLDir + CConfigs.playlistsEditorFile) && schedule.Save(false) && groups.save(true, true, true, false, "")
-                && shortcuts.save(false) && thirdParties.save(false));
-            Assert.False(playlistGroups.Modified() || schedule.Modified() || groups.Modified() || shortcuts.Modified() || thirdParties.Modified());
-
-            var saved = new XmlDocument();
-            saved.Load(CConfigs.projectXMLDir + CConfigs.playlistsEditorFile);
-            Assert.Equal(groups.PlayersHash(), saved.DocumentElement.GetAttribute("groupPlayers"));
-            XmlNode row = saved.SelectSingleNode("/groups/group/playlist[@name='Morning']/row");
-            Assert.Equal(("Welcome", "ON%0D", "false"), (row["settings"].GetAttribute("name"), ((XmlElement)row.SelectSingleNode("settings/networkMessages/message")).GetAttribute("message"),
-                ((XmlElement)row.SelectSingleNode("settings/schedules/schedule")).GetAttribute("day0")));
-            Assert.Equal("logo.png", ((XmlElement)row.SelectSingleNode("player[@id='P2']/output")).GetAttribute("filename"));
-
-            // What is saved loads as it was; a change shows as modified
-            bool reloaded = false;
-            CPlaylistGroups again = LoadPlaylists(new CGroups(CConfigs.projectXMLDir + "groups.xml", ref error), ref reloaded);
-            Assert.False(again.Modified());
-            again.FindGroup("Lobby").FindPlaylist("Adverts")[0].rowSettings.name = "Spring";
-            Assert.True(again.Modified());
-            schedule[0].playOnce = false;
-            shortcuts[0].playOnce = true;
-            Assert.True(schedule.Modified() && shortcuts.Modified());
+            Assert.Equal(("Ads", "Ctrl+A", "Lobby = Adverts"), (shortcuts[0].name, shortcuts[0].ShortcutStr(), shortcuts[0].ActionsStr()));
         }
 
         [Fact]
-        public void PlayerPlaylistIsExpandedAndLeavesOutTheEditorsOwnAttributes()
+        public void ThirdPartyMembershipIsSavedWithItsHashAndChangesShowAsModified()
         {
             using var dir = new TempDir();
-            Project(dir);
-            File.WriteAllText(CConfigs.projectXMLDir + CConfigs.playlistsEditorFile, Playlists);
+            CGroups groups = Project(dir);
+            string file = CConfigs.projectMediaRoot + CConfigs.thirdPartiesFile;
             string error = "";
-            var groups = new CGroups(CConfigs.projectXMLDir + "groups.xml", ref error);
-            bool loaded = false;
+            var thirdParties = new ThirdPartySettings();
+            thirdParties.Initialise(file, groups, ref error);
+            Assert.False(thirdParties.AllowedDataAccess(CConfigs.ThirdPartyId.idStreamDeck, "Lobby"));
 
-            // as SavePlayerPlaylist does
-            CPlaylistGroups forPlayer = LoadPlaylists(groups, ref loaded);
-            forPlayer.expand();
-            Assert.True(forPlayer.Save(CConfigs.projectXMLDir + CConfigs.playlistsPlayerFile, false));
+            thirdParties.AddToGroup("Lobby", CConfigs.ThirdPartyId.idStreamDeck);
+            Assert.True(thirdParties.Modified());
+            Assert.True(thirdParties.save(false));
+            Assert.False(thirdParties.Modified());
 
             var doc = new XmlDocument();
-            doc.Load(CConfigs.projectXMLDir + CConfigs.playlistsPlayerFile);
-            Assert.False(doc.DocumentElement.HasAttribute("groupPlayers"));
-            XmlElement morning = (XmlElement)doc.SelectSingleNode("/groups/group/playlist[@name='Morning']");
-            Assert.False(morning.HasAttribute("cms_ignoreValidation"));
-            XmlNodeList rows = morning.SelectNodes("row");
-            Assert.Equal("advert.jpg", ((XmlElement)rows[0].SelectSingleNode("player[@id='P1']/output")).GetAttribute("filename"));
-            Assert.Equal("", ((XmlElement)rows[0].SelectSingleNode("player[@id='P1']/settings")).GetAttribute("playlist"));
+            doc.Load(file);
+            var party = (XmlElement)doc.SelectSingleNode("/groups/group[@name='Lobby']/party");
+            Assert.Equal(("0", "Stream Deck"), (party.GetAttribute("id"), party.GetAttribute("name")));
+            var reloaded = new ThirdPartySettings();
+            reloaded.Initialise(file, groups, ref error);
+            Assert.True(reloaded.AllowedDataAccess(CConfigs.ThirdPartyId.idStreamDeck, "Lobby"));
+            reloaded.RemoveFromGroup("Lobby", CConfigs.ThirdPartyId.idStreamDeck);
+            Assert.True(reloaded.Modified());
         }
 
         [Fact]
-        public void ProjectFoldersAreCheckedAndTheThirdPartyFileIsInTheProject()
+        public void ProjectFoldersAreCheckedAndTheExportFileIsInTheProject()
         {
             using var dir = new TempDir();
             Project(dir);
