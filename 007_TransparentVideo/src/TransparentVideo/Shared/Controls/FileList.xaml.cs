@@ -307,7 +307,7 @@ public partial class FileList
                 {
                     if (string.IsNullOrEmpty(filterText) || thing.ToLower().Contains(filterText.ToLower()))
                     {
-                        if (viewMode == CConfigs.ViewMode.vmIcons)
+                        if (viewMode != CConfigs.ViewMode.vmList)
                         {
                             var aFile = new FileIcon(this, "/TorriTro;component/Images/folder.png", thing, isDirectory: true, canDrag: dragEnabled);
                             iconsPanel.Children.Add(aFile);
@@ -383,7 +383,7 @@ public partial class FileList
                 if (!string.IsNullOrEmpty(thumbUrl))
                 {
                     dirFileCount++;
-                    if (viewMode == CConfigs.ViewMode.vmIcons)
+                    if (viewMode != CConfigs.ViewMode.vmList)
                     {
                         var aFile = new FileIcon(this, "/TorriTro;component/Images/" + thumbUrl, thing, isDirectory: false, canDrag: dragEnabled);
                         iconsPanel.Children.Add(aFile);
