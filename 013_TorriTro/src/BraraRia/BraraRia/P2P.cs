@@ -298,6 +298,34 @@ namespace Acquire
         [System.Runtime.InteropServices.DllImport("kernel32")]
         private static extern int GetPrivateProfileString(string section, string key, string def, 
                                                             System.Text.StringBuilder retVal, int size, string filePath);
+
+#if !TORRITRO
+        // The setup editor's (010) part: it adds its players to the legacy sender's unit list.
+        public void Legacy_AddPlayer(ZenmeLio.Data.CPlayerData playerData, bool backup)
+        {
+            var iniFile = acquireFolder + LegacyINI;
+            var newValue = Legacy_GetPlayerString(playerData, backup);
+            for (int unitId = 0; ; unitId++)
+            {
+                StringBuilder retVal = new StringBuilder(255);
+                var ret = GetPrivateProfileString("UnitList", "Unit_" + unitId, "", retVal, 255, iniFile);
+                if (retVal.ToString() == newValue)
+                    break; // unit already exists...
+                if (ret == 0)
+                {
+                    // insert unit...
+                    WritePrivateProfileString("UnitList", "Unit_" + unitId, newValue, iniFile);
+                    break;
+                }
+            }
+        }
+
+        public static string Legacy_GetPlayerString(ZenmeLio.Data.CPlayerData playerData, bool backup)
+        {
+            // server|port|username|displayname|location|custom1|custom2|custom3|projectID
+            return (backup ? playerData.settings.backupServer : playerData.settings.server) + "|" + (backup ? playerData.settings.backupPort : playerData.settings.port).ToString() + "|" + playerData.settings.name + "|" + (backup ? "Backup Player (" + playerData.settings.backupId + ")" : "Main Player (" + playerData.settings.id + ")") + " | |||" + playerData.parentGroup.parentData.projectID;
+        }
+#endif
         #endregion LegacyIniSettings
     }
 }
