@@ -19,6 +19,7 @@ namespace Program.Tests
     // starts a Windows-only module): the playlists', schedule's, groups' and shortcuts' Save (a HintBox
     // when it fails) and the playlists' expansion (Ctrl held) run only on Windows, so of Save All only the
     // third-party settings are saved here.
+    [Collection("Advanced Editor project")]
     public class AdvancedEditorTests
     {
         private const string Groups = "<groups tcp=\"true\"><group name=\"Lobby\" cms_updatedbyeditor=\"true\">"
@@ -38,7 +39,7 @@ namespace Program.Tests
             + "</group></groups>";
 
         // A project as the editor sets it up once the project is chosen: its folders, media and groups.xml
-        private static CGroups Project(TempDir dir)
+        internal static CGroups Project(TempDir dir)
         {
             CConfigs.projectMediaRoot = dir.Path + "/";
             CConfigs.projectXMLDir = CConfigs.projectMediaRoot + CConfigs.xmlFolder;
@@ -58,7 +59,7 @@ namespace Program.Tests
             return new CGroups(CConfigs.projectXMLDir + "groups.xml", ref error);
         }
 
-        private static CPlaylistGroups LoadPlaylists(CGroups groups, ref bool loaded)
+        internal static CPlaylistGroups LoadPlaylists(CGroups groups, ref bool loaded)
         {
             string error = "";
             var overlays = new COverlays(CConfigs.projectXMLDir + "overlays.xml");

@@ -23,10 +23,10 @@ namespace BraraRia
 		{
             owner = _owner;
             fileName = _dataDir + CConfigs.eventsKeyboardShortcutsFile;
-            load(error);
+            load(ref error);
 		}
 
-		public void load(string error)
+		public void load(ref string error)
 		{
             Clear();
 

@@ -512,7 +512,7 @@ namespace TorriTro.Editors
             if (dlg.ShowDialog() == false)
             {
                 string filename = "";
-                owner.eventKeyboardShortcuts.load(filename);
+                owner.eventKeyboardShortcuts.load(ref filename);
 
                 if (!String.IsNullOrEmpty(filename))
                 {

@@ -39,6 +39,10 @@ namespace TorriTro.Dialogues
             group = playlistGroup.parent.m_groups.FindGroup(playlistGroup.Name);
             edBrightnessSunriseOffset.SetRange(-1440, 1440);
             edBrightnessSunsetOffset.SetRange(-1440, 1440);
+            edVolumeSunriseOffset.SetRange(-1440, 1440);
+            edVolumeSunsetOffset.SetRange(-1440, 1440);
+            edDarkSunriseOffset.SetRange(-1440, 1440);
+            edDarkSunsetOffset.SetRange(-1440, 1440);
             edBrightnessDay.SetRange(0, 100);
             edBrightnessNight.SetRange(0, 100);
             edVolumeDay.SetRange(0, 100);

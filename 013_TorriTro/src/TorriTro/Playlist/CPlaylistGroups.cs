@@ -750,7 +750,7 @@ namespace BraraRia.Playlist
             IPAddress = target.IPAddress;
             port = target.port;
             udp = target.udp;
-            messages = target.messages;
+            messages = target.messages.ConvertAll(m => new GroupNetworkTargetMessage { name = m.name, message = m.message });
         }
     }
 }

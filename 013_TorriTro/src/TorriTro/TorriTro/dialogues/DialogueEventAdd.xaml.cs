@@ -13,6 +13,7 @@ using BraraRia.Playlist;
 using BraraRia.Shared;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -92,10 +93,10 @@ namespace TorriTro.Dialogues
             }
         }
 
-        // The chosen group/playlist pairs
-        public static List<KeyValuePair<string, string>> ReadActions(Grid grid)
+        // The chosen group/playlist pairs, after those of the groups not shown (the user may not use them)
+        public static List<KeyValuePair<string, string>> ReadActions(Grid grid, List<KeyValuePair<string, string>> previous)
         {
-            List<KeyValuePair<string, string>> actions = new List<KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> actions = previous.FindAll(a => !grid.Children.OfType<ComboBox>().Any(c => (string)c.Tag == a.Key));
             foreach (UIElement element in grid.Children)
             {
                 if (element is ComboBox combo && !string.IsNullOrEmpty(combo.SelectedItem as string))
@@ -131,7 +132,7 @@ namespace TorriTro.Dialogues
                 m_event.days.Add(m_days[day].IsChecked == true);
             }
             m_event.playOnce = cbPlayOnce.IsChecked == true;
-            m_event.actions = ReadActions(gridActions);
+            m_event.actions = ReadActions(gridActions, m_event.actions);
             DialogResult = true;
         }
     }

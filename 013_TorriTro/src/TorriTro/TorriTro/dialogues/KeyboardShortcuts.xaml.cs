@@ -94,7 +94,7 @@ namespace TorriTro.Dialogues
                 m_editing.key = (Key)cbKey.SelectedItem;
             }
             m_editing.playOnce = cbPlayOnce.IsChecked == true;
-            m_editing.actions = DialogueEventAdd.ReadActions(gridActions);
+            m_editing.actions = DialogueEventAdd.ReadActions(gridActions, m_editing.actions);
             return true;
         }
 
