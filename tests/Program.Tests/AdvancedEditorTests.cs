@@ -19,6 +19,7 @@ namespace Program.Tests
     // starts a Windows-only module): the playlists', schedule's, groups' and shortcuts' Save (a HintBox
     // when it fails) and the playlists' expansion (Ctrl held) run only on Windows, so of Save All only the
     // third-party settings are saved here.
+    [Collection("Advanced Editor settings")]
     public class AdvancedEditorTests
     {
         private const string Groups = "<groups tcp=\"true\"><group name=\"Lobby\" cms_updatedbyeditor=\"true\">"

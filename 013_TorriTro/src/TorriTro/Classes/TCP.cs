@@ -113,6 +113,12 @@ namespace BraraRia.Classes
                                     }
                                 }
                             }
+                            else
+                            {
+                                // The player closed the connection: reconnect
+                                client.Close();
+                                throw new System.IO.IOException("connection closed by the player");
+                            }
                         }
                         catch (Exception e)
                         {
@@ -201,6 +207,10 @@ namespace BraraRia.Classes
                     byte[] byDataFinal = buf.Concat(byData).ToArray();
 
                     client.GetStream().Write(byDataFinal, 0, byDataFinal.Length);
+                }
+                else
+                {
+                    return false; // not connected: nothing was sent
                 }
             }
             catch (Exception e)

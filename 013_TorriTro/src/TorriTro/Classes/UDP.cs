@@ -4,9 +4,11 @@
 //       broadcasts on the player port. It hands on what others send (PLAYER_STATUS from players,
 //       PLAYLIST_STATUS from a transmitting editor) and, while this editor is the transmitter, broadcasts
 //       the live playlists every transmitFrequencySecs, with the same message strings as TCP. Each
-//       message starts with a {{ProcessId}} line, so the editor drops its own broadcasts.
+//       message starts with a {{ProcessId}} line, so the editor drops its own broadcasts. Broadcasts go
+//       to CConfigs.broadcastAddress (255.255.255.255 unless set).
 // =====================================================================================================
 
+using BraraRia.Configuration;
 using BraraRia.Shared;
 using System;
 using System.Collections.Generic;
@@ -86,7 +88,7 @@ namespace BraraRia.Classes
             try
             {
                 byte[] data = Encoding.ASCII.GetBytes(processIdLine + message);
-                client.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, port));
+                client.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(CConfigs.broadcastAddress), port));
                 logger.DebugLog(Logger.LOG_GENERIC_INFO, "UDP SENT: \"" + message + "\" - port " + port.ToString());
                 return true;
             }

@@ -63,6 +63,7 @@ namespace BraraRia.Configuration
         // Network and timings
         public static int playerPort = 1969;
         public static int exportPort = 1971;
+        public static string broadcastAddress = "255.255.255.255";
         public static int transmitFrequencySecs = 5;
         public static int transmitCheckSecs = 20;
         public static int CheckOutOfContactFrequecySecs = 5;
@@ -91,6 +92,10 @@ namespace BraraRia.Configuration
         public static string Registry_AlertsEnabled = "AlertsEnabled";
         public static string Registry_LastDeployedHash = "LastDeployedHash";
         public static string Registry_SwitchToDefaultPlaylistOnDeploy = "SwitchToDefaultPlaylistOnDeploy";
+        public static string Registry_PlayerPort = "PlayerPort";
+        public static string Registry_ExportPort = "ExportPort";
+        public static string Registry_BroadcastAddress = "BroadcastAddress";
+        public static string Registry_UpdatesURL = "UpdatesURL";
 
         // Labels
         public static string Master = "(Sync)";
@@ -109,7 +114,8 @@ namespace BraraRia.Configuration
         public static string[] ThirdPartyNames = { "Stream Deck", "Companion" };
 
         // =================================================================================================
-        //! Reads the editor's stored settings: window, file view and sort, and the last deploy.
+        //! Reads the editor's stored settings: window, file view and sort, the last deploy, and the ports,
+        //! broadcast address and updates address, each kept unless the registry holds one.
         // =================================================================================================
         public static void Load()
         {
@@ -120,6 +126,10 @@ namespace BraraRia.Configuration
             fileSortMode = (SortMode)Acquire.RegistryUtils.GetRegistryInt(Registry_Hive, Registry_PathBraraRia, Registry_FileSortMode, (int)SortMode.smAlpha, RegistryView.Registry32);
             lastDeployedHash = Acquire.RegistryUtils.GetRegistryString(Registry_Hive, Registry_PathBraraRia, Registry_LastDeployedHash, "", RegistryView.Registry32);
             switchToDefaultPlaylistOnDeploy = Acquire.RegistryUtils.GetRegistryInt(Registry_Hive, Registry_PathBraraRia, Registry_SwitchToDefaultPlaylistOnDeploy, 1, RegistryView.Registry32) == 1;
+            playerPort = Acquire.RegistryUtils.GetRegistryInt(Registry_Hive, Registry_PathBraraRia, Registry_PlayerPort, playerPort, RegistryView.Registry32);
+            exportPort = Acquire.RegistryUtils.GetRegistryInt(Registry_Hive, Registry_PathBraraRia, Registry_ExportPort, exportPort, RegistryView.Registry32);
+            broadcastAddress = Acquire.RegistryUtils.GetRegistryString(Registry_Hive, Registry_PathBraraRia, Registry_BroadcastAddress, broadcastAddress, RegistryView.Registry32);
+            UpdatesURL = Acquire.RegistryUtils.GetRegistryString(Registry_Hive, Registry_PathAcquire, Registry_UpdatesURL, UpdatesURL, RegistryView.Registry32);
         }
 
         public static void SaveLastDeployHash(string hash)
