@@ -42,26 +42,14 @@ namespace Player
 
         private void Serve(NetworkStream stream)
         {
-            byte[] frame;
-            while ((frame = P2PReceiver.ReadFrame(stream)) != null)
+            P2PReceiver.ServeCommands(stream, m_lock, (word, argument) => word switch
             {
-                string command = Encoding.UTF8.GetString(frame);
-                string word = command.Split(' ')[0];
-                string argument = command.Length > word.Length ? command.Substring(word.Length + 1) : "";
-                string reply;
-                lock (m_lock)
-                {
-                    reply = word switch
-                    {
-                        "TESTCARDS" => ListTestCards(),
-                        "TESTCARD" => OnTestCard(argument.Split(' ', 3), P2PReceiver.ReadFrame(stream)),
-                        "MAPPING" => OnMapping(argument),
-                        "PING" => "PONG",
-                        _ => "ERROR unknown command " + word,
-                    };
-                }
-                P2PReceiver.WriteFrame(stream, Encoding.UTF8.GetBytes(reply));
-            }
+                "TESTCARDS" => ListTestCards(),
+                "TESTCARD" => OnTestCard(argument.Split(' ', 3), P2PReceiver.ReadFrame(stream)),
+                "MAPPING" => OnMapping(argument),
+                "PING" => "PONG",
+                _ => "ERROR unknown command " + word,
+            });
         }
 
         private string ListTestCards()

@@ -56,6 +56,19 @@ namespace Player
 
         private void Serve(NetworkStream stream)
         {
+            ServeCommands(stream, m_lock, (word, argument) => word switch
+            {
+                "MANIFEST" => OnManifest(argument),
+                "FILE" => OnFile(JsonSerializer.Deserialize<FileInfoEntry>(argument), ReadFrame(stream)),
+                "STAGE" => OnStage(),
+                "COMMIT" => OnCommit(),
+                _ => "ERROR unknown command " + word,
+            });
+        }
+
+        // Answers each command frame ("<word> <argument>") with handle's reply, one command at a time.
+        internal static void ServeCommands(NetworkStream stream, object gate, Func<string, string, string> handle)
+        {
             byte[] frame;
             while ((frame = ReadFrame(stream)) != null)
             {
@@ -63,16 +76,9 @@ namespace Player
                 string word = command.Split(' ')[0];
                 string argument = command.Length > word.Length ? command.Substring(word.Length + 1) : "";
                 string reply;
-                lock (m_lock)
+                lock (gate)
                 {
-                    reply = word switch
-                    {
-                        "MANIFEST" => OnManifest(argument),
-                        "FILE" => OnFile(JsonSerializer.Deserialize<FileInfoEntry>(argument), ReadFrame(stream)),
-                        "STAGE" => OnStage(),
-                        "COMMIT" => OnCommit(),
-                        _ => "ERROR unknown command " + word,
-                    };
+                    reply = handle(word, argument);
                 }
                 WriteFrame(stream, Encoding.UTF8.GetBytes(reply));
             }

@@ -1040,7 +1040,7 @@ namespace BraraRia
 
         public static bool IsValidColour(string colour)
         {
-            return System.Text.RegularExpressions.Regex.IsMatch(colour ?? "", "^#[0-9A-Fa-f]{6}$");
+            return BraraRia.Dialogues.CColourPicker.IsValidColour(colour);
         }
 
         // "None" then the folder's files, the one named by selected (a path or a name) chosen

@@ -585,19 +585,12 @@ public partial class FileList
     }
 
     // The Advanced Editor deletes, drops and imports with its playlists in mind (its FileList.Editor.cs)
-    partial void OnDelete(ref bool handled);
+    partial void OnDelete(List<UserControl> selected, ref bool handled);
     partial void OnDrop(DragEventArgs e, ref bool handled);
     partial void OnImported();
 
     public void Delete()
     {
-        bool handled = false;
-        OnDelete(ref handled);
-        if (handled)
-        {
-            return;
-        }
-
         var deleteThese = new List<UserControl>();
         foreach (var child in iconsPanel.Children)
         {
@@ -615,6 +608,13 @@ public partial class FileList
             {
                 deleteThese.Add(t);
             }
+        }
+
+        bool handled = false;
+        OnDelete(deleteThese, ref handled);
+        if (handled)
+        {
+            return;
         }
 
         var hasErrors = false;

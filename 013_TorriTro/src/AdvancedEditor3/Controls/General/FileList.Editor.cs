@@ -156,30 +156,13 @@ namespace BraraRia.Controls.General
         //! Deletes the chosen media and folders. Media used in playlists is deleted, replaced by another
         //! file (in the playlists too) or skipped, as the user says; the rest after one confirmation.
         // =================================================================================================
-        partial void OnDelete(ref bool handled)
+        partial void OnDelete(List<UserControl> filesToDelete, ref bool handled)
         {
             if (owner == null)
             {
                 return;
             }
             handled = true;
-
-            // Take a copy of the files selected as we will not be able to iterate over the panel children when we are removing files
-            List<UserControl> filesToDelete = new List<UserControl>();
-            foreach (object file in iconsPanel.Children)
-            {
-                if (file is FileIcon fileIcon && fileIcon.Selected())
-                {
-                    filesToDelete.Add(fileIcon);
-                }
-            }
-            foreach (object file in listPanel.Children)
-            {
-                if (file is FileDetail fileDetail && fileDetail.Selected())
-                {
-                    filesToDelete.Add(fileDetail);
-                }
-            }
 
             Dictionary<string, int> missingFiles = new Dictionary<string, int>();
             foreach (UserControl file in filesToDelete)
