@@ -444,6 +444,7 @@ namespace ZenmeLio
 
             if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)  // Control
             {
+                btnSave.Focus();
                 btnSave_Click(null, null);
                 e.Handled = true;
             }

@@ -7,6 +7,7 @@ using Xunit;
 using Bounds = ZenmeLio::ZenmeLio.Bounds;
 using CNetworkAlertData = ZenmeLio::ZenmeLio.Data.CNetworkAlertData;
 using GeometryUtils = ZenmeLio::BraraRia.GeometryUtils;
+using PlayerSettings = ZenmeLio::ZenmeLio.Data.CPlayerData.PlayerSettings;
 
 namespace Program.Tests
 {
@@ -53,6 +54,16 @@ namespace Program.Tests
             Assert.Equal(new[] { "Desk:Wake", "Panel:Hello %0D" }, alert.settings.Select(m => m.targetName + ":" + m.message));
             Assert.Equal("FileErrorMainOrBackupDeskWakePanelHello %0D", alert.settings.serialize());
             Assert.Equal("FileErrorMainOrBackupDeskSleepPanelHello %0D", copy.settings.serialize());
+        }
+
+        [Fact]
+        public void UndoSnapshotOfAPlayerKeepsItsP2PPorts()
+        {
+            // HistoryUnit and CPlayerData.copy take a player's settings through PlayerSettings.copy.
+            var edited = new PlayerSettings { id = "7", portP2P = 2067, backupPortP2P = 2068 };
+            var snapshot = new PlayerSettings();
+            snapshot.copy(edited);
+            Assert.Equal((2067, 2068), (snapshot.portP2P, snapshot.backupPortP2P));
         }
     }
 }

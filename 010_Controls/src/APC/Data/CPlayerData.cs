@@ -75,12 +75,14 @@ namespace ZenmeLio.Data
         server = _settings.server;
         port = _settings.port;
         portRS = _settings.portRS;
+        portP2P = _settings.portP2P;
         backupEnabled = _settings.backupEnabled;
         backupId = _settings.backupId;
         originalBackupId = _settings.originalBackupId;
         backupServer = _settings.backupServer;
         backupPort = _settings.backupPort;
         backupPortRS = _settings.backupPortRS;
+        backupPortP2P = _settings.backupPortP2P;
         sync = _settings.sync;
         cmsPlaylistColWidth = _settings.cmsPlaylistColWidth;
         mappingsEnabled = _settings.mappingsEnabled;
@@ -377,6 +379,7 @@ namespace ZenmeLio.Data
     {
       COutputData newOutput = new COutputData(this, output);
       newOutput.settings.name = UniqueOutputName();
+      newOutput.settings.originalName = "";
       newOutput.settings.x = (int)point.X;
       newOutput.settings.y = (int)point.Y;
       newOutput.settings.cmsLocked = false;

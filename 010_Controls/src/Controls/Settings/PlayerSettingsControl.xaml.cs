@@ -154,7 +154,8 @@ namespace ZenmeLio.Controls.Settings
 
             if (this.editorScreen.projectAppList.Visibility == Visibility.Visible)
             {
-                this.editorScreen.projectAppList.setPlayer( e.Text);
+                TextBox tbId = (TextBox)sender;
+                this.editorScreen.projectAppList.setPlayer( tbId.Text.Remove( tbId.SelectionStart, tbId.SelectionLength).Insert( tbId.SelectionStart, e.Text));
             }
         }
 

@@ -84,6 +84,11 @@ namespace BraraRia.Classes
 
         void clientConnectionStateCallback(string playerID, string playerName, ConnectionState connectionState)
         {
+            // The clients report from their own threads: take it on the dialogue's thread.
+            if (!stateTimer.Dispatcher.CheckAccess()) {
+                stateTimer.Dispatcher.BeginInvoke(() => clientConnectionStateCallback(playerID, playerName, connectionState));
+                return;
+            }
             if (connectionState != ConnectionState.csConnecting) {
                 string outResult;
                 if (connectionState == ConnectionState.csConnected) {
@@ -105,7 +110,12 @@ namespace BraraRia.Classes
 
         void clientTestCardProgressCallback()
         {
+            if (!stateTimer.Dispatcher.CheckAccess()) {
+                stateTimer.Dispatcher.BeginInvoke(() => clientTestCardProgressCallback());
+                return;
+            }
             busyStart = Environment.TickCount64;
+            string editingPlayerID = owner.EditPlayerScreen.getEditingPlayerID();
 
             Task.Run(async () => {
                 int required = 0;
@@ -120,7 +130,7 @@ namespace BraraRia.Classes
                     if (c.allTestCardsProcessed()) {
                         playersProcessed++;
                     }
-                    if (req == proc && owner.EditPlayerScreen.getEditingPlayerID() == c.playerId) {
+                    if (req == proc && editingPlayerID == c.playerId) {
                         setDataReady(c.playerId);
                     }
                 }
@@ -270,8 +280,8 @@ namespace BraraRia.Classes
                             bool isCurrentPlaylistMode = (display == CConfigs.LivePreviewCurrentPlaylistTag);
                             liveData.WriteMappings(mappingsDoc, false, false, isTestCardMode, isTestCardMode || isCurrentPlaylistMode ? "" : display);
                             foreach(var c in clients) {
-                                // Only updated the client whose player has the Edit panel open...
-                                if(c.playerId == editingPlayerId)
+                                // Only updated the client whose player has the Edit panel open (main or backup)...
+                                if(c.playerId == editingPlayerId || liveData.playerFromId(c.playerId, true, null)?.settings.id == editingPlayerId)
                                     c.setMappingXMLString(mappingsDoc);
                             }
                         }

@@ -1127,6 +1127,8 @@ namespace ZenmeLio.Data
         public bool copyGroup(CGroupData groupSrc, CGroupData groupInsertAfter)
         {
             CGroupData copiedGroup = new CGroupData(groupSrc);
+            copiedGroup.name = uniqueGroupName();
+            copiedGroup.originalName = "";
             if (groupInsertAfter == null)
             {
                 this.Add(copiedGroup);

@@ -96,7 +96,7 @@ namespace ZenmeLio.Data
         {
             parentPlayer = player;
             settings.name = output.settings.name;
-            settings.originalName = settings.originalName;
+            settings.originalName = output.settings.originalName;
             settings.contentW = output.settings.contentW;
             settings.contentH = output.settings.contentH;
             settings.cmsAllowAnyMediaSize = output.settings.cmsAllowAnyMediaSize;

@@ -115,6 +115,7 @@ namespace BraraRia.Controls
                 value++;
             }
             SetValue(value);
+            RaiseButtonClicked(true);
         }
 
         private void btnDown_Click(object sender, RoutedEventArgs e)
@@ -129,6 +130,22 @@ namespace BraraRia.Controls
                 value--;
             }
             SetValue(value);
+            RaiseButtonClicked(false);
+        }
+
+        public event TorriTro.Controls.ButtonClickHandler OnButtonClick;
+        public event TorriTro.Controls.ButtonClickedHandler OnButtonClicked;
+
+        private void RaiseButtonClicked(bool up)
+        {
+            if (OnButtonClick != null)
+            {
+                OnButtonClick(this, up);
+            }
+            if (OnButtonClicked != null)
+            {
+                OnButtonClicked(up);
+            }
         }
 
         public delegate void textChanged();
