@@ -1,8 +1,8 @@
 // =====================================================================================================
 // Name: PropertySystem.cs
 // Desc: Stand-in for Microsoft.WindowsAPICodePack.Shell.PropertySystem (not served by any registry): the
-//       file properties the suite reads, taken from the file itself. What the file can't tell (a video's
-//       frame size, a media duration) is left without a value.
+//       file properties the suite reads, taken from the file itself (a video's frame size and a media
+//       duration through TagLibSharp). What the file can't tell is left without a value.
 // =====================================================================================================
 
 using System.Diagnostics;
@@ -48,13 +48,13 @@ namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
         public VideoProperties Video { get; }
         public ImageProperties Image { get; }
 
-        internal ShellPropertiesSystem(string path)
+        internal ShellPropertiesSystem(string path, TagLib.Properties media)
         {
             var info = new FileInfo(path);
             Size = new ShellProperty<ulong?>((ulong)info.Length);
             DateModified = new ShellProperty<DateTime?>(info.LastWriteTime);
             FileVersion = new ShellProperty<string>(FileVersionInfo.GetVersionInfo(path).FileVersion);
-            Video = new VideoProperties();
+            Video = new VideoProperties(media);
             BitmapFrame frame = ShellFile.ReadFrame(path);
             Image = new ImageProperties(frame == null ? null : (uint)frame.PixelWidth, frame == null ? null : (uint)frame.PixelHeight);
         }
@@ -62,8 +62,15 @@ namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
 
     public class VideoProperties
     {
-        public ShellProperty<uint?> FrameWidth { get; } = new ShellProperty<uint?>(null);
-        public ShellProperty<uint?> FrameHeight { get; } = new ShellProperty<uint?>(null);
+        public ShellProperty<uint?> FrameWidth { get; }
+        public ShellProperty<uint?> FrameHeight { get; }
+
+        internal VideoProperties(TagLib.Properties media)
+        {
+            bool known = media != null && media.VideoWidth > 0 && media.VideoHeight > 0;
+            FrameWidth = new ShellProperty<uint?>(known ? (uint)media.VideoWidth : null);
+            FrameHeight = new ShellProperty<uint?>(known ? (uint)media.VideoHeight : null);
+        }
     }
 
     public class ImageProperties

@@ -1,7 +1,8 @@
 // =====================================================================================================
 // Name: ShellFile.cs
 // Desc: Stand-in for Microsoft.WindowsAPICodePack.Shell (not served by any registry). Only the members
-//       the suite calls: a file's thumbnail and its properties, each read from the file itself.
+//       the suite calls: a file's thumbnail and its properties, each read from the file itself (media
+//       through TagLibSharp).
 // =====================================================================================================
 
 using System.IO;
@@ -25,6 +26,22 @@ namespace Microsoft.WindowsAPICodePack.Shell
             Path = path;
             Thumbnail = new ShellThumbnail(path);
             Properties = new ShellProperties(path);
+        }
+
+        // Reads a media file's duration and video frame size; null when the file can't be read as media.
+        internal static TagLib.Properties ReadMedia(string path)
+        {
+            try
+            {
+                using (TagLib.File file = TagLib.File.Create(path))
+                {
+                    return file.Properties;
+                }
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         public static ShellFile FromFilePath(string path)
@@ -95,17 +112,21 @@ namespace Microsoft.WindowsAPICodePack.Shell
 
     public class ShellProperties
     {
+        private readonly TagLib.Properties m_media;
+
         public PropertySystem.ShellPropertiesSystem System { get; }
 
         internal ShellProperties(string path)
         {
-            System = new PropertySystem.ShellPropertiesSystem(path);
+            m_media = ShellFile.ReadMedia(path);
+            System = new PropertySystem.ShellPropertiesSystem(path, m_media);
         }
 
-        // No property beyond those in System can be read from the file itself.
+        // Beyond those in System, only the media duration is read from the file: in 100-ns units, as the shell gives it.
         public IShellProperty GetProperty(PropertyKey key)
         {
-            return new ShellProperty<object>(null);
+            bool known = key == SystemProperties.System.Media.Duration && m_media != null && m_media.Duration > TimeSpan.Zero;
+            return new ShellProperty<ulong?>(known ? (ulong)m_media.Duration.Ticks : null);
         }
     }
 }

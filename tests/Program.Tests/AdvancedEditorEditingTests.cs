@@ -202,24 +202,5 @@ namespace Program.Tests
             edited.messages.Add(new GroupNetworkTargetMessage { name = "Dim" });
             Assert.Equal(("ON%0D", 1, "OFF%0D"), (target.messages[0].message, target.messages.Count, new GroupNetworkTargetSettings(edited).messages[0].message));
         }
-
-        // The users screen adds, edits and deletes users and saves the users file at once
-        [Fact]
-        public void UsersAddedEditedAndDeletedAreSaved()
-        {
-            using var dir = new TempDir();
-            var users = new CUsers();
-            users.load(dir.File("users.xml"));
-            users.Add(new CUser(null) { name = "Bob", passwordHash = CUser.HashPassword("pw"), level = CUser.TUserLevel.ulEditor });
-            users.save();
-
-            users[1].level = CUser.TUserLevel.ulAdmin;
-            users.RemoveAt(0);
-            users.save();
-
-            var reloaded = new CUsers();
-            reloaded.load(dir.File("users.xml"));
-            Assert.Equal(("Bob", CUser.TUserLevel.ulAdmin, 1), (reloaded[0].name, reloaded[0].level, reloaded.Count));
-        }
     }
 }

@@ -128,6 +128,11 @@ namespace Program.Tests
             groups.SetStatus(Received("PLAYER_STATUS:P1,OK,Adverts").Split(':')[1], ref changed);
             Assert.Equal(("Adverts", "Adverts"), (player.Control.Playlist, p1.liveMain.Status.text));
 
+            // Played once, the group's playlist is in no ordinary list: the once list goes on its own.
+            groups.SetGroupLivePlaylist("Lobby", "Morning", true);
+            udp.setPlaylistsToSend(groups.getLivePlaylists(false, false), groups.getLivePlaylists(true, false));
+            Received("PLAYER_STATUS:P1,OK,Morning");
+
             udp.addPlayerControlMessage(EditorUtils.PlaybackCommands[(int)EditorUtils.Playback.Pause] + ":P1\nP1B\n");
             Received("PLAYER_STATUS:P1,INFO,100,Auto,100,Auto,Paused");
         }

@@ -90,6 +90,7 @@ namespace Program.Tests
             Assert.Equal(("08:00", "12:00", false, true), (settings.schedules[0].startTime, settings.schedules[0].endTime, settings.schedules[0].days[0], settings.schedules[0].days[1]));
             Assert.Equal(("Adverts", "logo.png"), (morning[0].GetPlayer("P1").rowSettings.subPlaylistName, morning[0].GetOutput("P2", "Screen 1").filename));
             Assert.Equal("Morning", playlistGroups.FindGroup("Lobby").settings.defaultPlaylist);
+            Assert.Equal((12, 10), (morning.defaultRowDuration, playlistGroups.FindGroup("Lobby").FindPlaylist("Adverts").defaultRowDuration));
             Assert.Equal(("Evening", true, "Adverts"), (schedule[0].name, schedule[0].playOnce, schedule[0].getActionPlaylist("Lobby")));
             Assert.Equal(("Ads", "Ctrl+A", "Lobby = Adverts"), (shortcuts[0].name, shortcuts[0].ShortcutStr(), shortcuts[0].ActionsStr()));
         }

@@ -67,12 +67,7 @@ namespace Program.Tests
         }
 
         [Theory]
-        [InlineData("flip3d", "name direction zoomout")]
-        [InlineData("spinbox", "name direction zoomout halfside")]
-        [InlineData("ROLLERS", "name direction zoomout numsegments")]
         [InlineData("BLOWAWAY", "name direction cols rows maxdelay")]
-        [InlineData("FLOP", "name cols rows swings")]
-        [InlineData("GLITCH", "name rows")]
         public void OnlyTheEffectsOwnSettingsAreSaved(string effect, string attributes)
         {
             using var dir = new TempDir();

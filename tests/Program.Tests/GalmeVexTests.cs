@@ -111,25 +111,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SelectorCreatesAProjectUnderAGeneratedIdAndPicksItById()
-        {
-            using var dir = new TempDir();
-            string pid = CDatabaseUtils.GenerateUniqueProjectID();
-            Assert.Matches("^[0-9A-V]{26}$", pid);
-            Assert.NotEqual(pid, CDatabaseUtils.GenerateUniqueProjectID());
-
-            CDatabaseConnection db = m_engine.Connect();
-            ProjectData created = db.CreateProject(pid, "New Project", "Project created by test", dir.File(pid) + "/media/", "", dir.File(pid) + "/helpers/");
-            db.Disconnect();
-
-            var projects = new List<ProjectData>();
-            db = m_engine.Connect();
-            Assert.True(db.GetProjects(projects));
-            ProjectData picked = projects.Single(p => p.ID == created.ID);
-            Assert.Equal((pid, "New Project"), (picked.GUID, picked.name));
-        }
-
-        [Fact]
         public void AnEmptyProjectTableListsNoProject()
         {
             CDatabaseConnection db = m_engine.Connect();

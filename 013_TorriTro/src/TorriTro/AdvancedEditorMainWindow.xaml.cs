@@ -1274,8 +1274,14 @@ namespace TorriTro
             CGroupPlayer groupPlayer = groups.FindGroupPlayer(message[1], ref isMain);
             if (groupPlayer != null)
             {
+              bool wasOutOfContact = (isMain ? groupPlayer.liveMain : groupPlayer.liveBackup).Status.style == CellStyle.sOutOfContact;
               SetOutOfContact(groupPlayer.group, groupPlayer, isMain);
               groupPlayer.group.LogStatus("Player " + message[1] + (isMain ? "" : " (B)") + " is " + BraraRia.Configuration.CConfigs.OutOfContact + " (TCP connection lost)");
+              // As the timeout check, which skips a player already out of contact: the alert goes once.
+              if (!wasOutOfContact)
+              {
+                Dispatcher.Invoke(() => alertsManager.SendAlert(message[1] + "," + BraraRia.AlertTypes.AlertCodes[0] + ",Out of contact"));
+              }
             }
           }
           if ((message[0] == BraraRia.Shared.CShared.PLAYER_STATUS) && (message.Length > 1) && (message[1].Length > 0))

@@ -1099,11 +1099,13 @@ namespace BraraRia
             }
         }
 
-        // Shows the player's screen in the remote screen viewer, by its name and server
+        // The snapshot when the remote screen manager has no entry for the player. The remote screen viewer
+        // needs the player's id and remote screen port as well as its name and server, and only that manager
+        // holds them (Pro, TCP, the player enabled in RemoteScreen.xml): with name and server alone it could
+        // not start, so no snapshot can be had and the caller says so.
         public static bool P2PPlayerSnapshot(string name, string server)
         {
-            string viewer = Acquire.ExternalEvents.findAcquireFolder() + "RemoteScreenViewer.exe";
-            return File.Exists(viewer) && execute(viewer, "-n \"" + name + "\" -s \"" + server + "\"", false);
+            return false;
         }
 
         public static GripType GripRotateBenchmark(GripType gripType, int rotate)

@@ -149,9 +149,12 @@ namespace BraraRia.Classes
                         playlists = playlistsToSend;
                         playlists_PlayOnce = playlistsToSend_PlayOnce;
                     }
-                    if (transmitter && !statusOnlyMode && !string.IsNullOrEmpty(playlists))
+                    if (transmitter && !statusOnlyMode)
                     {
-                        broadcast(CShared.PLAYLIST_STATUS + ":" + playlists);
+                        if (!string.IsNullOrEmpty(playlists))
+                        {
+                            broadcast(CShared.PLAYLIST_STATUS + ":" + playlists);
+                        }
                         if (!string.IsNullOrEmpty(playlists_PlayOnce) && playlists_PlayOnce != lastSentPlaylists_PlayOnce &&
                             broadcast(CShared.PLAYLIST_STATUS_ONCE + ":" + playlists_PlayOnce))
                         {

@@ -74,7 +74,7 @@ namespace BraraRia.Configuration
         public static int ProductNumber = 13;
 
         // Playlists and screens
-        public static int defaultDefaultRowDuration = 10000;
+        public static int defaultDefaultRowDuration = 10;
         public static double rowNumberCellWidth = 40;
         public static double playlistHeadersRowHeight = 60;
         public static int GroupListMinCellWidth = 180;
