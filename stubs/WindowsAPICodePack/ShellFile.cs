@@ -19,13 +19,15 @@ namespace Microsoft.WindowsAPICodePack.Shell
     {
         public string Path { get; }
         public ShellThumbnail Thumbnail { get; }
-        public ShellProperties Properties { get; }
+
+        // Read on first use: a thumbnail alone needs none of the file's properties.
+        public ShellProperties Properties => m_properties ??= new ShellProperties(Path);
+        private ShellProperties m_properties;
 
         private ShellFile(string path)
         {
             Path = path;
             Thumbnail = new ShellThumbnail(path);
-            Properties = new ShellProperties(path);
         }
 
         // Reads a media file's duration and video frame size; null when the file can't be read as media.
