@@ -89,6 +89,7 @@ namespace ZenmeLio.Data
             this.settings.destH = sliceData.settings.destH;
             this.settings.alpha = sliceData.settings.alpha;
             this.settings.coordsMode = sliceData.settings.coordsMode;
+            this.settings.perspectiveCorrection = sliceData.settings.perspectiveCorrection;
             this.settings.V0 = sliceData.settings.V0;
             this.settings.V1 = sliceData.settings.V1;
             this.settings.V2 = sliceData.settings.V2;

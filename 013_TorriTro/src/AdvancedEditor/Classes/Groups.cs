@@ -255,6 +255,7 @@ public class CGroups : List<CGroup>
                             xmlVisualisation.SetAttribute("north",              group.visualisation.north.ToString());
                             xmlVisualisation.SetAttribute("positions",          group.visualisation.positions);
                             xmlVisualisation.SetAttribute("floorcolour",        group.visualisation.floorColour);
+                            xmlVisualisation.SetAttribute("gridcolour",         group.visualisation.gridColour);
                             xmlVisualisation.SetAttribute("floorgrid",          XmlConvert.ToString(group.visualisation.floorGrid));
                             xmlVisualisation.SetAttribute("glow",               XmlConvert.ToString(group.visualisation.glow));
                             XmlElement xmlCamera = doc.CreateElement("camera");
