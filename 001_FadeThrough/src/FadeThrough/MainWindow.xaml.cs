@@ -13,6 +13,7 @@ namespace FadeThrough
     public partial class MainWindow : Window
     {
         private TorriTro.CConfigs m_configs;
+        private int m_shownSeconds;
         public MainWindow()
         {
             InitializeComponent();
@@ -57,7 +58,8 @@ namespace FadeThrough
             }
 
             m_configs = new TorriTro.CConfigs(projectMediaDir, configFile);
-            numDuration.SetValue(m_configs.duration / 1000);
+            m_shownSeconds = Math.Max(1, (m_configs.duration + 500) / 1000);
+            numDuration.SetValue(m_shownSeconds);
             cbOverlap.IsChecked = m_configs.overlap;
             edColour.Text = m_configs.colour;
         }
@@ -76,7 +78,11 @@ namespace FadeThrough
                 return;
             }
 
-            m_configs.duration = (int)numDuration.GetValue() * 1000;
+            int seconds = (int)numDuration.GetValue();
+            if (seconds != m_shownSeconds)
+            {
+                m_configs.duration = seconds * 1000;
+            }
             m_configs.overlap = (bool)cbOverlap.IsChecked;
             m_configs.colour = edColour.Text;
             m_configs.Save();
