@@ -98,6 +98,12 @@ namespace GalmeVexEngine
         private static void RunQuery(Stream stream, MySqlConnection connection, string query)
         {
             WriteCode(stream, BEGIN);
+            // The engine's escapes, as the client's escapeString writes them, in MariaDB's terms: \s is ", \q is ',
+            // \b a tab, \z Ctrl+Z; \% and \_ are the characters themselves.
+            query = Regex.Replace(query, "\\\\(.)", m => m.Groups[1].Value switch
+            {
+                "s" => "\\\"", "q" => "\\'", "b" => "\\t", "z" => "\\Z", "%" => "%", "_" => "_", _ => m.Value
+            });
             try
             {
                 // The engine's own dialect names the database as a string: use "name".

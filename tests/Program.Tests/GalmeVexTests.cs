@@ -103,6 +103,8 @@ namespace Program.Tests
             ProjectData found = db.GetProject("GUID-CRUD");
             Assert.Equal((created.ID, "Foyer", "second"), (found.ID, found.name, found.notes));
             Assert.Equal(1, m_engine.CountPages(created.ID));
+            Assert.True(db.UpdateProject(created, "Ann's \"Foyer\"_1", "second", media, scripts, helpers));
+            Assert.Equal("Ann's \"Foyer\"_1", db.GetProject("GUID-CRUD").name);
 
             Assert.True(db.DeleteProject(created.ID));
             Assert.Null(db.GetProject("GUID-CRUD"));

@@ -227,7 +227,14 @@ namespace GalmeVex
             {
                 return false;
             }
-            return this._socket.Send(bytes) > 0;
+            try
+            {
+                return this._socket.Send(bytes) > 0;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -466,6 +473,10 @@ namespace GalmeVex
             string query = "select * from projects";
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query);
+            if (dbRes == null)
+            {
+                return false;
+            }
             if (!dbRes.error())
             { 
                 if (dbRes.GetRowCount() > 0) do
@@ -500,7 +511,7 @@ namespace GalmeVex
             string query = "select * from projects";
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query); 
-            return dbRes.GetRowCount();
+            return dbRes != null ? dbRes.GetRowCount() : 0;
         }
 
         /// <summary>
@@ -543,22 +554,30 @@ namespace GalmeVex
             int productWidth = 1920;
             int productHeight = 1080;
             int scanSoundAlways = 0;
-            string note = notes;
+            string note = escapeString(ref notes);
             string iconFile = "";
             int miscSettings=1;
 
             string query = "insert into projects(parentproject,scansound,guid,name,media,scripts,helpers,startstr,ooostr,nopagestr,stilltherestr,startmode,nopagemode,stilltheremode,pagenotfoundtime,stilltheretime,transtime,projectsize,checkprojectsize,productwidth,productheight,scansoundalways,notes,iconfile,miscsettings) values("+
-                           parentID.ToString()+",\""+scanSound+"\",\""+GUID+"\",\""+name+"\",\""+mediaRoot+"\",\""+scriptsRoot+"\",\""+helpersRoot+"\",\""+startStr+"\",\""+ooostr+"\",\""+noPageStr+"\",\""+
+                           parentID.ToString()+",\""+scanSound+"\",\""+GUID+"\",\""+escapeString(ref name)+"\",\""+mediaRoot+"\",\""+scriptsRoot+"\",\""+helpersRoot+"\",\""+startStr+"\",\""+ooostr+"\",\""+noPageStr+"\",\""+
                            stillTheUrstr+"\","+startMode.ToString()+","+noPageMode.ToString()+","+stillThereMode.ToString()+","+pageNotFoundTime.ToString()+","+
                            stillThereTime.ToString()+","+transTime.ToString()+","+projectSize.ToString()+","+checkProjectSize.ToString()+","+productWidth.ToString()+","+
                            productHeight.ToString()+","+scanSoundAlways.ToString()+",\""+ note+ "\",\""+ iconFile+ "\","+miscSettings.ToString()+")";
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query);
+            if (dbRes == null)
+            {
+                return null;
+            }
             if (!dbRes.error())
             {
                 query = "select * from projects where guid=\""+GUID+"\"";
                 escapeString(ref query);
                 dbRes = runQuery(ref query);
+                if (dbRes == null)
+                {
+                    return null;
+                }
                 if (!dbRes.error())
                 {
                     ProjectData projectData = new ProjectData();
@@ -623,6 +642,10 @@ namespace GalmeVex
             string query = "select * from products where project = " + projectData.ID;
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query);
+            if (dbRes == null)
+            {
+                return false;
+            }
             if (dbRes.GetRowCount() > 0)
             {
                 return true;
@@ -646,12 +669,12 @@ namespace GalmeVex
             query += "\""+"\",\""+"\",\""+"\",\""+"\",\""+"\",\""+"\",\""+"\",0)";
             escapeString(ref query);
             dbRes = runQuery(ref query);
-            if (!dbRes.error())
+            if (dbRes != null && !dbRes.error())
             {
                 query = "select * from products where title=\"" + newItemTitle + "\"";
                 escapeString(ref query);
                 dbRes = runQuery(ref query);
-                if (!dbRes.error())
+                if (dbRes != null && !dbRes.error())
                 {
                     return true;
                 }
@@ -669,7 +692,7 @@ namespace GalmeVex
             string query = "delete from projects where id = " + projectID;
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query);
-            bool result = !dbRes.error();
+            bool result = dbRes != null && !dbRes.error();
             query = "delete from products where project = " + projectID;
             escapeString(ref query);
             runQuery(ref query);
@@ -695,10 +718,14 @@ namespace GalmeVex
                 scriptsRoot = Directory.GetParent(mediaRoot.TrimEnd('\\'))!.FullName + "\\scripts\\";
             }
 
-            string query = "update projects set name=\"" + name + "\", notes=\"" + notes + "\", media=\"" + 
+            string query = "update projects set name=\"" + escapeString(ref name) + "\", notes=\"" + escapeString(ref notes) + "\", media=\"" + 
                            CDatabaseUtils.PathHack(mediaRoot) + "\", scripts=\"" + CDatabaseUtils.PathHack(scriptsRoot) + "\", helpers=\"" + CDatabaseUtils.PathHack(helpersRoot) + "\" where id = " + project.ID;
             escapeString(ref query);
             CDatabaseResult dbRes = runQuery(ref query);
+            if (dbRes == null)
+            {
+                return false;
+            }
             if (!dbRes.error())
             {
                 project.name = name;
