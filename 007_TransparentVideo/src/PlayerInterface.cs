@@ -123,7 +123,7 @@ namespace Acquire
                     {
                         tries++;
                         Thread.Sleep(1000);
-                        PostMessage(wnd, WM_ACQUIRECONTROL, new IntPtr(CONTROL_STOP), new IntPtr(CONTROL_STOP));
+                        if (!afterNextPage) PostMessage(wnd, WM_ACQUIRECONTROL, new IntPtr(CONTROL_STOP), new IntPtr(CONTROL_STOP));
                     }
 
                     if (IsWindow(wnd))
