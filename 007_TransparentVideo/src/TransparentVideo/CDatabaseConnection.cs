@@ -367,6 +367,7 @@ namespace GalmeVex
             string q = "select * from projects";
             escapeString(ref q);
             var result = runQuery(ref q);
+            if (result == null) return false;
             if (result.error() == false)
             {
                 do
@@ -396,7 +397,7 @@ namespace GalmeVex
             string q = "select * from projects";
             escapeString(ref q);
             var result = runQuery(ref q);
-            return result.GetRowCount();
+            return result == null ? 0 : result.GetRowCount();
         }
 
         public ProjectData CreateProject(string GUID, string name, string notes, string mediaRoot, string scriptsRoot, string helpersRoot)
@@ -459,11 +460,13 @@ namespace GalmeVex
                                     miscSettings.ToString() + ")";
             escapeString(ref q);
             var result = runQuery(ref q);
+            if (result == null) return null;
             if (result.error() == false)
             {
                 q = "select * from projects where guid=\"" + escapeValue(GUID) + "\"";
                 escapeString(ref q);
                 result = runQuery(ref q);
+                if (result == null) return null;
                 if (result.error() == false)
                 {
                     var newProjectData = new ProjectData();
@@ -530,6 +533,7 @@ namespace GalmeVex
             string q = "select * from products where project = " + projectId;
             escapeString(ref q);
             var result = runQuery(ref q);
+            if (result == null) return false;
             if (result.GetRowCount() > 0)
             {
                 return true;
@@ -549,11 +553,13 @@ namespace GalmeVex
             q += "\"" + "" + "\"," + "\"" + "" + "\"," + "\"" + "" + "\"," + "\"" + "" + "\"," + "\"" + "" + "\"," + "\"" + "" + "\"," + "\"" + "" + "\"," + 0 + ")";
             escapeString(ref q);
             result = runQuery(ref q);
+            if (result == null) return false;
             if (result.error() == false)
             {
                 q = "select * from products where title=\"" + title + "\"";
                 escapeString(ref q);
                 result = runQuery(ref q);
+                if (result == null) return false;
                 if (result.error() == false)
                 {
                     return true;
@@ -573,7 +579,7 @@ namespace GalmeVex
 
             string q = "delete from projects where id = " + id;
             escapeString(ref q);
-            bool ret = !runQuery(ref q).error();
+            bool ret = runQuery(ref q)?.error() == false;
             q = "delete from products where project = " + id;
             escapeString(ref q);
             runQuery(ref q);
@@ -598,6 +604,7 @@ namespace GalmeVex
             escapeString(ref q);
 
             var result = runQuery(ref q);
+            if (result == null) return false;
             if (result.error())
             {
                 errors += "UpdateProject: error=" + result.lastErrorMessage();
