@@ -91,7 +91,7 @@ public class CConfigs
         if (doc.FirstChild is { NodeType: XmlNodeType.XmlDeclaration } == false)
         {
             var decl = doc.CreateXmlDeclaration("1.0", null, null);
-            doc.AppendChild(decl);
+            doc.PrependChild(decl);
         }
 
         if (nodeSettings == null)
