@@ -305,7 +305,7 @@ public partial class FileList
             {
                 if (Path.GetFileName(thing)[0] != '~')
                 {
-                    if (string.IsNullOrEmpty(filterText) || thing.ToLower().Contains(filterText.ToLower()))
+                    if (string.IsNullOrEmpty(filterText) || Path.GetFileName(thing).ToLower().Contains(filterText.ToLower()))
                     {
                         if (viewMode != CConfigs.ViewMode.vmList)
                         {
@@ -348,7 +348,7 @@ public partial class FileList
                 }
             }
 
-            if (string.IsNullOrEmpty(filterText) || thing.ToLower().Contains(filterText.ToLower()))
+            if (string.IsNullOrEmpty(filterText) || Path.GetFileName(thing).ToLower().Contains(filterText.ToLower()))
             {
                 if (updateThumbs)
                 {
