@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -24,7 +25,7 @@ public partial class NumberEdit : UserControl
 
     public void SetValue(double value)
     {
-        string val_str = string.Format("{0:" + new String('0', _digits) + "}", Range(value));
+        string val_str = string.Format(CultureInfo.InvariantCulture, "{0:" + new String('0', _digits) + "}", Range(value));
         edNumber.Text = val_str;
     }
 
@@ -32,7 +33,7 @@ public partial class NumberEdit : UserControl
     {
         try
         {
-            return double.Parse(edNumber.Text);
+            return double.Parse(edNumber.Text, CultureInfo.InvariantCulture);
         }
         catch
         {
@@ -120,7 +121,7 @@ public partial class NumberEdit : UserControl
         double val;
         try
         {
-            val = double.Parse(edNumber.Text);
+            val = double.Parse(edNumber.Text, CultureInfo.InvariantCulture);
         }
         catch
         {
