@@ -234,6 +234,7 @@ namespace P2P
             var queue = new ConcurrentQueue<P2PShared.P2PFileInfo>(files);
             long total = Math.Max(1, files.Sum(f => f.size));
             int sentFiles = 0;
+            bool failed = false;
             var connections = new List<TcpClient> { control };
             for (int i = 1; i < Math.Min(m_connectionsPerPlayer, files.Count); i++)
             {
@@ -252,12 +253,20 @@ namespace P2P
                         m_owner.FileCompleteCallback(player, file.path);
                         m_owner.ProgressCallback(player, (int)(sent * 100 / total), Interlocked.Increment(ref sentFiles) + " of " + files.Count + " files");
                     }
+                    else
+                    {
+                        failed = true;
+                    }
                 }
                 if (connection != control)
                 {
                     connection.Dispose();
                 }
             }));
+            if (failed)
+            {
+                throw new IOException("Not every file could be sent to the player.");
+            }
         }
 
         private async Task<bool> SendFileAsync(P2PShared.P2PPlayer player, NetworkStream stream, P2PShared.P2PFileInfo file)
