@@ -124,12 +124,14 @@ namespace ZenmeLio.Data
       settings.server = player.settings.server;
       settings.port = player.settings.port;
       settings.portRS = player.settings.portRS;
+      settings.portP2P = player.settings.portP2P;
       settings.backupEnabled = player.settings.backupEnabled;
       settings.backupId = settings.backupEnabled ? parentGroup.parentData.UniquePlayerId(settings.id, group) : "";
       settings.originalBackupId = settings.backupId;
       settings.backupServer = player.settings.backupServer;
       settings.backupPort = player.settings.backupPort;
       settings.backupPortRS = player.settings.backupPortRS;
+      settings.backupPortP2P = player.settings.backupPortP2P;
       settings.sync = player.settings.sync;
       settings.cmsPlaylistColWidth = player.settings.cmsPlaylistColWidth;
       settings.mappingsEnabled = player.settings.mappingsEnabled;
@@ -139,7 +141,7 @@ namespace ZenmeLio.Data
       outputs = new List<COutputData>();
       foreach (COutputData outputData in player.outputs)
       {
-        COutputData newOutput = new COutputData(player, outputData);
+        COutputData newOutput = new COutputData(this, outputData);
         outputs.Add(newOutput);
       }
       monitors = new List<CMonitorData>();
@@ -226,7 +228,7 @@ namespace ZenmeLio.Data
       outputs.Clear();
       foreach (COutputData outputData in player.outputs)
       {
-        COutputData newOutput = new COutputData(player, outputData);
+        COutputData newOutput = new COutputData(this, outputData);
         outputs.Add(newOutput);
       }
       monitors.Clear();
@@ -821,7 +823,7 @@ namespace ZenmeLio.Data
         double distPrimary = 0;
         COutputData primaryData = null;
         double tolerance = SnapPixels / scale;
-        Bounds outputsBounds = GetOutputsBounds();
+        Bounds outputsBounds = GetOutputsBounds() ?? new Bounds(0, 0, 0, 0);
         Rect movedRect = moved.settings.rect();
         movedRect.X += outputsBounds.left;
         movedRect.Y += outputsBounds.top;
@@ -872,7 +874,7 @@ namespace ZenmeLio.Data
         double distPrimary = 0;
         CSliceSourceData primaryData = null;
         double tolerance = SnapPixels / scale;
-        Bounds outputsBounds = GetOutputsBounds();
+        Bounds outputsBounds = GetOutputsBounds() ?? new Bounds(0, 0, 0, 0);
         Rect movedRect = moved.settings.rect();
         movedRect.X += outputsBounds.left;
         movedRect.Y += outputsBounds.top;
