@@ -22,6 +22,7 @@ namespace ZenmeLio.Controls.Polygons
             InitializeComponent();
             monitorData = _monitorData;
             workCanvas = _workCanvas;
+            oldMonitorPoint = new Point(monitorData.settings.x, monitorData.settings.y);
 
             setPosition((double)monitorData.settings.x, (double)monitorData.settings.y, (double)monitorData.settings.w, (double)monitorData.settings.h, 0, false, false);
             setColour(CThemes.getColourMonitor(false));
@@ -38,7 +39,6 @@ namespace ZenmeLio.Controls.Polygons
             Point oldPoint = new(oldMonitorPoint.X, oldMonitorPoint.Y);
             if (monitorData != null)
             {
-                oldMonitorPoint = new Point(monitorData.settings.x, monitorData.settings.y);
                 monitorData.settings.x = (int)Math.Round(getTopLeft().X);
                 monitorData.settings.y = (int)Math.Round(getTopLeft().Y);
                 monitorData.settings.w = (int)Math.Round(getSize().Width);
@@ -57,6 +57,7 @@ namespace ZenmeLio.Controls.Polygons
                 }
             }
 
+            oldMonitorPoint = new Point(monitorData.settings.x, monitorData.settings.y);
             workCanvas.alignSlicegroupPolysToMonitor(monitorData.settings.number, oldPoint);
             base.onChanged(gripType);
         }
