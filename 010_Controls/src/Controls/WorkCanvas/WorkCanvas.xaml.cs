@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Timers;
 using Window = System.Windows.Window;
 using System.Collections.Generic;
+using System.Linq;
 using ZenmeLio.Controls.Polygons;
 using BraraRia.Configuration;
 using ZenmeLio.Controls.General;
@@ -264,7 +265,7 @@ namespace ZenmeLio.Controls.WorkCanvas
                 workCanvasPoint.Y -= bounds.top;
             }
 
-            return new Rect(workCanvasPoint.X, workCanvasPoint.Y, workCanvasPoint.X, workCanvasPoint.Y);
+            return new Rect(workCanvasPoint, workCanvasPoint);
         }
 
         public void refresh()
@@ -930,7 +931,7 @@ namespace ZenmeLio.Controls.WorkCanvas
         public void selectMonitor(int index)
         {
             int idx = 0;
-            foreach (BasePoly poly in polyList)
+            foreach (BasePoly poly in polyList.OfType<BasePoly>())
             {
                 if (poly is CMonitorPoly)
                 {
