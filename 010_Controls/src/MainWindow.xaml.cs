@@ -368,7 +368,8 @@ namespace ZenmeLio
 
                 if (result == MessageBoxResult.Yes)
                 {
-                    if (data.Save(false, false, user.isAdmin(), point2Point).Cancelled == false)
+                    e.Cancel = data.Save(false, false, user.isAdmin(), point2Point).Cancelled;
+                    if (e.Cancel == false)
                     {
                         alertsManager.Save();
                         point2Point.Advanced_Save(false);
