@@ -24,6 +24,8 @@ namespace ZenmeLio.Controls
         public bool mouseMovingDown = false;
 
         private GridLength? originalLineRowHeight = null;
+        private int lastPolyCount = -1;
+        private object lastCanvasType = null;
 
         public PolyListControl()
         {            
@@ -52,13 +54,15 @@ namespace ZenmeLio.Controls
                 return;
             }
 
-            if (this.workCanvas != null && _workCanvas == this.workCanvas && _workCanvas.getPolyList().Count == this.workCanvas.getPolyList().Count && _workCanvas.getCanvasType() == this.workCanvas.getCanvasType() && (_workCanvas.editorScreen.selectedPoly == this.selectedPoly))
+            if (this.workCanvas != null && _workCanvas == this.workCanvas && _workCanvas.getPolyList().Count == this.lastPolyCount && object.Equals(_workCanvas.getCanvasType(), this.lastCanvasType) && (_workCanvas.editorScreen.selectedPoly == this.selectedPoly))
             {
                 return;
             }
 
             this.workCanvas = _workCanvas;
             this.selectedPoly = this.workCanvas.editorScreen.selectedPoly;
+            this.lastPolyCount = this.workCanvas.getPolyList().Count;
+            this.lastCanvasType = this.workCanvas.getCanvasType();
             
             this.populate();
         }
