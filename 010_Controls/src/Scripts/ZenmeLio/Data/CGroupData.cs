@@ -14,6 +14,10 @@ namespace ZenmeLio.Data
             name = group.name;
             originalName = name;
             cmsPlaylistRowHeight = group.cmsPlaylistRowHeight;
+            latitude = group.latitude;
+            longitude = group.longitude;
+            cmsUpdatedByEditor = group.cmsUpdatedByEditor;
+            visualisationNode = group.visualisationNode;
             foreach (CPlayerData _playerData in group)
             {
                 CPlayerData playerData;
@@ -91,7 +95,7 @@ namespace ZenmeLio.Data
             else
             {
                 int index = IndexOf(playerInsertAfter);
-                Insert(index, playerNew);
+                Insert(index + 1, playerNew);
             }
 
             return true;
