@@ -77,7 +77,7 @@ namespace ZenmeLio.Data
             else
             {
                 int index = IndexOf(overlayInsertAfter);
-                Insert(index, overlayNew);
+                Insert(index + 1, overlayNew);
             }
 
             return true;
