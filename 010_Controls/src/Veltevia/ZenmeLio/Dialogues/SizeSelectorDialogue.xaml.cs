@@ -94,6 +94,7 @@ namespace ZenmeLio.Dialogues
             {
                 ignoreChanges = true;
                 cbSize.SelectedIndex = cbSize.Items.Count - 1;
+                ignoreChanges = false;
             }
         }
     }
