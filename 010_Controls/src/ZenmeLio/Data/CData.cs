@@ -951,10 +951,10 @@ namespace ZenmeLio.Data
                     nodeSlice.SetAttribute("desty", XmlConvert.ToString(slice.settings.destY));
                     nodeSlice.SetAttribute("destw", XmlConvert.ToString(slice.settings.destW));
                     nodeSlice.SetAttribute("desth", XmlConvert.ToString(slice.settings.destH));
-                    nodeSlice.SetAttribute("tl", slice.settings.V0.X.ToString() + "," + slice.settings.V0.Y.ToString());
-                    nodeSlice.SetAttribute("tr", slice.settings.V1.X.ToString() + "," + slice.settings.V1.Y.ToString());
-                    nodeSlice.SetAttribute("br", slice.settings.V2.X.ToString() + "," + slice.settings.V2.Y.ToString());
-                    nodeSlice.SetAttribute("bl", slice.settings.V3.X.ToString() + "," + slice.settings.V3.Y.ToString());
+                    nodeSlice.SetAttribute("tl", slice.settings.V0.X.ToString(CultureInfo.InvariantCulture) + "," + slice.settings.V0.Y.ToString(CultureInfo.InvariantCulture));
+                    nodeSlice.SetAttribute("tr", slice.settings.V1.X.ToString(CultureInfo.InvariantCulture) + "," + slice.settings.V1.Y.ToString(CultureInfo.InvariantCulture));
+                    nodeSlice.SetAttribute("br", slice.settings.V2.X.ToString(CultureInfo.InvariantCulture) + "," + slice.settings.V2.Y.ToString(CultureInfo.InvariantCulture));
+                    nodeSlice.SetAttribute("bl", slice.settings.V3.X.ToString(CultureInfo.InvariantCulture) + "," + slice.settings.V3.Y.ToString(CultureInfo.InvariantCulture));
                     nodeSlice.SetAttribute("perspective", slice.settings.perspectiveCorrection ? "1" : "0");
 
                     n++;
@@ -1198,6 +1198,9 @@ namespace ZenmeLio.Data
                             // each group
                             foreach (CSliceData s in g)
                             {
+                                if (s.sliceSource == null)
+                                    continue;
+
                                 Rect rect = new Rect(g.settings.offsetX, g.settings.offsetY, s.settings.destW, s.settings.destH);
 
                                 Point monOrigin = player.getMonitorOrigin(g.settings.monitor);
