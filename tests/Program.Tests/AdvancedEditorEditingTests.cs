@@ -157,9 +157,8 @@ namespace Program.Tests
         public void ShortcutsReloadFromTheirFileAndMatchDigitsOnEitherKeypad()
         {
             using var dir = new TempDir();
-            var shortcuts = new CEventKeyboardShortcuts(dir.Path + "/", null, "");
             string error = "";
-            shortcuts.load(ref error);
+            var shortcuts = new CEventKeyboardShortcuts(dir.Path + "/", null, ref error);
             Assert.NotEqual("", error);
 
             File.WriteAllText(dir.File(CConfigs.eventsKeyboardShortcutsFile), "<shortcuts><shortcut name=\"Ads\" modifier1=\"0\" modifier2=\"0\" key=\"" + (int)Key.D1 + "\"/>"

@@ -78,10 +78,11 @@ namespace Program.Tests
 
             bool loaded = false;
             CPlaylistGroups playlistGroups = LoadPlaylists(groups, ref loaded);
-            var schedule = new CSchedule(groups, new CUser(null) { name = "Ann" }, playlistGroups, "");
-            var shortcuts = new CEventKeyboardShortcuts(CConfigs.projectMediaRoot, null, "");
+            string error = "";
+            var schedule = new CSchedule(groups, new CUser(null) { name = "Ann" }, playlistGroups, ref error);
+            var shortcuts = new CEventKeyboardShortcuts(CConfigs.projectMediaRoot, null, ref error);
 
-            Assert.True(groups.tcpMode && loaded);
+            Assert.True(groups.tcpMode && loaded && error == "");
             Assert.Equal(("P1", "P2B"), (groups.getSyncPlayerId("Lobby"), groups.FindGroup("Lobby")[1].backupId));
             Assert.Equal("abc", playlistGroups.playersHash);
             var morning = playlistGroups.FindGroup("Lobby").FindPlaylist("Morning");
@@ -93,6 +94,10 @@ namespace Program.Tests
             Assert.Equal((12, 10), (morning.defaultRowDuration, playlistGroups.FindGroup("Lobby").FindPlaylist("Adverts").defaultRowDuration));
             Assert.Equal(("Evening", true, "Adverts"), (schedule[0].name, schedule[0].playOnce, schedule[0].getActionPlaylist("Lobby")));
             Assert.Equal(("Ads", "Ctrl+A", "Lobby = Adverts"), (shortcuts[0].name, shortcuts[0].ShortcutStr(), shortcuts[0].ActionsStr()));
+
+            File.WriteAllText(CConfigs.projectXMLDir + "playlist.sched", "<events>");
+            new CSchedule(groups, new CUser(null), playlistGroups, ref error);
+            Assert.NotEqual("", error);
         }
 
         [Fact]

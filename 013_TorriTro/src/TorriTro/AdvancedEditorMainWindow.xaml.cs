@@ -491,7 +491,7 @@ namespace TorriTro
       {
         Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "Creating schedule");
         error = "";
-        m_schedule = new BraraRia.Classes.CSchedule(groups, user, playlistGroups, error);
+        m_schedule = new BraraRia.Classes.CSchedule(groups, user, playlistGroups, ref error);
         if (!String.IsNullOrEmpty(error))
         {
           Log(BraraRia.Classes.Logger.LOG_GENERIC_ERROR, "Schedule creation error: " + error);
@@ -502,7 +502,7 @@ namespace TorriTro
       {
         Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "Creating Event keyboard shortcuts");
         error = "";
-        eventKeyboardShortcuts = new CEventKeyboardShortcuts(projectMediaRoot + "Never Send\\", this, error);
+        eventKeyboardShortcuts = new CEventKeyboardShortcuts(projectMediaRoot + "Never Send\\", this, ref error);
         if (!String.IsNullOrEmpty(error))
         {
           Log(BraraRia.Classes.Logger.LOG_GENERIC_ERROR, "Event keyboard shortcuts creation error: " + error);

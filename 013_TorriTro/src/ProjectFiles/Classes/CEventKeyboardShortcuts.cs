@@ -19,7 +19,7 @@ namespace BraraRia
         string fileName;
         string hashString		= "";
 		
-		public CEventKeyboardShortcuts(string _dataDir, AdvancedEditorMainWindow _owner, string error)
+		public CEventKeyboardShortcuts(string _dataDir, AdvancedEditorMainWindow _owner, ref string error)
 		{
             owner = _owner;
             fileName = _dataDir + CConfigs.eventsKeyboardShortcutsFile;

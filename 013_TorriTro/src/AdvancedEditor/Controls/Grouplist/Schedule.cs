@@ -103,16 +103,16 @@ public class CSchedule : List<CEvent>
     private string _hashString = "";
     private CUser _user;
 
-    public CSchedule(CGroups groups, CUser user, BraraRia.Playlist.CPlaylistGroups playlistGroups, string error)
+    public CSchedule(CGroups groups, CUser user, BraraRia.Playlist.CPlaylistGroups playlistGroups, ref string error)
     {
         _groups = groups;
         _playlistGroups = playlistGroups;
         _user = user;
         _fileName = "playlist.sched";
-        Load(error);
+        Load(ref error);
     }
 
-    public void Load(string error)
+    public void Load(ref string error)
     {
         // find file
         Clear();
