@@ -28,6 +28,8 @@ namespace BraraRia.Controls.General
 			string duration = "";
 			string version = "";
 
+			try
+			{
 			if (File.Exists(fileName))
 			{
 				ShellFile shellFile = ShellFile.FromFilePath(fileName);
@@ -69,6 +71,11 @@ namespace BraraRia.Controls.General
 					Int64 durationMs = Convert.ToInt64(shellFile.Properties.GetProperty(SystemProperties.System.Media.Duration).ValueAsObject) / 10000 / 1000;
 					duration = isWidget ? "" : Utils.durationString(durationMs);
 				}
+			}
+			}
+			catch (Exception)
+			{
+				// File details could not be read; report what was gathered.
 			}
 
 			if (callback != null)
