@@ -215,7 +215,7 @@ namespace Program.Tests
             CConfigs.UpdatesURL = "http://127.0.0.1:" + port + "/check";
             var queries = new ConcurrentQueue<string>();
             var answers = new Queue<(int code, string body)>(new[] { (200, "{\"status\":0,\"url\":\"http://127.0.0.1/setup\",\"releasenumber\":7}"),
-                (200, "{\"status\":3,\"url\":\"\",\"releasenumber\":7}"), (404, "") });
+                (200, "{\"status\":3,\"url\":\"\",\"releasenumber\":7}"), (404, ""), (200, "<html>") });
             _ = Task.Run(() =>
             {
                 while (answers.Count > 0)
@@ -236,6 +236,7 @@ namespace Program.Tests
             Assert.Equal("Support has expired", (await updates.check()).error);
             CUpdates.UpdateCheckResult missing = await updates.check();
             Assert.Equal((false, "Licence key not found [404]"), (missing.updatesAvaiable, missing.error));
+            Assert.StartsWith("Exception: ", (await updates.check()).error);
         }
 
         public void Dispose()

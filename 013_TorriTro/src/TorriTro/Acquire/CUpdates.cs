@@ -68,7 +68,7 @@ namespace BraraRia.Shared
                             return new UpdateCheckResult(false, "Server error [" + ((int)result.StatusCode).ToString() + "]", m_releaseNumber, m_newReleaseNumber);
                     }
                 }
-                catch (HttpRequestException e)
+                catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is System.Text.Json.JsonException)
                 {
                     return new UpdateCheckResult(false, "Exception: " + e.Message, m_releaseNumber, m_newReleaseNumber);
                 }
