@@ -153,6 +153,22 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AMessageSplitAcrossTwoReadsArrivesWhole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var tcp = new TCP(Groups(true, ((IPEndPoint)listener.LocalEndpoint).Port), CConfigs.playerPort, m_received.Add, false, 1, 1, m_logger);
+            using TcpClient player = listener.AcceptTcpClient();
+            byte[] text = Encoding.ASCII.GetBytes("PLAYER_STATUS:P1,INFO,100,Auto,100,Auto,Playing");
+            player.GetStream().Write([(byte)text.Length, 0, .. text[..10]]);
+            Thread.Sleep(300);
+            player.GetStream().Write(text, 10, text.Length - 10);
+
+            Assert.Equal(Encoding.ASCII.GetString(text), Received("PLAYER_STATUS"));
+            listener.Stop();
+        }
+
+        [Fact]
         public void APlaylistSwitchedWhileThePlayerIsAwayReachesItWhenItComesUp()
         {
             int port = FreePort(SocketType.Stream);

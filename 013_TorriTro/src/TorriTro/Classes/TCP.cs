@@ -103,7 +103,12 @@ namespace BraraRia.Classes
                                 byte[] buffer = new byte[bytesToReceive];
                                 string data = String.Empty;
 
-                                if (stream.Read(buffer, 0, buffer.Length) > 0)
+                                int bytesRead = 0;
+                                int n = 0;
+                                while (bytesRead < buffer.Length && (n = stream.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0)
+                                    bytesRead += n;
+
+                                if (bytesRead > 0 && bytesRead == buffer.Length)
                                 {
                                     data = Encoding.ASCII.GetString(buffer, 0, bytesToReceive);
                                     if (messageDataCallback != null)
