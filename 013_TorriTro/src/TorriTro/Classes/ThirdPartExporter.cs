@@ -67,7 +67,7 @@ namespace BraraRia.Classes
             using(NetworkStream stream = client.GetStream())
             {
                 byte[] buffer2 = new byte[2];
-                if(stream.Read(buffer2, 0, buffer2.Length) == 2)
+                if(await stream.ReadAsync(buffer2, 0, buffer2.Length) == 2)
                 {
                     int bytesToReceive = buffer2[1] << 8 | buffer2[0];
                     byte[] buffer = new byte[bytesToReceive];
