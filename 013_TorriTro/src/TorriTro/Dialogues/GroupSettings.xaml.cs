@@ -114,7 +114,7 @@ namespace TorriTro.Dialogues
             string newDayVis = cbDayDome.SelectedIndex < 1 ? "" : group.visualisation.visualisationFolder + @"daydome\" + cbDayDome.SelectedItem.ToString();
             string newNightVis = cbNightDome.SelectedIndex < 1 ? "" : group.visualisation.visualisationFolder + @"nightdome\" + cbNightDome.SelectedItem.ToString();
             string newCloudsVis = cbClouds.SelectedIndex < 1 ? "" : group.visualisation.visualisationFolder + @"clouds\" + cbClouds.SelectedItem.ToString();
-            if ((!string.IsNullOrEmpty(modelName) && modelFilesToImport.Count > 0) || newDayVis != group.visualisation.day.dome || newNightVis != group.visualisation.night.dome || newCloudsVis != group.visualisation.clouds)
+            if (group != null && ((!string.IsNullOrEmpty(modelName) && modelFilesToImport.Count > 0) || newDayVis != group.visualisation.day.dome || newNightVis != group.visualisation.night.dome || newCloudsVis != group.visualisation.clouds))
             {
                 if (HintBox.Show("Previs changes require this group's settings to be saved immediately.\n\nContinue?", "Previsualisation", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                     return;
@@ -172,6 +172,8 @@ namespace TorriTro.Dialogues
                             {
                                 foreach (ZipArchiveEntry entry in archive.Entries)
                                 {
+                                    if (string.IsNullOrEmpty(entry.Name))
+                                        continue;
                                     entry.ExtractToFile(CConfigs.projectMediaRoot + visDir + Path.GetFileName(entry.Name), true);
                                     copiedFiles.Add(entry.Name);
                                 }
