@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -29,7 +30,7 @@ namespace BraraRia.Controls
         public void SetValue(double value)
         {
             string formatString = string.Format("{{0:{0}}}", new string('0', _digits));
-            string formatValue = string.Format(formatString, Range(value));
+            string formatValue = string.Format(CultureInfo.InvariantCulture, formatString, Range(value));
             edNumber.Text = formatValue;
         }
 
@@ -37,7 +38,7 @@ namespace BraraRia.Controls
         {
             try
             {
-                return double.Parse(edNumber.Text);
+                return double.Parse(edNumber.Text, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -165,7 +166,7 @@ namespace BraraRia.Controls
             double no;
             try
             {
-                no = double.Parse(edNumber.Text);
+                no = double.Parse(edNumber.Text, CultureInfo.InvariantCulture);
             }
             catch
             {
