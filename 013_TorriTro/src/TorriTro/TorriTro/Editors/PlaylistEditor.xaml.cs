@@ -1011,7 +1011,7 @@ namespace TorriTro.Editors
                 sbFilter.Visibility = Visibility.Visible;
                 btnNewFolder.Visibility = Visibility.Visible;
                 btnImportMedia.Visibility = Visibility.Visible;
-                btnDeleteMedia.Visibility = Visibility.Visible;
+                btnDeleteMedia.Visibility = owner != null && owner.user.isAdmin() ? Visibility.Visible : Visibility.Collapsed;
                 mediaSelector.allowFolders = true;
                 mediaSelector.ChangeRootDir(CConfigs.projectMediaDir);
             }
