@@ -138,12 +138,12 @@ namespace TorriTro.Dialogues
         {
             if (!ignoreChanges)
             {
+                setMessageBox();
+
                 if (cbMessages.SelectedIndex == cbMessages.Items.Count - 1)
                 {
-                    networkMessage.message = "";
+                    tbMessage.Text = "";
                 }
-
-                setMessageBox();
 
                 setEnablements();
             }
