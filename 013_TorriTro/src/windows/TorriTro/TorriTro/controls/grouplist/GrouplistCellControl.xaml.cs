@@ -448,6 +448,7 @@ namespace TorriTro.Controls.Grouplist {
           deployIconSpin.Begin(deployIcon, true);
           deployIconSpinTimer.Start();
         } else {
+          deployIconSpinTimer.Stop();
           StopDeployIconSpin(null, null);
         }
       }
