@@ -25,7 +25,7 @@ namespace BraraRia
 
             // =============================================================================================
             //! Loads the users file (null: users.xml in the shared folder). Without a file there is only the
-            //! default user: an administrator with no password.
+            //! default user: an administrator with no password. A file that can't be read gives no user.
             // =============================================================================================
             public void load(string _fileName)
             {
@@ -39,6 +39,11 @@ namespace BraraRia
                     {
                         Add(new CUser(node));
                     }
+                }
+                catch when (File.Exists(m_fileName))
+                {
+                    Clear();
+                    return;
                 }
                 catch
                 {

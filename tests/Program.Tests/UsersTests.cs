@@ -60,6 +60,10 @@ namespace Program.Tests
             CUser user = users.defaultUserOnly();
             Assert.NotNull(user);
             Assert.True(user.isAdmin() && user.getConfigurationAllowed() && user.getProjectManagementAllowed());
+
+            File.WriteAllText(dir.File("users.xml"), "<users><user name=\"Ann\"");
+            users.load(dir.File("users.xml"));
+            Assert.Null(users.defaultUserOnly() ?? users.getUser(CUsers.DEFAULT_USER_NAME, "", false));
         }
 
         [Fact]
