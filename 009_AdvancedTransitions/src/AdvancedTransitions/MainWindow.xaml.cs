@@ -13,6 +13,7 @@ namespace AdvancedTransitions
     public partial class MainWindow : Window
     {
         CConfigs m_configs;
+        int m_shownSeconds;
 
         public MainWindow()
         {
@@ -74,7 +75,8 @@ namespace AdvancedTransitions
 
             m_configs = new CConfigs(mediaRoot, configFile);
 
-            neDuration.SetValue(m_configs.duration / 1000);
+            m_shownSeconds = Math.Max(1, (m_configs.duration + 500) / 1000);
+            neDuration.SetValue(m_shownSeconds);
             edColour.Text = m_configs.colour;
             switch(m_configs.fxaa)
             {
@@ -116,7 +118,11 @@ namespace AdvancedTransitions
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            m_configs.duration = (int)neDuration.GetValue() * 1000;
+            int seconds = (int)neDuration.GetValue();
+            if (seconds != m_shownSeconds)
+            {
+                m_configs.duration = seconds * 1000;
+            }
             m_configs.colour = edColour.Text;
             switch(sFXAA.Value)
             {

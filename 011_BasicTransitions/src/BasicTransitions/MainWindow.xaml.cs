@@ -11,6 +11,7 @@ namespace BasicTransitions
     public partial class MainWindow : Window
     {
         CConfigs m_configs = null;
+        int m_shownSeconds;
 
         public MainWindow()
         {
@@ -56,7 +57,8 @@ namespace BasicTransitions
             }
 
             m_configs = new CConfigs(medIndex, ConfigFile);
-            numDuration.SetValue(m_configs.duration / 1000);
+            m_shownSeconds = Math.Max(1, (m_configs.duration + 500) / 1000);
+            numDuration.SetValue(m_shownSeconds);
             edColour.Text = m_configs.colour;
             SelectByTag(cbEffect, m_configs.effect);
             SelectByTag(cbDirection, m_configs.direction);
@@ -75,7 +77,11 @@ namespace BasicTransitions
                 MessageBox.Show("Please enter a valid colour in this RGB format: #RRGGBB", "Error");
                 return;
             }
-            m_configs.duration = (int)numDuration.GetValue() * 1000;
+            int seconds = (int)numDuration.GetValue();
+            if (seconds != m_shownSeconds)
+            {
+                m_configs.duration = seconds * 1000;
+            }
             m_configs.colour = edColour.Text;
             m_configs.effect = GetSelectTag(cbEffect);
             m_configs.direction = GetSelectTag(cbDirection);
