@@ -523,7 +523,7 @@ namespace TorriTro
       {
         if ((saveToNormalizeGroups || playersHashDiffers || !playlistsNotFound))
         {
-          if (playlistsNotFound)
+          if (!playlistsNotFound)
           {
             Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "Save required at start due to no playlists found");
           }
