@@ -473,13 +473,13 @@ namespace TorriTro
         Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "UPD sender/listener created");
       }
 
-      bool playlistsNotFound = false;
+      bool playlistsLoaded = false;
       bool playersHashDiffers = false;
       if (!user.isViewer())
       {
         Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "Creating playlist groups");
         error = "";
-        playlistGroups = new CPlaylistGroups(BraraRia.Configuration.CConfigs.projectXMLDir, groups, overlays, m_licence.IsPro(), ref error, ref playlistsNotFound);
+        playlistGroups = new CPlaylistGroups(BraraRia.Configuration.CConfigs.projectXMLDir, groups, overlays, m_licence.IsPro(), ref error, ref playlistsLoaded);
         if (!String.IsNullOrEmpty(error))
         {
           Log(BraraRia.Classes.Logger.LOG_GENERIC_ERROR, "Playlist group creation error: " + error);
@@ -521,9 +521,9 @@ namespace TorriTro
       // Save on some conditions only (i.e. if groups are different)
       if (groups.Count > 0)
       {
-        if ((saveToNormalizeGroups || playersHashDiffers || !playlistsNotFound))
+        if ((saveToNormalizeGroups || playersHashDiffers || !playlistsLoaded))
         {
-          if (!playlistsNotFound)
+          if (!playlistsLoaded)
           {
             Log(BraraRia.Classes.Logger.LOG_GENERIC_INFO, "Save required at start due to no playlists found");
           }
@@ -543,7 +543,7 @@ namespace TorriTro
           }
           else
           {
-            if (!playlistsNotFound)
+            if (!playlistsLoaded)
             {
               prompt2 = "No playlists found. Would you like to save the default playlists and continue?";
             }
@@ -1581,8 +1581,8 @@ namespace TorriTro
       // Now save playlist version for player only writing all files
       // As 2 separate routinss we still working with the editor version
       string error = "";
-      bool playlistsNotFound = false;
-      CPlaylistGroups playlistGroupsForPlayer = new CPlaylistGroups(projectXMLDir, groups, overlays, m_licence.IsPro(), ref error, ref playlistsNotFound);
+      bool playlistsLoaded = false;
+      CPlaylistGroups playlistGroupsForPlayer = new CPlaylistGroups(projectXMLDir, groups, overlays, m_licence.IsPro(), ref error, ref playlistsLoaded);
       bool isOk = String.IsNullOrEmpty(error);
       if (isOk)
       {
