@@ -541,7 +541,7 @@ namespace GalmeVex
             helpersRoot = CDatabaseUtils.PathHack(helpersRoot);
             string startStr = "Default.aqs";
             string ooostr = CDatabaseUtils.PathHack(acquirePath + @"gfx\ooo.jpg");
-            string stillTheUrstr = CDatabaseUtils.PathHack(acquirePath + @"gfx\RUST.jpg");
+            string stillThereStr = CDatabaseUtils.PathHack(acquirePath + @"gfx\RUST.jpg");
             string noPageStr = CDatabaseUtils.PathHack(acquirePath + @"gfx\RUST.jpg");
             int startMode = 2;
             int noPageMode = 0;
@@ -560,7 +560,7 @@ namespace GalmeVex
 
             string query = "insert into projects(parentproject,scansound,guid,name,media,scripts,helpers,startstr,ooostr,nopagestr,stilltherestr,startmode,nopagemode,stilltheremode,pagenotfoundtime,stilltheretime,transtime,projectsize,checkprojectsize,productwidth,productheight,scansoundalways,notes,iconfile,miscsettings) values("+
                            parentID.ToString()+",\""+scanSound+"\",\""+GUID+"\",\""+escapeString(ref name)+"\",\""+mediaRoot+"\",\""+scriptsRoot+"\",\""+helpersRoot+"\",\""+startStr+"\",\""+ooostr+"\",\""+noPageStr+"\",\""+
-                           stillTheUrstr+"\","+startMode.ToString()+","+noPageMode.ToString()+","+stillThereMode.ToString()+","+pageNotFoundTime.ToString()+","+
+                           stillThereStr+"\","+startMode.ToString()+","+noPageMode.ToString()+","+stillThereMode.ToString()+","+pageNotFoundTime.ToString()+","+
                            stillThereTime.ToString()+","+transTime.ToString()+","+projectSize.ToString()+","+checkProjectSize.ToString()+","+productWidth.ToString()+","+
                            productHeight.ToString()+","+scanSoundAlways.ToString()+",\""+ note+ "\",\""+ iconFile+ "\","+miscSettings.ToString()+")";
             escapeString(ref query);
