@@ -422,9 +422,9 @@ namespace GalmeVex
             int stillTheresMode = 0;
             int pageNotFoundTime = 5;
             int stillTheresTime = 10;
-            int projectSize = 600;
+            int transTime = 600;
+            int projectSize = 0;
             int checkProjectSize = 0;
-            int noPageLoop = 0;
             int productWidth = 1920;
             int productHeight = 1080;
             int scanSoundAlways = 0;
@@ -449,9 +449,9 @@ namespace GalmeVex
                                     stillTheresMode.ToString() + "," +
                                     pageNotFoundTime.ToString() + "," +
                                     stillTheresTime.ToString() + "," +
+                                    transTime.ToString() + "," +
                                     projectSize.ToString() + "," +
                                     checkProjectSize.ToString() + "," +
-                                    noPageLoop.ToString() + "," +
                                     productWidth.ToString() + "," +
                                     productHeight.ToString() + "," +
                                     scanSoundAlways.ToString() + ",\"" +
