@@ -155,7 +155,7 @@ namespace Acquire
             {
                 var copyData = new COPYDATASTRUCT();
                 copyData.dwData = (IntPtr)COPYDATA_GETVARIABLE;
-                copyData.cbData = (int)variableName.Length * 2;
+                copyData.cbData = variableName.Length * 2;
 
                 copyData.lpData = Marshal.StringToHGlobalUni(variableName);
 
@@ -189,7 +189,7 @@ namespace Acquire
 
                 var copyData = new COPYDATASTRUCT();
                 copyData.dwData = (IntPtr)COPYDATA_BATCHSETVARIABLE;
-                copyData.cbData = (int)nameAndValue.Length * 2;
+                copyData.cbData = nameAndValue.Length * 2;
 
                 copyData.lpData = Marshal.StringToHGlobalUni(nameAndValue);
 

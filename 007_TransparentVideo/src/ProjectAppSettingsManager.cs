@@ -32,7 +32,7 @@ namespace Acquire
 
                 foreach (XmlElement player in players.SelectNodes("player"))
                 {
-                    if (XmlHelper.GetValue((XmlNode)player, "id", "").ToString() == playerID)
+                    if (XmlHelper.GetValue(player, "id", "").ToString() == playerID)
                     {
                         var settings = player["settings"];
                         if (settings == null)

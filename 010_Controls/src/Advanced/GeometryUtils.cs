@@ -123,7 +123,7 @@ namespace BraraRia
 
             if (snapDegrees > 0)
             {
-                angle = (int)(Math.Round((double)angle / snapDegrees) * snapDegrees);
+                angle = (int)(Math.Round(angle / snapDegrees) * snapDegrees);
             }
 
             return angle;

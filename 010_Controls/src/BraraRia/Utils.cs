@@ -687,7 +687,7 @@ namespace BraraRia
 
         public static string bytesToSizeString(ulong bytes)
         {
-            double kb = ((float)(bytes)) / 1024f;
+            double kb = bytes / 1024f;
             double mb = (kb / 1024.0f);
             double gb = (mb / 1024.0f);
             if (gb >= 1.0)

@@ -212,7 +212,7 @@ namespace MediaScroller
             if (mediaFile != null)
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                MoveRowToEnd((MediaFile)mediaFile);
+                MoveRowToEnd(mediaFile);
                 changed = true;
                 Mouse.OverrideCursor = null;
             }
@@ -243,7 +243,7 @@ namespace MediaScroller
             {
                 Mouse.OverrideCursor = Cursors.Wait;
                 MediaFile media = new MediaFile();
-                media.filename = Utils.baseFilename(((FileIcon)fileIcon).fileName);
+                media.filename = Utils.baseFilename(fileIcon.fileName);
                 if (row > -1)
                     m_configs.mediaFiles.Insert(row, media);
                 else
@@ -340,7 +340,7 @@ namespace MediaScroller
             Dispatcher.Invoke(new Action(() =>
             {
                 System.Drawing.Point cursorPos = System.Windows.Forms.Cursor.Position;
-                Point point = new Point((double)cursorPos.X, (double)cursorPos.Y);
+                Point point = new Point(cursorPos.X, cursorPos.Y);
                 MediaItem item = null;
                 if (panelMediaList.Children.Count > 0 && panelMediaList.Children[0] is MediaItem)
                 {

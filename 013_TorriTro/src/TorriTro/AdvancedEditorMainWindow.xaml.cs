@@ -889,10 +889,10 @@ namespace TorriTro
           finally
           {
             // Enable the UI again
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
               InteractionBlocker.Visibility = Visibility.Collapsed;
-            }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
           }
         }
       }
@@ -1601,7 +1601,7 @@ namespace TorriTro
       MessageBoxResult dialogResult = MessageBoxResult.Yes;
 
       // do not show to Viewer users
-      if ((int)user.level == (int)CUser.TUserLevel.ulViewer)
+      if (user.level == CUser.TUserLevel.ulViewer)
       {
         return dialogResult;
       }

@@ -114,7 +114,7 @@ namespace BraraRia.Dialogues
             this.Title = caption;
  
             this.lblTitle.Content = caption;
-            Acquire.Utils.SetFormattedTextBlockText((System.Windows.Controls.TextBlock)tbText, messageBoxText);
+            Acquire.Utils.SetFormattedTextBlockText(tbText, messageBoxText);
 
             lblFooter.Content = footer;
             lblFooter.Visibility = string.IsNullOrEmpty(footer) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;

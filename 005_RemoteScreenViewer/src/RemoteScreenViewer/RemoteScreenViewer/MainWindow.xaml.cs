@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             try
             {
                 overrideConfig.Load(overridePath);
-                XmlElement setupData = (XmlElement)overrideConfig["overrides"];
+                XmlElement setupData = overrideConfig["overrides"];
                 if (setupData != null)
                 {
                     playerName = Acquire.XmlHelper.GetValue(setupData, "playername", "");

@@ -480,7 +480,7 @@ namespace ZenmeLio.Controls.Polygons {
 
             // 0-1 looks like top
             int angle = (int)GeometryUtils.GetAngle(GeometryUtils.GetLineCenter(polygonControlPoints[0], polygonControlPoints[1]), center) - 90;
-            int angleInt = (int)(angle);
+            int angleInt = angle;
 
             int adjustedAngle = GeometryUtils.NormalizeAngle(angleInt, getSnapDegrees());
 

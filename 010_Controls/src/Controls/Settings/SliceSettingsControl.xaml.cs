@@ -47,7 +47,7 @@ namespace ZenmeLio.Controls.Settings
 			poly           = _poly;
 			lblMonitor.Visibility = editorScreen.playerData.monitors.Count > 0 ? Visibility.Visible : Visibility.Hidden;
 			neMonitor .Visibility = editorScreen.playerData.monitors.Count > 0 ? Visibility.Visible : Visibility.Hidden;
-			neMonitor .SetRange( 1.0, (double)editorScreen.playerData.monitors.Count );
+			neMonitor .SetRange( 1.0, editorScreen.playerData.monitors.Count );
 			sliceDataToControls();
 			IsEnabled    = !sliceGroupData.settings.cmsLocked;
 		}
@@ -180,7 +180,7 @@ namespace ZenmeLio.Controls.Settings
 						if( sender == neV2X || sender == neV2Y ) gripType = GripType.gripV2;
 						if( sender == neV3X || sender == neV3Y ) gripType = GripType.gripV3;
 						bool adjusted = false;
-						if( editorScreen!.monitorsWorkCanvas!.editorScreen.playerData.moveLockSliceGroupVertices( sliceGroupData, gripType, oldVertices, (System.Windows.Point?)null, ref adjusted ) )
+						if( editorScreen!.monitorsWorkCanvas!.editorScreen.playerData.moveLockSliceGroupVertices( sliceGroupData, gripType, oldVertices, null, ref adjusted ) )
 						{
 							if( adjusted )
 							{

@@ -1249,7 +1249,7 @@ namespace ZenmeLio.Data
                         c.Close();
 
                         RenderTargetBitmap rtb = new RenderTargetBitmap(monitor.settings.w, monitor.settings.h, 96, 96, PixelFormats.Pbgra32);
-                        rtb.Render((Visual)v);
+                        rtb.Render(v);
 
                         // copy one on to the other
                         context.DrawImage(rtb, new Rect(monitor.settings.x - bounds.left, monitor.settings.y - bounds.top, monitor.settings.w, monitor.settings.h));
@@ -1274,7 +1274,7 @@ namespace ZenmeLio.Data
                         string playerBackingFilename = m_monitorCardsDir + BraraRia.Utils.SafeFilename(group.name + "_" + player.settings.name + ".png");
 
                         RenderTargetBitmap rtb = new RenderTargetBitmap((int)bounds.width(), (int)bounds.height(), 96, 96, PixelFormats.Pbgra32);
-                        rtb.Render((Visual)visual);
+                        rtb.Render(visual);
 
                         FileStream file = new FileStream(playerBackingFilename, System.IO.FileMode.Create);
                         PngBitmapEncoder encoder = new PngBitmapEncoder();

@@ -26,25 +26,25 @@ namespace BraraRia.Controls.General
         private void bdrDay_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             double width = colMorning.ActualWidth + colDay.ActualWidth + colEvening.ActualWidth;
-            double pixMin=(double)MinsInDay/width;
-            if ((double)colMorning.MinWidth != (double)MinimumDayStartEnd / pixMin)
+            double pixMin=MinsInDay/width;
+            if ((double)colMorning.MinWidth != MinimumDayStartEnd / pixMin)
             {
-                colMorning.MinWidth = (double)MinimumDayStartEnd / pixMin;
+                colMorning.MinWidth = MinimumDayStartEnd / pixMin;
             }
 
-            if ((double)colEvening.MinWidth != (double)MinimumDayStartEnd / pixMin)
+            if ((double)colEvening.MinWidth != MinimumDayStartEnd / pixMin)
             {
-                colEvening.MinWidth = (double)MinimumDayStartEnd / pixMin;
+                colEvening.MinWidth = MinimumDayStartEnd / pixMin;
             }
 
-            colMorning.MaxWidth = (int)(Math.Ceiling(width - colEvening.ActualWidth - (double)MinimumDayStartEnd / pixMin));
-            colEvening.MaxWidth = (int)(Math.Ceiling(width - colMorning.ActualWidth - (double)MinimumDayStartEnd / pixMin));
+            colMorning.MaxWidth = (int)(Math.Ceiling(width - colEvening.ActualWidth - MinimumDayStartEnd / pixMin));
+            colEvening.MaxWidth = (int)(Math.Ceiling(width - colMorning.ActualWidth - MinimumDayStartEnd / pixMin));
             lblDayRange.Margin = new Thickness(lblA.ActualWidth + colMorning.ActualWidth + (colDay.ActualWidth - lblDayRange.ActualWidth) / 2, 0, 0, 0);
 
             double _dayStart=(int)(colMorning.ActualWidth*pixMin);
-            m_dayStart = (int)(Math.Ceiling(_dayStart / (double)MinuteResolution) * MinuteResolution);
+            m_dayStart = (int)(Math.Ceiling(_dayStart / MinuteResolution) * MinuteResolution);
             double _dayEnd = _dayStart + (int)(colDay.ActualWidth * pixMin);
-            m_dayEnd = (int)(Math.Ceiling(_dayEnd / (double)MinuteResolution) * MinuteResolution);
+            m_dayEnd = (int)(Math.Ceiling(_dayEnd / MinuteResolution) * MinuteResolution);
             if (m_dayEnd == MinsInDay)
             {
                 m_dayEnd--;
@@ -120,7 +120,7 @@ namespace BraraRia.Controls.General
             if (IsInitialized)
             {
                 double width = colMorning.ActualWidth + colDay.ActualWidth + colEvening.ActualWidth;
-                double pixMin = (double)MinsInDay / width;
+                double pixMin = MinsInDay / width;
                 colMorning.Width = new GridLength(m_dayStart / pixMin, GridUnitType.Star);
                 colEvening.Width = new GridLength((MinsInDay - m_dayEnd) / pixMin, GridUnitType.Star);
             }

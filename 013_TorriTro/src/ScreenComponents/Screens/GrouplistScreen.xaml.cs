@@ -228,7 +228,7 @@ namespace TorriTro.Editors
             panelGroups.Children.Clear();
             panelGroupItems.Children.Clear();
 
-            grid.ColumnDefinitions[0].Width = new GridLength((double)cellWidth, GridUnitType.Pixel);
+            grid.ColumnDefinitions[0].Width = new GridLength(cellWidth, GridUnitType.Pixel);
 
             // find the longest group
             int longest = 0;
@@ -374,7 +374,7 @@ namespace TorriTro.Editors
             panelGroups.Children.Clear();
             panelGroupItems.Children.Clear();
 
-            grid.ColumnDefinitions[0].Width = new GridLength((double)cellWidth, GridUnitType.Pixel);
+            grid.ColumnDefinitions[0].Width = new GridLength(cellWidth, GridUnitType.Pixel);
 
             // find the longest group
             int longest = 0;

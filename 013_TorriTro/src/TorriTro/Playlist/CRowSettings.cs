@@ -79,7 +79,7 @@ namespace BraraRia.Playlist
                     overlayId = XmlHelper.GetValue(node, "overlayid", "");
                 }
 
-                XmlElement nodeNetworkMessages = (XmlElement)node["networkMessages"];
+                XmlElement nodeNetworkMessages = node["networkMessages"];
                 if (nodeNetworkMessages != null)
                 {
                     foreach (XmlNode nodeNetworkMessage in nodeNetworkMessages.SelectNodes("message"))
@@ -91,7 +91,7 @@ namespace BraraRia.Playlist
                     }
                 }
 
-                XmlElement nodeSchedules = (XmlElement)node["schedules"];
+                XmlElement nodeSchedules = node["schedules"];
                 if (nodeSchedules != null)
                 {
                     foreach (XmlNode nodeSchedule in nodeSchedules.SelectNodes("schedule"))

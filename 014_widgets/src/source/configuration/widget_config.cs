@@ -67,7 +67,7 @@ namespace BraraRia.Configuration {
                     background = XmlHelper.GetValue(xmlSettings, "background", "");
                     pixelsPerSecond = XmlHelper.GetValue(xmlSettings, "pixelspersecond", 1.0);
                     vPosition = (ScrollerVPosition)XmlHelper.GetValue(xmlSettings, "vposition", (int)ScrollerVPosition.bottom);
-                    vPixels = XmlHelper.GetValue(xmlSettings, "vpixels", (int)0);
+                    vPixels = XmlHelper.GetValue(xmlSettings, "vpixels", 0);
                     externalSource = XmlHelper.GetValue(xmlSettings, "externalsource", "");
                     showBaseline = XmlHelper.GetValue(xmlSettings, "showbaseline", false);
                 }

@@ -24,7 +24,7 @@ namespace ZenmeLio.Controls.Polygons
             workCanvas = _workCanvas;
             oldMonitorPoint = new Point(monitorData.settings.x, monitorData.settings.y);
 
-            setPosition((double)monitorData.settings.x, (double)monitorData.settings.y, (double)monitorData.settings.w, (double)monitorData.settings.h, 0, false, false);
+            setPosition(monitorData.settings.x, monitorData.settings.y, monitorData.settings.w, monitorData.settings.h, 0, false, false);
             setColour(CThemes.getColourMonitor(false));
             setBorderColour(CThemes.getColourMonitor(true));
             enableRotate(false, CConfigs.stickRotate);

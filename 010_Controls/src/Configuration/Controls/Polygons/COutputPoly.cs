@@ -22,7 +22,7 @@ namespace ZenmeLio.Controls.Polygons
             outputData = _outputData;
             workCanvas = _workCanvas;
 
-            setPosition((double)outputData.settings.x, (double)outputData.settings.y, (double)outputData.settings.w, (double)outputData.settings.h, outputData.settings.rotate, false, false);
+            setPosition(outputData.settings.x, outputData.settings.y, outputData.settings.w, outputData.settings.h, outputData.settings.rotate, false, false);
             setColour(CThemes.getColourOutput(false));
             setBorderColour(CThemes.getColourOutput(true));
             setNegativeNotAllowed(true);

@@ -23,7 +23,7 @@ namespace ZenmeLio.Controls.Polygons
             media = _media;
             workCanvas = _workCanvas;
 
-            setPosition((double)media.x, (double)media.y, (double)media.w, (double)media.h, media.rotate, false, false);
+            setPosition(media.x, media.y, media.w, media.h, media.rotate, false, false);
             setColour(CThemes.getColourOverlayMedia(false));
             setBorderColour(CThemes.getColourOverlayMedia(true));
             setNegativeNotAllowed(false);

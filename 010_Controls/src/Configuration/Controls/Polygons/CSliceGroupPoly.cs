@@ -22,7 +22,7 @@ namespace ZenmeLio.Controls.Polygons
             sliceGroupData = _sliceGroupData;
             workCanvas = _workCanvas;
 
-            setPosition((double)sliceGroupData.settings.offsetX, (double)sliceGroupData.settings.offsetY, (double)sliceGroupData[0].settings.destW, (double)sliceGroupData[0].settings.destH, sliceGroupData.settings.rotate, false, false);
+            setPosition(sliceGroupData.settings.offsetX, sliceGroupData.settings.offsetY, sliceGroupData[0].settings.destW, sliceGroupData[0].settings.destH, sliceGroupData.settings.rotate, false, false);
             setColour(CConfigs.sliceColours[_sliceGroupData[0].sliceSource.settings.colourIndex]);
             setBorderColour(null);
 

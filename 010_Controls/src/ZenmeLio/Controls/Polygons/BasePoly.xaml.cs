@@ -239,7 +239,7 @@ namespace ZenmeLio.Controls.Polygons {
             originalPos.X = render.X;
             originalPos.Y = render.Y;
             originalAngle = rotate.Angle;
-            mouseDownPos = e.GetPosition((IInputElement)parent);
+            mouseDownPos = e.GetPosition(parent);
             onChanged(GripType.gripNone);
 
             CaptureMouse();
@@ -255,7 +255,7 @@ namespace ZenmeLio.Controls.Polygons {
             }
 
             if (IsMouseCaptured) {
-                Point pos = e.GetPosition((IInputElement)parent);
+                Point pos = e.GetPosition(parent);
 
                 if (mouseDownPos.X != pos.X || mouseDownPos.Y != pos.Y) {
                     render.X = originalPos.X + pos.X - mouseDownPos.X;
@@ -283,7 +283,7 @@ namespace ZenmeLio.Controls.Polygons {
             }
 
             ReleaseMouseCapture();
-            Point pos = e.GetPosition((IInputElement)parent);
+            Point pos = e.GetPosition(parent);
             if ((pos.X != mouseDownPos.X || pos.Y != mouseDownPos.Y) && movedCallback != null) { movedCallback(this, pos); }
         }
 
@@ -307,8 +307,8 @@ namespace ZenmeLio.Controls.Polygons {
             originalPos.Y = render.Y;
             originalAngle = rotate.Angle;
 
-            mouseDownAngle = GeometryUtils.GetAngle(new Point(rotate.CenterX, rotate.CenterY), e.GetPosition((IInputElement)parent));
-            mouseDownPos = e.GetPosition((IInputElement)parent);
+            mouseDownAngle = GeometryUtils.GetAngle(new Point(rotate.CenterX, rotate.CenterY), e.GetPosition(parent));
+            mouseDownPos = e.GetPosition(parent);
             onChanged(gripType);
 
             (sender as FrameworkElement)!.CaptureMouse();
@@ -323,7 +323,7 @@ namespace ZenmeLio.Controls.Polygons {
 
             if ((sender as FrameworkElement)!.IsMouseCaptured) {
                 if (sender == gripRTL || sender == gripRTR || sender == gripRBL || sender == gripRBR || sender == gripRS) { // rotating
-                    double angle = GeometryUtils.GetAngle(new Point(rotate.CenterX, rotate.CenterY), e.GetPosition((IInputElement)parent));
+                    double angle = GeometryUtils.GetAngle(new Point(rotate.CenterX, rotate.CenterY), e.GetPosition(parent));
                     double deltaAngle = mouseDownAngle - angle;
                     rotate.Angle = GeometryUtils.NormalizeAngle((int)Math.Round(originalAngle - deltaAngle), getSnapDegrees());
                     updateTopLeft();
@@ -331,7 +331,7 @@ namespace ZenmeLio.Controls.Polygons {
                     onChanged(gripType);
                 }
                 else { // resizing
-                    Point pos = e.GetPosition((IInputElement)parent);
+                    Point pos = e.GetPosition(parent);
                     Point centerTl = new Point(render.X + (Width / 2.0), render.Y + (Height / 2.0));
                     Point mdp = GeometryUtils.RotatePoint(mouseDownPos, centerTl, -rotate.Angle);
                     pos = GeometryUtils.RotatePoint(pos, centerTl, -rotate.Angle);

@@ -54,10 +54,10 @@ namespace ZenmeLio.Controls.Settings
                 ignoreChanges = true;
 
                 lblTitle.Content = "Monitor "+ Convert.ToString(monitorData.settings.number+1);
-                neX.SetValue((double)monitorData.settings.x);
-                neY.SetValue((double)monitorData.settings.y);
-                neWidth.SetValue((double)monitorData.settings.w);
-                neHeight.SetValue((double)monitorData.settings.h);
+                neX.SetValue(monitorData.settings.x);
+                neY.SetValue(monitorData.settings.y);
+                neWidth.SetValue(monitorData.settings.w);
+                neHeight.SetValue(monitorData.settings.h);
 
                 ignoreChanges = false;
             }

@@ -59,14 +59,14 @@ namespace ZenmeLio.Controls.Settings
 
                 Utils.setTextBoxTextAndResetUndo(tbName, outputData.settings.name);
 
-                neContentWidth.SetValue((double)outputData.settings.contentW);
-                neContentHeight.SetValue((double)outputData.settings.contentH);
+                neContentWidth.SetValue(outputData.settings.contentW);
+                neContentHeight.SetValue(outputData.settings.contentH);
                 cbCMSAllowAnySize.IsChecked = outputData.settings.cmsAllowAnyMediaSize;
                 cbCMSLinkSizes.IsChecked = outputData.settings.cmsLinkSizes;
-                neWidth.SetValue((double)outputData.settings.w);
-                neHeight.SetValue((double)outputData.settings.h);
-                neRotate.SetValue((double)outputData.settings.rotate);
-                neVolume.SetValue((double)outputData.settings.volume);
+                neWidth.SetValue(outputData.settings.w);
+                neHeight.SetValue(outputData.settings.h);
+                neRotate.SetValue(outputData.settings.rotate);
+                neVolume.SetValue(outputData.settings.volume);
                 cbCPUDecode.IsChecked = outputData.settings.cpuDecode==1;
 
                 cbFill.SelectedValue = outputData.settings.fill;

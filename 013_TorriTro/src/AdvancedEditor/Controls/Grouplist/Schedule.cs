@@ -34,8 +34,8 @@ public class CEvent
     {
         name = XmlHelper.GetValue(nodeEvent, "name", "");
         type = (CConfigs.EventType)XmlHelper.GetValue(nodeEvent, "type", 0);
-        fromDate = Utils.UnixToDateTime(XmlHelper.GetValue(nodeEvent, "fromDate", (int)0));
-        time = Utils.UnixToDateTime(XmlHelper.GetValue(nodeEvent, "time", (int)0));
+        fromDate = Utils.UnixToDateTime(XmlHelper.GetValue(nodeEvent, "fromDate", 0));
+        time = Utils.UnixToDateTime(XmlHelper.GetValue(nodeEvent, "time", 0));
         playOnce = XmlHelper.GetValue(nodeEvent, "playOnce", false);
         for (int day = 0; day < 7; day++)
             days.Add(XmlHelper.GetValue(nodeEvent, "day" + day.ToString(), false));

@@ -112,8 +112,8 @@ namespace TorriTro.Editors
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Point p = System.Windows.Input.Mouse.GetPosition((IInputElement)scrollPlaylist);
-                    if (p.Y < (double)(0))
+                    Point p = System.Windows.Input.Mouse.GetPosition(scrollPlaylist);
+                    if (p.Y < 0)
                     {
                         scrollPlaylist.LineUp();
                     }

@@ -220,12 +220,12 @@ namespace BraraRia
                 if (sourceCell != null)
                 {
                     if ((targetWidget.owner is CTransitionPresetsCellControl) &&
-                       ((sourceCell as CTransitionPresetsCellControl).Outputs.Children.Count != (targetWidget.owner as CTransitionPresetsCellControl).Outputs.Children.Count))
+                       (sourceCell.Outputs.Children.Count != (targetWidget.owner as CTransitionPresetsCellControl).Outputs.Children.Count))
                     {
                         HintBox.ShowWithDeselectControl("Cell must be the same format.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, targetWidget);
                         return;
                     }
-                    foreach (FileIcon fi in (sourceCell as CTransitionPresetsCellControl).Outputs.Children)
+                    foreach (FileIcon fi in sourceCell.Outputs.Children)
                     {
                         if (fi.playerOutput.name == targetWidget.playerOutput.name)
                         {
