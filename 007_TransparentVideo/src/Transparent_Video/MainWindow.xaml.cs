@@ -97,7 +97,7 @@ namespace TransparentVideo
                 string toSend = cbTranitioPresets.SelectedItem.ToString();
 
                 COPYDATASTRUCT cds = new COPYDATASTRUCT();
-                cds.dwData = 186036605;
+                cds.dwData = BraraRia.Utils.COPYDATA_TRANSITION_PRESET;
                 cds.cbData = toSend.Length;
                 cds.lpData = toSend;
                 SendMessage(messageWindow, WM_COPYDATA, IntPtr.Zero, ref cds);
