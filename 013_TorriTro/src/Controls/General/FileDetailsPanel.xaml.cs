@@ -30,48 +30,48 @@ namespace BraraRia.Controls.General
 
 			try
 			{
-			if (File.Exists(fileName))
-			{
-				ShellFile shellFile = ShellFile.FromFilePath(fileName);
-				if (shellFile != null)
+				if (File.Exists(fileName))
 				{
-					type = Path.GetExtension(fileName).ToUpper().TrimStart('.');
-					if (Utils.IsVideo(fileName))
+					ShellFile shellFile = ShellFile.FromFilePath(fileName);
+					if (shellFile != null)
 					{
-						type += " Video";
-					}
-
-					bool isWidget = Utils.IsWidget(fileName);
-					if (isWidget)
-					{
-						type = " Widget";
-					}
-
-					type += " File";
-					
-					size = Utils.bytesToSizeString(shellFile.Properties.System.Size.Value.Value);
-					dateModified = shellFile.Properties.System.DateModified.Value.ToString();
-					if (shellFile.Properties.System.FileVersion.Value != null)
-					{
-						version = shellFile.Properties.System.FileVersion.Value.ToString();
-					}
-
-					if (shellFile.Properties.System.Video.FrameWidth.Value.HasValue && shellFile.Properties.System.Video.FrameHeight.Value.HasValue)
-					{
-						dimensions = shellFile.Properties.System.Video.FrameWidth.Value.ToString() + " x " + shellFile.Properties.System.Video.FrameHeight.Value.ToString();
-					}
-					else if (shellFile.Properties.System.Image.HorizontalSize.Value.HasValue)
-					{
-						if (shellFile.Properties.System.Image.HorizontalSize.Value.HasValue)
+						type = Path.GetExtension(fileName).ToUpper().TrimStart('.');
+						if (Utils.IsVideo(fileName))
 						{
-							dimensions = shellFile.Properties.System.Image.HorizontalSize.Value.ToString() + " x " + shellFile.Properties.System.Image.VerticalSize.Value.ToString();
+							type += " Video";
 						}
-					}
 
-					Int64 durationMs = Convert.ToInt64(shellFile.Properties.GetProperty(SystemProperties.System.Media.Duration).ValueAsObject) / 10000 / 1000;
-					duration = isWidget ? "" : Utils.durationString(durationMs);
+						bool isWidget = Utils.IsWidget(fileName);
+						if (isWidget)
+						{
+							type = " Widget";
+						}
+
+						type += " File";
+					
+						size = Utils.bytesToSizeString(shellFile.Properties.System.Size.Value.Value);
+						dateModified = shellFile.Properties.System.DateModified.Value.ToString();
+						if (shellFile.Properties.System.FileVersion.Value != null)
+						{
+							version = shellFile.Properties.System.FileVersion.Value.ToString();
+						}
+
+						if (shellFile.Properties.System.Video.FrameWidth.Value.HasValue && shellFile.Properties.System.Video.FrameHeight.Value.HasValue)
+						{
+							dimensions = shellFile.Properties.System.Video.FrameWidth.Value.ToString() + " x " + shellFile.Properties.System.Video.FrameHeight.Value.ToString();
+						}
+						else if (shellFile.Properties.System.Image.HorizontalSize.Value.HasValue)
+						{
+							if (shellFile.Properties.System.Image.HorizontalSize.Value.HasValue)
+							{
+								dimensions = shellFile.Properties.System.Image.HorizontalSize.Value.ToString() + " x " + shellFile.Properties.System.Image.VerticalSize.Value.ToString();
+							}
+						}
+
+						Int64 durationMs = Convert.ToInt64(shellFile.Properties.GetProperty(SystemProperties.System.Media.Duration).ValueAsObject) / 10000 / 1000;
+						duration = isWidget ? "" : Utils.durationString(durationMs);
+					}
 				}
-			}
 			}
 			catch (Exception)
 			{
