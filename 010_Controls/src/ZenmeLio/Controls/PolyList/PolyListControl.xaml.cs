@@ -25,7 +25,7 @@ namespace ZenmeLio.Controls
 
         private GridLength? originalLineRowHeight = null;
         private int lastPolyCount = -1;
-        private object lastCanvasType = null;
+        private CanvasType? lastCanvasType = null;
 
         public PolyListControl()
         {            
@@ -54,7 +54,7 @@ namespace ZenmeLio.Controls
                 return;
             }
 
-            if (this.workCanvas != null && _workCanvas == this.workCanvas && _workCanvas.getPolyList().Count == this.lastPolyCount && object.Equals(_workCanvas.getCanvasType(), this.lastCanvasType) && (_workCanvas.editorScreen.selectedPoly == this.selectedPoly))
+            if (this.workCanvas != null && _workCanvas == this.workCanvas && _workCanvas.getPolyList().Count == this.lastPolyCount && _workCanvas.getCanvasType() == this.lastCanvasType && (_workCanvas.editorScreen.selectedPoly == this.selectedPoly))
             {
                 return;
             }
