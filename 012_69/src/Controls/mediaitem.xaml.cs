@@ -53,7 +53,10 @@ namespace MediaScroller.Controls
             if (dragged!=null)
             {
                 rctInsert.Visibility = Visibility.Hidden;
-                m_owner.MoveRow(dragged, rctInsert.VerticalAlignment == VerticalAlignment.Top?null:m_mediaFile);
+                if (m_mediaFile == null)
+                    m_owner.MoveRowToEnd(dragged);
+                else
+                    m_owner.MoveRow(dragged, rctInsert.VerticalAlignment == VerticalAlignment.Top?null:m_mediaFile);
             }
             else
             {
