@@ -75,6 +75,7 @@ namespace Program.Tests
             copy.rowSettings.schedules[0].days[0] = true;
             Assert.Equal(("Welcome", "Lights", "advert.jpg"), (copy.rowSettings.name, copy.rowSettings.networkMessages[0].targetName, copy.GetOutput("P2", "Screen 1").filename));
             Assert.False(morning[0].rowSettings.schedules[0].days[0]);
+            Assert.Equal(morning.defaultRowDuration, new CRow(morning, null, "", "").calculatedDuration);
 
             morning.DeletePlayerData(morning[0], "P2");
             Assert.Equal(("logo.png", 1), (morning[0].GetOutput("P2", "Screen 1").filename, morning.Count));

@@ -51,10 +51,10 @@ namespace BraraRia.Playlist
 		}
 		public CRow(CPlaylist _parent, CGroup group, string filename, string playerID)
 		{
+			parent = _parent;
+			rowSettings = new CRowSettings(false);
 			if (group != null)
 			{
-				parent = _parent;
-				rowSettings = new CRowSettings(false);
 				foreach (CGroupPlayer player in group)
 				{
 					CPlayer rowPlayer = new CPlayer(this, player, string.IsNullOrEmpty(playerID) || playerID == player.id ? filename : "");
