@@ -4,6 +4,7 @@
 //       groups the user may use (the list itself).
 // =====================================================================================================
 
+using System.Security.Cryptography;
 using System.Xml;
 
 namespace BraraRia
@@ -61,9 +62,19 @@ namespace BraraRia
                 }
             }
 
-            public static string HashPassword(string password)
+            // =============================================================================================
+            //! A password's stored form, "salt$hash": a random salt and the PBKDF2 (SHA-256) hash, in base 64.
+            //! Given a stored form, hashes with its salt, to compare; one without '$' is a plain SHA-256 hash
+            //! from an earlier users file, and is compared as such.
+            // =============================================================================================
+            public static string HashPassword(string password, string stored = null)
             {
-                return Acquire.Crypto.Base64(Acquire.Crypto.SHA256Bytes(password));
+                if (stored != null && !stored.Contains('$'))
+                {
+                    return Acquire.Crypto.Base64(Acquire.Crypto.SHA256Bytes(password));
+                }
+                byte[] salt = stored == null ? RandomNumberGenerator.GetBytes(16) : Convert.FromBase64String(stored.Split('$')[0]);
+                return Acquire.Crypto.Base64(salt) + "$" + Acquire.Crypto.Base64(Rfc2898DeriveBytes.Pbkdf2(password, salt, 600000, HashAlgorithmName.SHA256, 32));
             }
 
             public string displayName()

@@ -88,9 +88,8 @@ namespace BraraRia
             // =============================================================================================
             public CUser getUser(string userName, string password, bool passwordIsHash)
             {
-                string hash = passwordIsHash ? password : CUser.HashPassword(password);
                 return this.FirstOrDefault(u => string.Equals(u.name, userName, StringComparison.OrdinalIgnoreCase)
-                    && (u.passwordHash == hash || (string.IsNullOrEmpty(u.passwordHash) && string.IsNullOrEmpty(password))));
+                    && (u.passwordHash == (passwordIsHash ? password : CUser.HashPassword(password, u.passwordHash)) || (string.IsNullOrEmpty(u.passwordHash) && string.IsNullOrEmpty(password))));
             }
 
             // =============================================================================================

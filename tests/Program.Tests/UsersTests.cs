@@ -48,6 +48,11 @@ namespace Program.Tests
             Assert.Null(users.getUser("Bob", "Hunter2", false));
             Assert.Null(users.getUser("Bob", "", false));
             Assert.Same(users[0], users.getUser("Ann", users[0].passwordHash, true));
+
+            Assert.NotEqual(users[1].passwordHash, CUser.HashPassword("hunter2"));
+            var cy = new CUser(null) { name = "Cy", passwordHash = Acquire.Crypto.Base64(Acquire.Crypto.SHA256Bytes("pass")) };
+            users.Add(cy);
+            Assert.Same(cy, users.getUser("Cy", "pass", false));
         }
 
         [Fact]
