@@ -40,6 +40,15 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AValueEncryptedWithAPasswordDiffersEachTimeAndDecrypts()
+        {
+            string once = ZenmeLio::BraraRia.Utils.encrypt("Foyer screen", "pw");
+            Assert.NotEqual(once, ZenmeLio::BraraRia.Utils.encrypt("Foyer screen", "pw"));
+            Assert.Equal("Foyer screen", ZenmeLio::BraraRia.Utils.decrypt(once, "pw"));
+            Assert.Equal("Foyer screen", ZenmeLio::BraraRia.Utils.decrypt("d7bwaCKOm1jtue7K0jfdSQ==", "pw"));
+        }
+
+        [Fact]
         public void PlayerAlertLoadsFromNetworkAlertsXmlAndCopies()
         {
             var doc = new XmlDocument();

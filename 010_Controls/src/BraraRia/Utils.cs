@@ -220,25 +220,30 @@ namespace BraraRia
 
         public static string thumbExt = ".thm";
         static byte[] encryptionSalt = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 0x0B, 0x0C, 0x0D };
+        const int encryptionIterations = 600000;
         static public string encrypt(string value, string password)
         {
             if (password.Length == 0)
                 return value;
             try
             {
-                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, encryptionSalt);
+                // A random salt and IV for each value; "$" marks this form, and the salt and IV lead the text.
+                byte[] salt = RandomNumberGenerator.GetBytes(16);
+                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, salt, encryptionIterations, HashAlgorithmName.SHA256);
                 System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create();
                 aes.Key = pdb.GetBytes(32);
-                aes.IV = pdb.GetBytes(16);
+                aes.IV = RandomNumberGenerator.GetBytes(16);
                 aes.Padding = PaddingMode.PKCS7;
                 MemoryStream stream = new MemoryStream();
+                stream.Write(salt);
+                stream.Write(aes.IV);
                 CryptoStream crypt = new CryptoStream(stream, aes.CreateEncryptor(), CryptoStreamMode.Write);
                 byte[] utfD1 = System.Text.Encoding.UTF8.GetBytes(value);
                 crypt.Write(utfD1, 0, utfD1.Length);
                 crypt.FlushFinalBlock();
                 crypt.Close();
                 pdb.Reset();
-                return Convert.ToBase64String(stream.ToArray());
+                return "$" + Convert.ToBase64String(stream.ToArray());
             }
             catch (Exception ex)
             {
@@ -251,15 +256,18 @@ namespace BraraRia
                 return value;
             try
             {
-                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, encryptionSalt);
+                // A value without "$" is in the earlier form: fixed salt, IV derived from the password.
+                bool salted = value.StartsWith("$");
+                byte[] binData = Convert.FromBase64String(salted ? value.Substring(1) : value);
+                Rfc2898DeriveBytes pdb = salted ? new Rfc2898DeriveBytes(password, binData[..16], encryptionIterations, HashAlgorithmName.SHA256) : new Rfc2898DeriveBytes(password, encryptionSalt);
                 System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create();
                 aes.Key = pdb.GetBytes(32);
-                aes.IV = pdb.GetBytes(16);
+                aes.IV = salted ? binData[16..32] : pdb.GetBytes(16);
                 aes.Padding = PaddingMode.PKCS7;
                 MemoryStream stream = new MemoryStream();
                 CryptoStream crypt = new CryptoStream(stream, aes.CreateDecryptor(), CryptoStreamMode.Write);
-                byte[] binData = Convert.FromBase64String(value);
-                crypt.Write(binData, 0, binData.Length);
+                int start = salted ? 32 : 0;
+                crypt.Write(binData, start, binData.Length - start);
                 crypt.Flush();
                 crypt.Close();
                 pdb.Reset();
